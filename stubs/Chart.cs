@@ -164,7 +164,8 @@ namespace NinjaTrader.Gui.Chart
         public void PaintChart(Graphics g, Rectangle area)
         {
             Layout(area);
-            g.Clear(BackColor);
+            using (Brush back = new SolidBrush(BackColor))
+                g.FillRectangle(back, area);
             Rectangle bounds = new Rectangle(0, 8, CanvasRight, Math.Max(1, area.Height - 28));
             PlotBounds = bounds;
             List<IndicatorBase> ordered = new List<IndicatorBase>(indicators);
@@ -194,7 +195,11 @@ namespace NinjaTrader.Gui.Chart
             DrawAxis(g, bounds, min, max);
             DrawBars(g, bounds, ordered);
             foreach (IndicatorBase ind in ordered)
+            {
+                Region clip = g.Clip;
                 ind.Plot(g, bounds, min, max);
+                g.Clip = clip;
+            }
             if (AfterPaint != null)
                 AfterPaint(this, new PaintEventArgs(g, area));
         }
@@ -251,6 +256,7 @@ namespace NinjaTrader.Gui.Chart
         /// <summary>Paints the whole control (toolbar and chart) into a bitmap.</summary>
         public Bitmap Snapshot()
         {
+            PerformLayout();
             Bitmap bmp = new Bitmap(Math.Max(1, Width), Math.Max(1, Height));
             using (Graphics g = Graphics.FromImage(bmp))
             {

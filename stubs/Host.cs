@@ -102,7 +102,17 @@ namespace NinjaTrader
         public void History(IEnumerable<HostTick> ticks, bool endOfData)
         {
             foreach (HostTick t in ticks) Process(t);
-            if (endOfData) EndOfData();
+            if (endOfData)
+                EndOfData();
+            else
+            {
+                // the forming bars are processed once as history by scripts updated per tick
+                List<KeyValuePair<Bars, int>> open = new List<KeyValuePair<Bars, int>>();
+                foreach (Bars b in allBars)
+                    if (b.Count > 0 && !b.LastBarClosed) open.Add(new KeyValuePair<Bars, int>(b, b.Count - 1));
+                foreach (NinjaScriptBase s in scripts)
+                    if (!s.CalculateOnBarClose) FireFor(s, open, true);
+            }
         }
 
         /// <summary>Feeds one tick as real-time data.</summary>

@@ -49,6 +49,8 @@ namespace NinjaTrader
         public int BarsInProgress { get; internal set; }
         public int BarsRequired { get; set; }
         public ChartControl ChartControl { get; internal set; }
+        /// <summary>True once the script is terminated.</summary>
+        public bool Disposed { get; private set; }
 
         public int[] CurrentBarArray { get { return currentBars; } }
         public int CurrentBar { get { return currentBars.Length > BarsInProgress ? currentBars[BarsInProgress] : -1; } }
@@ -190,6 +192,7 @@ namespace NinjaTrader
 
         internal void RunTermination()
         {
+            Disposed = true;
             OnTermination();
             foreach (IndicatorBase ind in children.Values) ind.RunTermination();
             foreach (IndicatorBase ind in attached) ind.RunTermination();

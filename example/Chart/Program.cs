@@ -63,7 +63,7 @@ static class Program
                 Console.Error.WriteLine("no property {0} on {1}", s.Substring(0, eq), name);
                 return 2;
             }
-            p.SetValue(script, TypeDescriptor.GetConverter(p.PropertyType).ConvertFromInvariantString(s.Substring(eq + 1)));
+            p.SetValue(script, p.Converter.ConvertFromInvariantString(s.Substring(eq + 1)));
         }
 
         List<HostTick> ticks = HostTick.Read(opt["data"]);

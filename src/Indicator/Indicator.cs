@@ -1,5 +1,8 @@
 #region Using declarations
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Windows.Forms;
 using NinjaTrader.Data;
 #endregion
 
@@ -11,6 +14,11 @@ namespace NinjaTrader.Indicator
     /// </summary>
     public partial class Indicator : IndicatorBase
     {
+        /// <summary>The last step reached, written with an exception to find where it happened.</summary>
+        internal double dbg;
+        readonly List<ToolStripItem> menuItems = new List<ToolStripItem>();
+        static readonly Dictionary<string, double> tsdbgValues = new Dictionary<string, double>();
+
         /// <summary>
         /// The Linear Regression of input over period bars, run on the input's bars in step with
         /// this indicator.
@@ -18,6 +26,75 @@ namespace NinjaTrader.Indicator
         public LinReg LinReg(IDataSeries input, int period)
         {
             return Child(input, period.ToString(), () => new LinReg { Period = period });
+        }
+
+        /// <summary>Writes a line to the output window, prefixed with the indicator's name.</summary>
+        internal void log(string fmt, params object[] args)
+        {
+            Print(string.Format("{0}: {1}", Name, args.Length == 0 ? fmt : string.Format(fmt, args)));
+        }
+
+        /// <summary>A debug message of a category, to the trace listeners.</summary>
+        internal static void msglog(string category, string fmt, params object[] args)
+        {
+            Trace.WriteLine(string.Format(fmt, args), category);
+        }
+
+        internal void LogException(string where, Exception ex)
+        {
+            log("Exception in {0} (dbg {1}): {2}", where, dbg, ex);
+            Final.Logger.LogException(Name, where, ex);
+        }
+
+        internal void tsdbg(string id, double value)
+        {
+            lock (tsdbgValues) tsdbgValues[id] = value;
+            Trace.WriteLine(string.Format("{0}={1}", id, value), "tsdbg");
+        }
+
+        internal void tsdbgs(string id, string value)
+        {
+            Trace.WriteLine(string.Format("{0}={1}", id, value), "tsdbg");
+        }
+
+        /// <summary>The value last recorded under id, if any.</summary>
+        internal bool tsdbg_get(string id, ref double value)
+        {
+            lock (tsdbgValues) return tsdbgValues.TryGetValue(id, out value);
+        }
+
+        /// <summary>Inserts an item at pos of the chart's context menu; "-" inserts a separator.</summary>
+        internal ToolStripItem AddMenuItem(int pos, string text, EventHandler handler)
+        {
+            ToolStripItem item = text == "-" ? (ToolStripItem)new ToolStripSeparator() : new ToolStripMenuItem(text, null, handler);
+            ContextMenuStrip menu = ChartControl.ChartPanel.ContextMenuStrip;
+            menu.Items.Insert(Math.Min(pos, menu.Items.Count), item);
+            menuItems.Add(item);
+            return item;
+        }
+
+        /// <summary>Removes the context menu items this indicator added.</summary>
+        internal void RemoveMenuItems()
+        {
+            foreach (ToolStripItem item in menuItems)
+                ChartControl.ChartPanel.ContextMenuStrip.Items.Remove(item);
+            menuItems.Clear();
+        }
+
+        internal int GetBarIdxByX(int x)
+        {
+            return ChartControl.GetBarIdxByX(x);
+        }
+
+        internal string FormatPrice(double price)
+        {
+            return Instrument.MasterInstrument.FormatPrice(price);
+        }
+
+        /// <summary>The price rounded to the tick size; NaN stays NaN.</summary>
+        internal double RoundPrice(double price)
+        {
+            return Math.Round(price / TickSize) * TickSize;
         }
     }
 }

@@ -147,7 +147,7 @@ namespace NinjaTrader.Indicator {
         internal MarketProfile marketProfile;
         int lastIdx2;
         internal bool cellFormatMillions = false;
-        int lastHistUpdate = 0;
+        int lastHistUpdate = -1;
         long history_totalBarVolume = 0;
         double lastEvent_Price = 0;
         long lastEvent_Volume = 0;

@@ -110,7 +110,7 @@ namespace NinjaTrader.Indicator {
                 ret = new Bar(ts, idx);
                 // Links the new bar to the nearest earlier bar already held, and relinks an
                 // existing following bar to it, so cumulative totals chain across gaps.
-                for (int i = 1; idx-i > 0; i++)
+                for (int i = 1; idx-i >= 0; i++)
                 {
                     if (bars.ContainsKey(idx - i))
                     {
