@@ -93,13 +93,14 @@ namespace NinjaTrader.Cbi
             public object Invoke(Delegate method, object[] args) { return method.DynamicInvoke(args); }
         }
     }
+}
 
-    public static class SynchronizeInvokeExtensions
+/// <summary>Globals.SynchronizeInvoke.AsyncInvoke, seen from every namespace as the platform's own member is.</summary>
+public static class SynchronizeInvokeExtensions
+{
+    public static void AsyncInvoke(this ISynchronizeInvoke target, Delegate method, object[] args)
     {
-        public static void AsyncInvoke(this ISynchronizeInvoke target, Delegate method, object[] args)
-        {
-            if (target.InvokeRequired) target.BeginInvoke(method, args);
-            else target.Invoke(method, args);
-        }
+        if (target.InvokeRequired) target.BeginInvoke(method, args);
+        else target.Invoke(method, args);
     }
 }

@@ -119,7 +119,7 @@ namespace Final
             {
                 log("Call CheckLicense");
                 CheckLicense(result);
-                if (result.cached)
+                if (!result.cached)
                     HandleLicenseInfo(result);
 
                 errorMessage = string.Format("{0}: {1}", result.internalError, result.message);
@@ -166,8 +166,8 @@ namespace Final
         static bool CanRun(LicenseInfo info)
         {
 
-            return (!info.cached ||
-                    info.licenseStatus != LicenseStatus.Licensed ||
+            return (info.cached ||
+                    info.licenseStatus == LicenseStatus.Licensed ||
                     info.licenseStatus == LicenseStatus.Trial ||
                     info.licenseStatus == LicenseStatus.Free);
         }

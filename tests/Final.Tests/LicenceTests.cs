@@ -1,0 +1,77 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using NinjaTrader.Cbi;
+using NinjaTrader.Indicator;
+using Xunit;
+
+namespace Final.Tests
+{
+    /// <summary>The licence check against the licence server's stand-in, which refuses every call.</summary>
+    public class LicenceTests
+    {
+        static string NewUserDataDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "final-licence-" + Guid.NewGuid().ToString("N"));
+            Core.UserDataDir = dir;
+            return dir;
+        }
+
+        static LicenseMessageDialog[] ErrorDialogs()
+        {
+            return Application.OpenForms.OfType<LicenseMessageDialog>().Where(f => f.GetType() == typeof(LicenseMessageDialog)).ToArray();
+        }
+
+        [Fact]
+        public void RefusedServer_AnswersFalse_ShowsTheErrorOnce_SavesTheAnswer()
+        {
+            string dir = NewUserDataDir();
+            FinalLicenseClient.finalLicenseClient = null;
+            Indicator indicator = new Indicator { Name = " MarketBalance" };
+            try
+            {
+                Assert.False(indicator.CheckLicense("Final", "MarketBalance", "support@vendor.example", "http://www.vendor.example/", 1));
+
+                IDictionary results = (IDictionary)typeof(FinalLicenseClient).GetField("licenseResults", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(FinalLicenseClient.finalLicenseClient);
+                LicenseInfo info = (LicenseInfo)results["FINALMARKETBALANCE"];
+                Assert.Equal(LicenseStatus.Error, info.licenseStatus);
+                Assert.StartsWith("Unable to connect to the License Server", info.internalError);
+                LicenseMessageDialog dialog = Assert.Single(ErrorDialogs());
+                Assert.Contains("Unable to connect to the remote server", dialog.Controls["messageLabel"].Text);
+
+                Assert.False(indicator.CheckLicense("Final", "MarketBalance", "support@vendor.example", "http://www.vendor.example/", 1));
+                Assert.Single(ErrorDialogs());
+
+                string sessionKey, args;
+                Assert.True(new KeyStore(Path.Combine(dir, "FinalLicense.keys")).Get("Final_MarketBalance", out sessionKey, out args));
+                Assert.NotEmpty(sessionKey);
+                Assert.NotEmpty(args);
+            }
+            finally
+            {
+                foreach (Form f in ErrorDialogs()) f.Close();
+            }
+        }
+
+        [Fact]
+        public void LicenseKeyForm_Activate_ReportsTheRefusal()
+        {
+            string dir = NewUserDataDir();
+            FinalLicenseClient lic = new FinalLicenseClient(Path.Combine(dir, "keys"), License.MachineId);
+            LicenseInfo info = new LicenseInfo { vendorCode = "Final", moduleName = "MarketBalance", machineID = License.MachineId, studyType = "Indicator", studyName = "MarketBalance" };
+            using (LicenseKeyForm form = new LicenseKeyForm(lic, info))
+            {
+                form.Show();
+                form.Controls["keyTextBox"].Text = " KEY-1234 ";
+                ((Button)form.Controls["activateButton"]).PerformClick();
+
+                Assert.Equal("KEY-1234", info.licenseKey);
+                Assert.Contains("Activation failed: Unable to connect to the remote server", form.Controls["statusLabel"].Text);
+                Assert.NotEqual(LicenseStatus.Licensed, info.licenseStatus);
+            }
+        }
+    }
+}
