@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Windows.Forms;
 using NinjaTrader.Data;
 #endregion
@@ -95,6 +96,23 @@ namespace NinjaTrader.Indicator
         internal double RoundPrice(double price)
         {
             return Math.Round(price / TickSize) * TickSize;
+        }
+
+        /// <summary>The platform the indicators run on (the licence client reads it).</summary>
+        public static string Platform;
+
+        /// <summary>
+        /// Asks the licence client, made once with its key store in the user data folder, whether
+        /// this indicator may run; a chart reload repaints this chart.
+        /// </summary>
+        public bool CheckLicense(string vendorCode, string moduleName, string email, string web, double version)
+        {
+            if (Final.FinalLicenseClient.finalLicenseClient == null)
+                Final.FinalLicenseClient.finalLicenseClient = new Final.FinalLicenseClient(Path.Combine(NinjaTrader.Cbi.Core.UserDataDir, "FinalLicense.keys"), NinjaTrader.Cbi.License.MachineId);
+            string errorMessage;
+            string saleComments;
+            return Final.FinalLicenseClient.finalLicenseClient.CheckLicense(vendorCode, moduleName, "Indicator", Name, email, web, version, out errorMessage, out saleComments,
+                delegate { if (ChartControl != null) ChartControl.ChartPanel.Invalidate(); });
         }
     }
 }
