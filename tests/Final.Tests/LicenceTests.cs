@@ -57,6 +57,27 @@ namespace Final.Tests
         }
 
         [Fact]
+        public void VolumeFootprint_Refused_TellsTheUserAndDrawsNothing()
+        {
+            NewUserDataDir();
+            FinalLicenseClient.finalLicenseClient = null;
+            NinjaTrader.ChartHost host = TestHost.Create();
+            VolumeFootprint vf = host.Add(new VolumeFootprint());
+            try
+            {
+                host.Run(TestHost.Minutes(100, 100.25, 100), 0);
+
+                Assert.Single(ErrorDialogs());
+                Assert.Null(vf.model);
+                Assert.Null(host.Chart.ToolBar.Items["FINAL_VALUE_MENU"]);
+            }
+            finally
+            {
+                foreach (Form f in ErrorDialogs()) f.Close();
+            }
+        }
+
+        [Fact]
         public void LicenseKeyForm_Activate_ReportsTheRefusal()
         {
             string dir = NewUserDataDir();

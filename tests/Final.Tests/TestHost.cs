@@ -4,6 +4,9 @@ using NinjaTrader;
 using NinjaTrader.Cbi;
 using NinjaTrader.Data;
 
+// the tests share the platform's statics (the licence client, the user data folder, the canvas maps)
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Final.Tests
 {
     /// <summary>Builds the stand-in host on ticks a test makes.</summary>
