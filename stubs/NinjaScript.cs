@@ -218,7 +218,18 @@ namespace NinjaTrader
                 if (c < 0) return;
             BarsInProgress = bip;
             FirstTickOfBar = firstTick;
-            RunBarUpdate();
+            if (Disposed) return;
+            try
+            {
+                RunBarUpdate();
+            }
+            catch (Exception ex)
+            {
+                // as the platform does: the error goes to the log and the script stops
+                Host.Errors.Add(ex);
+                Print(string.Format("Error on calling 'OnBarUpdate' method for {0} on bar {1}: {2}", Name, CurrentBar, ex.Message));
+                RunTermination();
+            }
         }
 
         internal void HostMarketData(MarketDataEventArgs e)

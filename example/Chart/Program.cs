@@ -83,6 +83,7 @@ static class Program
             host.Terminate();
             return 0;
         }
+        IntPtr handle = form.Handle; // dialogs the scripts raise during the history wait for the window
         Globals.SynchronizeInvoke = form;
         host.History(ticks.Take(ticks.Count - Math.Min(live, ticks.Count)), live <= 0);
         Queue<HostTick> pending = new Queue<HostTick>(ticks.Skip(ticks.Count - Math.Min(live, ticks.Count)));
