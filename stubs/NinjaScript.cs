@@ -213,6 +213,7 @@ namespace NinjaTrader
             lastSeen[bip] = index;
             foreach (int c in currentBars)
                 if (c < 0) return;
+            if (!Running) return;
             BarsInProgress = bip;
             FirstTickOfBar = firstTick;
             RunBarUpdate();
@@ -220,8 +221,11 @@ namespace NinjaTrader
 
         internal void HostMarketData(MarketDataEventArgs e)
         {
-            OnMarketData(e);
+            if (Running) OnMarketData(e);
         }
+
+        /// <summary>False once a strategy is disabled: it gets no more bar updates or market data.</summary>
+        internal virtual bool Running { get { return true; } }
 
         /// <summary>Called by the host with each trade before it reaches the bars.</summary>
         internal virtual void HostTick(HostTick tick) { }

@@ -12,21 +12,24 @@ using System.Windows.Forms;
 using NinjaTrader;
 using NinjaTrader.Cbi;
 using NinjaTrader.Data;
+using NinjaTrader.Strategy;
 
 static class Program
 {
     const string Usage = "usage: Chart.exe --data FILE (--indicator NAME | --strategy NAME) [--set Property=Value]... "
         + "[--period Minute:1] [--live N] [--png FILE] [--instrument NAME] [--tick-size 0.25] [--point-value 50] "
-        + "[--session 09:30-16:00] [--userdata DIR]";
+        + "[--session 09:30-16:00] [--userdata DIR] [--atm NAME=STOPTICKS,TARGETTICKS[,QTY]]...";
 
     [STAThread]
     static int Main(string[] args)
     {
         Dictionary<string, string> opt = new Dictionary<string, string>();
         List<string> sets = new List<string>();
+        List<string> atms = new List<string>();
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
             if (args[i] == "--set") sets.Add(args[i + 1]);
+            else if (args[i] == "--atm") atms.Add(args[i + 1]);
             else opt[args[i].TrimStart('-')] = args[i + 1];
         }
         string name;
@@ -38,6 +41,16 @@ static class Program
         }
         string value;
         if (opt.TryGetValue("userdata", out value)) Core.UserDataDir = value;
+        foreach (string a in atms)
+        {
+            string[] t = a.Substring(a.IndexOf('=') + 1).Split(',');
+            StrategyBase.AtmTemplates[a.Substring(0, a.IndexOf('='))] = new AtmTemplate
+            {
+                StopTicks = int.Parse(t[0], CultureInfo.InvariantCulture),
+                TargetTicks = int.Parse(t[1], CultureInfo.InvariantCulture),
+                Quantity = t.Length > 2 ? int.Parse(t[2], CultureInfo.InvariantCulture) : 1
+            };
+        }
 
         Instrument instrument = new Instrument(Get(opt, "instrument", "ES 12-26"), double.Parse(Get(opt, "tick-size", "0.25"), CultureInfo.InvariantCulture),
             double.Parse(Get(opt, "point-value", "50"), CultureInfo.InvariantCulture), InstrumentType.Future);
@@ -78,6 +91,7 @@ static class Program
         if (opt.TryGetValue("png", out png))
         {
             host.Run(ticks, live);
+            PrintTrades(host, script);
             using (Bitmap bmp = host.Chart.Snapshot())
                 bmp.Save(png, ImageFormat.Png);
             host.Terminate();
@@ -89,9 +103,28 @@ static class Program
         Timer timer = new Timer { Interval = 200 };
         timer.Tick += (s, e) => { if (pending.Count > 0) host.Live(pending.Dequeue()); else timer.Stop(); };
         form.Shown += (s, e) => timer.Start();
-        form.FormClosed += (s, e) => host.Terminate();
+        form.FormClosed += (s, e) => { PrintTrades(host, script); host.Terminate(); };
         Application.Run(form);
         return 0;
+    }
+
+    /// <summary>A strategy's round trips: entry and exit time, side, quantity, prices and profit.</summary>
+    static void PrintTrades(ChartHost host, NinjaScriptBase script)
+    {
+        StrategyBase strategy = script as StrategyBase;
+        if (strategy == null) return;
+        TradeCollection trades = strategy.Performance.AllTrades;
+        MasterInstrument m = host.Instrument.MasterInstrument;
+        double total = 0;
+        host.Output.WriteLine("Trades: {0}", trades.Count);
+        for (int i = 0; i < trades.Count; i++)
+        {
+            Trade t = trades[i];
+            total += t.ProfitCurrency * t.Quantity;
+            host.Output.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,3} {1:yyyy-MM-dd HH:mm:ss} {2:yyyy-MM-dd HH:mm:ss} {3,-5} {4,3} {5,10} {6,10} {7,10:F2}",
+                i + 1, t.Entry.Time, t.Exit.Time, t.Entry.MarketPosition, t.Quantity, m.FormatPrice(t.Entry.Price), m.FormatPrice(t.Exit.Price), t.ProfitCurrency * t.Quantity));
+        }
+        host.Output.WriteLine(string.Format(CultureInfo.InvariantCulture, "Net profit: {0:F2}", total));
     }
 
     static string Get(Dictionary<string, string> opt, string key, string fallback)
