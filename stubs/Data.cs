@@ -108,21 +108,12 @@ namespace NinjaTrader.Data
         public object Clone() { return new Session(Begin, End); }
     }
 
-    public static class SessionExtensions
-    {
-        /// <summary>The same lookup for callers passing ref arguments.</summary>
-        public static void GetNextBeginEnd(this Session session, DateTime time, ref DateTime sessionBegin, ref DateTime sessionEnd)
-        {
-            session.GetNextBeginEnd(time, out sessionBegin, out sessionEnd);
-        }
-    }
-
     /// <summary>
     /// A bar series built tick by tick. Time-based bars cover [start, start + period) of their
     /// session and are stamped with their close time; tick and volume bars close on their count
     /// and are stamped with their last tick's time.
     /// </summary>
-    public class Bars
+    public class Bars : IDataSeries
     {
         readonly List<Bar> bars = new List<Bar>();
         bool closed = true;
@@ -135,6 +126,9 @@ namespace NinjaTrader.Data
         public bool SplitAdjust { get { return false; } }
         public bool DividendAdjust { get { return false; } }
         public int Count { get { return bars.Count; } }
+        /// <summary>The bar the script being run is on; read as a series the bars give their closes.</summary>
+        public int CurrentBar { get; internal set; }
+        public double this[int barsAgo] { get { IBar b = Get(CurrentBar - barsAgo); return b == null ? double.NaN : b.Close; } }
 
         public Bars(Instrument instrument, Period period, Session session)
         {
@@ -175,7 +169,7 @@ namespace NinjaTrader.Data
             return null;
         }
 
-        internal Bar this[int index] { get { return bars[index]; } }
+        internal Bar At(int index) { return bars[index]; }
 
         internal bool LastBarClosed { get { return closed; } }
 
@@ -380,6 +374,18 @@ namespace NinjaTrader.Data
         public T this[int bip]
         {
             get { T s; if (!made.TryGetValue(bip, out s)) made[bip] = s = create(bip); return s; }
+        }
+    }
+}
+
+namespace NinjaTrader
+{
+    public static class SessionExtensions
+    {
+        /// <summary>The same lookup for callers passing ref arguments.</summary>
+        public static void GetNextBeginEnd(this NinjaTrader.Data.Session session, DateTime time, ref DateTime sessionBegin, ref DateTime sessionEnd)
+        {
+            session.GetNextBeginEnd(time, out sessionBegin, out sessionEnd);
         }
     }
 }

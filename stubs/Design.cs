@@ -94,4 +94,3 @@ namespace NinjaTrader.Gui.Design
         }
     }
 }
-namespace NinjaTrader.Strategy { }

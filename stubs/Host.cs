@@ -155,7 +155,7 @@ namespace NinjaTrader
             foreach (Bars b in allBars)
             {
                 if (!b.Period.IsTimeBased || b.Count == 0 || b.LastBarClosed) continue;
-                Bar last = b[b.Count - 1];
+                Bar last = b.At(b.Count - 1);
                 if (t.Time >= last.Time || t.Time >= last.SessionEnd)
                 {
                     b.Close();

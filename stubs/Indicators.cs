@@ -22,7 +22,7 @@ namespace NinjaTrader
 namespace NinjaTrader.Indicator
 {
     /// <summary>A bundled indicator with one plot over Period bars.</summary>
-    public abstract class BundledIndicator : IndicatorBase
+    public abstract class BundledIndicator : Indicator
     {
         int period = 14;
         public int Period { get { return period; } set { period = Math.Max(1, value); } }

@@ -29,6 +29,7 @@ namespace NinjaTrader
 
         protected NinjaScriptBase()
         {
+            Name = GetType().Name;
             CalculateOnBarClose = true;
             Historical = true;
             opens = new SeriesArray<IDataSeries>(b => new PriceSeries(this, b, PriceType.Open));
@@ -214,6 +215,7 @@ namespace NinjaTrader
         {
             currentBars[bip] = index;
             lastSeen[bip] = index;
+            barsList[bip].CurrentBar = index;
             foreach (int c in currentBars)
                 if (c < 0) return;
             if (!Running) return;

@@ -7,7 +7,7 @@ using System.Runtime.Remoting;
 using NinjaTrader.Cbi;
 using NinjaTrader.Strategy;
 using NinjaTrader.Indicator;
-using NinjaTrader.Indicator.PlotObjects;
+using static NinjaTrader.Indicator.PlotObjects;
 using System.Diagnostics;
 
 namespace NinjaTrader.Strategy

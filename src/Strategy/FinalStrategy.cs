@@ -7,7 +7,6 @@ using System.Drawing.Drawing2D;
 using System.Xml.Serialization;
 using NinjaTrader.Cbi;
 using NinjaTrader.Gui.Chart;
-using Core;
 using NinjaTrader.Strategy;
 using System.Collections.Generic;
 
