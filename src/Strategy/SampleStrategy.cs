@@ -132,21 +132,29 @@ namespace NinjaTrader.Strategy
 
         protected override void OnBarUpdate()
         {
-            Indicator.Indicator fast = getMA(Close, FastType, FastPeriod);
-            Indicator.Indicator slow = getMA(Close, SlowType, SlowPeriod);
             CheckEOD();
-            if (CurrentBar > 0 && Math.Sign(fast[0] - slow[0]) != Math.Sign(fast[1] - slow[1]) && fast[0] != slow[0])
+            int signal = Signal();
+            if (signal != 0)
             {
-                bool isLong = fast[0] > slow[0];
-                TradeSignal(isLong, EntryType == EEntryOrderType.Limit ? -EntryOffset : 99);
+                TradeSignal(signal > 0, EntryType == EEntryOrderType.Limit ? -EntryOffset : 99);
                 if (EntryType == EEntryOrderType.StopMarket || EntryType == EEntryOrderType.StopLimit)
                 {
                     EntryOrderType = EntryType;
                     EntryStopPrice = EntryLimitPrice = Close[0] + Sign * EntryOffset * TickSize;
                 }
-                dataBox("Cross", "{0} fast {1} slow {2}", isLong ? "up" : "down", fast[0], slow[0]);
             }
             executeSignals();
+        }
+
+        /// <summary>The crossover of the fast and slow averages on this bar: 1 up, -1 down, 0 none.</summary>
+        protected virtual int Signal()
+        {
+            Indicator.Indicator fast = getMA(Close, FastType, FastPeriod);
+            Indicator.Indicator slow = getMA(Close, SlowType, SlowPeriod);
+            if (CurrentBar == 0 || Math.Sign(fast[0] - slow[0]) == Math.Sign(fast[1] - slow[1]) || fast[0] == slow[0])
+                return 0;
+            dataBox("Cross", "fast {0} slow {1}", fast[0], slow[0]);
+            return fast[0] > slow[0] ? 1 : -1;
         }
     }
 }
