@@ -782,7 +782,7 @@ namespace NinjaTrader.Strategy
                                     {
                                         order = this.self_EnterShortLimit(shortExecutionBIP, liveUntilCancelled, ti.Qnt, ti.EntryLimitPrice, ti.Name);
                                     }
-                                    _SetStopLoss(ti.Name, ti.stop_calculationMode, ti.stop_value, ti.stop_value);
+                                    _SetStopLoss(ti.Name, ti.stop_calculationMode, ti.stop_value, ti.stop_limitValue);
                                     _SetProfitTarget(ti.Name, ti.target_calculationMode, ti.target_value, "Init");
 
                                     ti.Order = order;
