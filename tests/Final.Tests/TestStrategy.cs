@@ -22,7 +22,17 @@ namespace Final.Tests
 
         public void SetInitialPrices(double stop, double target1) { initialStopLoss = stop; initialTarget1 = target1; }
 
+        public void Flat(string reason) { FlatAll(reason); }
+
+        public string Name(bool isLong, int index) { return SName(isLong, index); }
+
+        public string Prefix { set { orderPrefix = value; } }
+
+        public double Daily { get { return dailyPnL; } }
+
         internal TradeInfo Trade(string name) { return orderList[name]; }
+
+        internal int Tracked { get { return orderList.Count; } }
     }
 
     static class StrategyRun
@@ -30,13 +40,25 @@ namespace Final.Tests
         /// <summary>Runs the strategy on one trade a minute at each close (every minute bar closes on the next trade).</summary>
         public static T Run<T>(T strategy, params double[] closes) where T : StrategyBase
         {
+            return RunLive(strategy, 0, closes);
+        }
+
+        /// <summary>As Run, with the last live trades as real-time data.</summary>
+        public static T RunLive<T>(T strategy, int live, params double[] closes) where T : StrategyBase
+        {
             ChartHost host = TestHost.Create();
             host.Add(strategy);
-            host.Run(TestHost.Minutes(closes), 0);
+            host.Run(TestHost.Minutes(closes), live);
             return strategy;
         }
 
         public static string Output(StrategyBase s) { return s.Host.Output.ToString(); }
+
+        /// <summary>The names of the orders filled, in order.</summary>
+        public static string[] Fills(StrategyBase s)
+        {
+            return Output(s).Split('\n').Where(l => l.Contains(" Fill '")).Select(l => l.Split('\'')[1]).ToArray();
+        }
 
         public static string[] EntryNames(StrategyBase s)
         {
