@@ -86,12 +86,15 @@ namespace NinjaTrader.Data
             End = end;
         }
 
-        /// <summary>The session holding time (begin &lt;= time &lt; end), or else the next one after it.</summary>
+        /// <summary>
+        /// The session holding time (begin &lt; time &lt;= end, so a bar stamped with its close time at
+        /// the end is the session's last), or else the next one after it.
+        /// </summary>
         public void GetNextBeginEnd(DateTime time, out DateTime sessionBegin, out DateTime sessionEnd)
         {
             TimeSpan length = End > Begin ? End - Begin : End - Begin + TimeSpan.FromDays(1);
             DateTime begin = time.Date.AddDays(-1) + Begin;
-            while (begin + length <= time)
+            while (begin + length < time)
                 begin = begin.AddDays(1);
             sessionBegin = begin;
             sessionEnd = begin + length;
@@ -190,7 +193,8 @@ namespace NinjaTrader.Data
                 if (Period.IsTimeBased)
                 {
                     DateTime begin, end;
-                    Session.GetNextBeginEnd(time, out begin, out end);
+                    // a trade at a session's end opens the next one (bars cover [start, end))
+                    Session.GetNextBeginEnd(time.AddTicks(1), out begin, out end);
                     last.SessionEnd = end;
                     last.Time = BarEnd(time, begin, end);
                 }
