@@ -533,7 +533,7 @@ namespace NinjaTrader.Indicator
 				DateTime sessionOpenTime = SessionBegin;
 				DateTime sessionStartTime = SessionBegin;
 				DateTime sessionEndTime = SessionEnd;
-				int sessionNo = SessionData.CalcSessionEndTime(this, null, time, ref sessionOpenTime, ref sessionStartTime, ref sessionEndTime);
+				int sessionNo = SessionData.CalcSessionEndTime(this, null, sessionTime, ref sessionOpenTime, ref sessionStartTime, ref sessionEndTime);
 				tPOSessionOfDay = new TPOSessionOfDay(this, sessionOpenTime, sessionEndTime, Indicator, tpoSizeInMinutes, sessionNo);
 				sessionOfDays.Add(tPOSessionOfDay);
 			}

@@ -145,7 +145,7 @@ namespace NinjaTrader.Indicator {
         private int marketProfileSessionIndex;
         [XmlIgnore]
         internal MarketProfile marketProfile;
-        int lastIdx2;
+        int lastIdx2 = -1;
         internal bool cellFormatMillions = false;
         int lastHistUpdate = -1;
         long history_totalBarVolume = 0;

@@ -871,9 +871,10 @@ namespace NinjaTrader.Indicator {
             }
 
             private void Reset() {
-                // Only the rows are cleared. The next Expand then starts a new range and sets
-                // open.
+                // The rows and their totals are cleared. The next Expand then starts a new range
+                // and sets open.
                 cells.Clear();
+                Recalc();
             }
 
             protected override void Expand(int tick) {
