@@ -149,7 +149,7 @@ namespace NinjaTrader.Strategy
 				foreach (IOrder stopLoss in tradeInfo.StopOrders.Values)
 				{
 					log("Cancel stop loss {0}", stopLoss);
-					CancelOrder(stopLoss);
+					self_CancelOrder(stopLoss);
 				}
 		   }
 		   else if (orderType == ChartTraderOrderType.Target)
@@ -157,7 +157,7 @@ namespace NinjaTrader.Strategy
 				foreach (IOrder target in tradeInfo.TargetOrders.Values)
 				{
 					log("Cancel targets {0}", target);
-					CancelOrder(target);
+					self_CancelOrder(target);
 				}
 			}
 		}

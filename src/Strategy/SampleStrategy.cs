@@ -82,7 +82,18 @@ namespace NinjaTrader.Strategy
         [GridCategory("Modes")] public bool ManagedOrders { get; set; }
         [GridCategory("Modes")] public bool AtmMode { get; set; }
         [GridCategory("Modes")] public string AtmStrategy { get; set; }
+        /// <summary>The initial stop at the signal bar's low (long) or high (short), as a price.</summary>
+        [GridCategory("StopAndTargets")] public bool StopAtSignalBar { get; set; }
+        /// <summary>A limit entry its bar touched: re-priced at the close up to ChaseTrail ticks from its price, cancelled from ChaseCancel ticks (0: off).</summary>
+        [GridCategory("Entry")] public int ChaseTrail { get; set; }
+        [GridCategory("Entry")] public int ChaseCancel { get; set; }
+        [GridCategory("Alerts")] public bool Alerts { get; set; }
+        /// <summary>The opening range drawn each session; equal times: none.</summary>
+        [GridCategory("Opening Range")] public TimeSpan OpenRangeBegin { get; set; }
+        [GridCategory("Opening Range")] public TimeSpan OpenRangeEnd { get; set; }
         #endregion
+
+        internal OpenRange openRange;
 
         protected override void Initialize()
         {
@@ -128,11 +139,15 @@ namespace NinjaTrader.Strategy
             Managed = ManagedOrders;
             atmMode = AtmMode;
             ATMStrategyName = AtmStrategy;
+            if (OpenRangeBegin != OpenRangeEnd)
+                openRange = new OpenRange("OR", OpenRangeBegin, OpenRangeEnd);
         }
 
         protected override void OnBarUpdate()
         {
             CheckEOD();
+            if (openRange != null && CurrentBar > 0)
+                CalcOpenRange(openRange);
             int signal = Signal();
             if (signal != 0)
             {
@@ -142,8 +157,14 @@ namespace NinjaTrader.Strategy
                     EntryOrderType = EntryType;
                     EntryStopPrice = EntryLimitPrice = Close[0] + Sign * EntryOffset * TickSize;
                 }
+                if (StopAtSignalBar)
+                    initialStopLoss = signal > 0 ? Low[0] : High[0];
+                if (Alerts)
+                    Alert(signal, signal > 0 ? "Crossover up" : "Crossover down", true, true, "");
             }
             executeSignals();
+            if (ChaseTrail != 0 || ChaseCancel != 0)
+                DoChaseIfTouched("", ChaseTrail, ChaseCancel);
         }
 
         /// <summary>The crossover of the fast and slow averages on this bar: 1 up, -1 down, 0 none.</summary>
