@@ -1,6 +1,7 @@
 // Stand-in for the charting platform (its NinjaTrader.Gui.Chart layer): the chart control with
 // its panel, toolbar "tsrTool" and context menu, and the paint cycle that asks each indicator for
-// its price range, paints the bars, calls each indicator's Plot and raises AfterPaint.
+// its price range, paints the bars (with the bar and back colours indicators set), calls each
+// indicator's Plot and raises AfterPaint; a mouse press on the panel repaints it.
 // Not the platform itself; only the members the project's code calls.
 using System;
 using System.Collections.Generic;
@@ -57,6 +58,12 @@ namespace NinjaTrader.Gui.Chart
             DoubleBuffered = true;
             ResizeRedraw = true;
         }
+
+        /// <summary>A mouse press on the panel, as a click gives it.</summary>
+        public void RaiseMouseDown(MouseEventArgs e)
+        {
+            OnMouseDown(e);
+        }
     }
 
     /// <summary>
@@ -101,6 +108,7 @@ namespace NinjaTrader.Gui.Chart
             ChartPanel.ContextMenuStrip = new ContextMenuStrip();
             ChartPanel.ContextMenuStrip.Items.Add(new ToolStripMenuItem("Properties..."));
             ChartPanel.Paint += (s, e) => PaintChart(e.Graphics, ChartPanel.ClientRectangle);
+            ChartPanel.MouseDown += (s, e) => ChartPanel.Invalidate();
             ToolBar = new ToolStrip { Name = "tsrTool", Dock = DockStyle.Top };
             ToolBar.Items.Add(new ToolStripLabel("Chart") { Name = "tsLabel" });
             Controls.Add(ChartPanel);
@@ -230,14 +238,18 @@ namespace NinjaTrader.Gui.Chart
             {
                 IBar bar = Bars.Get(i);
                 Color body = bar.Close >= bar.Open ? UpColor : DownColor;
-                Color outline = AxisColor;
+                Color outline = AxisColor, backColor = Color.Empty;
                 foreach (IndicatorBase ind in ordered)
                 {
                     Color c;
                     if (ind.BarColors.TryGetValue(i, out c)) body = c;
                     if (ind.CandleOutlineColors.TryGetValue(i, out c)) outline = c;
+                    if (ind.BackColors.TryGetValue(i, out c)) backColor = c;
                 }
                 int x = GetXByBarIdx(Bars, i);
+                if (backColor.A > 0)
+                    using (Brush b = new SolidBrush(backColor))
+                        g.FillRectangle(b, x - BarSpace / 2, bounds.Top, BarSpace, bounds.Height);
                 int yHigh = GetYByValue(bar.High), yLow = GetYByValue(bar.Low);
                 int yOpen = GetYByValue(bar.Open), yClose = GetYByValue(bar.Close);
                 if (outline.A > 0)

@@ -12,8 +12,7 @@ namespace NinjaTrader.Cbi
 
     public enum OrderAction { Buy, BuyToCover, Sell, SellShort }
 
-    /// <summary>StopMarket is named by the code but never given to an order: stop orders are Stop.</summary>
-    public enum OrderType { Limit, Market, Stop, StopLimit, StopMarket, Unknown }
+    public enum OrderType { Limit, Market, Stop, StopLimit, Unknown }
 
     public enum OrderState { Accepted, Cancelled, Filled, Initialized, PartFilled, PendingCancel, PendingChange, PendingReplace, PendingSubmit, Rejected, Unknown, Working }
 

@@ -77,7 +77,12 @@ namespace NinjaTrader.Indicator
             }
         }
 
-        /// <summary>An entry or exit marker: an arrow under the bar's low (long) or over its high (short), a dash at the price, and text.</summary>
+        /// <summary>
+        /// An entry or exit marker: an arrow (up for a long, down for a short) outside the bar, under
+        /// its low for a long and over its high for a short, or on the other side when high and low
+        /// come swapped (low above high); at the painted bar's own extreme when the chart has the bar.
+        /// A dash at the price, and text beyond the arrow.
+        /// </summary>
         public class Signal : IPO
         {
             public int bar;
@@ -93,8 +98,14 @@ namespace NinjaTrader.Indicator
             {
                 int x = po.GetX(bar);
                 int size = Math.Max(3, width);
-                int tip = isLong ? po.GetY(low, bounds, min, max) + 2 : po.GetY(high, bounds, min, max) - 2;
-                int baseY = isLong ? tip + size : tip - size;
+                bool below = isLong ? !(low > high) : high < low;
+                double extreme = below ? Math.Min(high, low) : Math.Max(high, low);
+                if (po.chartControl.Bars != null && bar >= 0 && bar < po.chartControl.Bars.Count)
+                    extreme = below ? po.chartControl.Bars.Get(bar).Low : po.chartControl.Bars.Get(bar).High;
+                int edge = po.GetY(extreme, bounds, min, max) + (below ? 2 : -2);
+                int far = below ? edge + size : edge - size;
+                int tip = isLong == below ? edge : far;
+                int baseY = tip == edge ? far : edge;
                 Point[] arrow = { new Point(x, tip), new Point(x - size / 2, baseY), new Point(x + size / 2, baseY) };
                 using (Brush brush = new SolidBrush(color))
                 {
@@ -109,7 +120,7 @@ namespace NinjaTrader.Indicator
                     if (!string.IsNullOrEmpty(text))
                     {
                         SizeF s = graphics.MeasureString(text, font);
-                        graphics.DrawString(text, font, brush, x - s.Width / 2, isLong ? baseY + 1 : baseY - s.Height - 1);
+                        graphics.DrawString(text, font, brush, x - s.Width / 2, below ? far + 1 : far - s.Height - 1);
                     }
                 }
             }

@@ -181,10 +181,10 @@ namespace NinjaTrader.Strategy
                 DoAddButtons(buttons);
         }
 
-        /// <summary>Hands the data box and the per-bar drawings to the canvas.</summary>
+        /// <summary>Hands the data box (once: it grows in place, and the canvas keeps its shown or hidden state) and the per-bar drawings to the canvas.</summary>
         private void UpdateCanvas()
         {
-            if (dataBoxData != null)
+            if (dataBoxData != null && !CanvasIndicator.dataBoxDatas.ContainsKey(canvas.ID))
                 canvas.SetDataBox(dataBoxData, true);
             if (barPOs != null)
                 canvas.SetBarPO(barPOs);

@@ -299,7 +299,7 @@ namespace NinjaTrader.Strategy
 						}
 					}
 					
-					AddOrderLine(orderPrice, tag, text, backColor, textColor, drawRTOrders_LineColor, chartTraderOrderInfo, drawCancelBox);
+					AddOrderLine(orderPrice, tag, text, textColor, backColor, drawRTOrders_LineColor, chartTraderOrderInfo, drawCancelBox);
 
                 }
             }
@@ -406,7 +406,7 @@ namespace NinjaTrader.Strategy
 			double orderPrice = double.NaN;
 			if (order.OrderType == NinjaTrader.Cbi.OrderType.Limit)
                 orderPrice = order.LimitPrice;
-            else if (order.OrderType == NinjaTrader.Cbi.OrderType.StopLimit || order.OrderType == NinjaTrader.Cbi.OrderType.StopMarket)
+            else if (order.OrderType == NinjaTrader.Cbi.OrderType.StopLimit || order.OrderType == NinjaTrader.Cbi.OrderType.Stop)
                 orderPrice = order.StopPrice;
 			orderPrice = RoundPrice(orderPrice);
 			return orderPrice;

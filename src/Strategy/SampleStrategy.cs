@@ -1,6 +1,8 @@
 #region Using declarations
 using System;
 using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
 using NinjaTrader.Cbi;
 using NinjaTrader.Data;
 using NinjaTrader.Gui.Chart;
@@ -79,6 +81,10 @@ namespace NinjaTrader.Strategy
         [GridCategory("Drawing")] public bool DrawPosition { get; set; }
         [GridCategory("Drawing")] public bool DrawOrders { get; set; }
         [GridCategory("Drawing")] public bool DataBox { get; set; }
+        /// <summary>Markers at the fills, with the signal names.</summary>
+        [GridCategory("Drawing")] public bool DrawExecutions { get; set; }
+        /// <summary>The back colour follows the position; the crossing bars are blue.</summary>
+        [GridCategory("Drawing")] public bool ColorBars { get; set; }
         [GridCategory("Modes")] public bool ManagedOrders { get; set; }
         [GridCategory("Modes")] public bool AtmMode { get; set; }
         [GridCategory("Modes")] public string AtmStrategy { get; set; }
@@ -125,6 +131,8 @@ namespace NinjaTrader.Strategy
             drawPosition = DrawPosition;
             drawRTOrders = DrawOrders;
             useDataBox = DataBox;
+            drawStopsLines_enableDrawExecutions = drawStopsLines_addSignalName = DrawExecutions;
+            tsrPrefix = "SampleStrategy";
             Managed = ManagedOrders;
             atmMode = AtmMode;
             ATMStrategyName = AtmStrategy;
@@ -144,6 +152,20 @@ namespace NinjaTrader.Strategy
                 }
             }
             executeSignals();
+            if (DrawPosition)
+                SetMessage(string.Format("{0}  P&L today {1:F2}  total {2:F2}", Position, dailyPnL, totalPnL));
+            if (ColorBars)
+            {
+                canvas.SetBackColor(PositionSign > 0 ? Color.Honeydew : PositionSign < 0 ? Color.MistyRose : Color.Empty);
+                if (signal != 0)
+                    canvas.SetBarColor(Color.Blue);
+            }
+        }
+
+        /// <summary>The toolbar's close-position button.</summary>
+        public override ToolStripItem[] AddButtons()
+        {
+            return new ToolStripItem[] { AddButton(0, "Close position", Color.Empty, BtnOP_ClosePosition) };
         }
 
         /// <summary>The crossover of the fast and slow averages on this bar: 1 up, -1 down, 0 none.</summary>
@@ -151,9 +173,9 @@ namespace NinjaTrader.Strategy
         {
             Indicator.Indicator fast = getMA(Close, FastType, FastPeriod);
             Indicator.Indicator slow = getMA(Close, SlowType, SlowPeriod);
+            dataBox("Averages", "fast {0:F2} slow {1:F2}", fast[0], slow[0]);
             if (CurrentBar == 0 || Math.Sign(fast[0] - slow[0]) == Math.Sign(fast[1] - slow[1]) || fast[0] == slow[0])
                 return 0;
-            dataBox("Cross", "fast {0} slow {1}", fast[0], slow[0]);
             return fast[0] > slow[0] ? 1 : -1;
         }
     }
