@@ -299,7 +299,7 @@ namespace NinjaTrader.Strategy
 						}
 					}
 					
-					AddOrderLine(orderPrice, tag, text, backColor, textColor, drawRTOrders_LineColor, chartTraderOrderInfo, drawCancelBox);
+					AddOrderLine(orderPrice, tag, text, textColor, backColor, drawRTOrders_LineColor, chartTraderOrderInfo, drawCancelBox);
 
                 }
             }
