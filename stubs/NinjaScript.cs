@@ -23,8 +23,6 @@ namespace NinjaTrader
         /// <summary>For an indicator run on another script's series: that script and series.</summary>
         internal NinjaScriptBase clockOwner;
         internal int clockBip;
-        /// <summary>The last bar whose OnBarUpdate ran, for an indicator run on another script's series.</summary>
-        int updatedBar = -1;
         long processedVersion = -1;
         SeriesArray<IDataSeries> opens, highs, lows, closes, volumes, medians, typicals, weighteds;
         SeriesArray<DateTimeSeries> times;
@@ -113,14 +111,14 @@ namespace NinjaTrader
             int target = clockOwner.TargetIndex(clockBip);
             bool historical = clockOwner.Root.Historical;
             Historical = historical;
-            for (int i = updatedBar + 1; i <= target; i++)
+            for (int i = currentBars[0] + 1; i <= target; i++)
             {
-                currentBars[0] = updatedBar = i;
+                currentBars[0] = i;
                 FirstTickOfBar = true;
                 RunBarUpdate();
             }
             long version = Host == null ? 0 : Host.TickVersion;
-            if (updatedBar == target && target >= 0 && processedVersion != version && !historical && !CalculateOnBarClose)
+            if (currentBars[0] == target && target >= 0 && processedVersion != version && !historical && !CalculateOnBarClose)
             {
                 FirstTickOfBar = false;
                 RunBarUpdate();
@@ -129,17 +127,20 @@ namespace NinjaTrader
         }
 
         /// <summary>
-        /// Scripts on one series share its current bar: the indicators on this script's chart are
-        /// at this script's bar while it updates (what it sets in their series goes to that bar),
-        /// and their own updates follow.
+        /// The indicators on this script's chart update on its bar before it (what it draws goes to
+        /// that bar) and once more after it (to show what it set in their series on that bar).
         /// </summary>
         void RunBarUpdate()
         {
-            foreach (IndicatorBase child in attached)
-                child.currentBars[0] = Math.Max(child.currentBars[0], TargetIndex(0));
-            OnBarUpdate();
-            foreach (IndicatorBase child in attached.ToArray())
+            IndicatorBase[] chart = attached.ToArray();
+            foreach (IndicatorBase child in chart)
                 child.Update();
+            OnBarUpdate();
+            foreach (IndicatorBase child in chart)
+            {
+                child.FirstTickOfBar = false;
+                child.RunBarUpdate();
+            }
         }
 
         internal NinjaScriptBase Root { get { return clockOwner == null ? this : clockOwner.Root; } }
@@ -190,7 +191,6 @@ namespace NinjaTrader
             barsList.Add(clock.barsList[bip]);
             currentBars = new[] { -1 };
             lastSeen = new[] { -1 };
-            updatedBar = -1;
             SetInput(input == null ? (IDataSeries)clock.Closes[bip] : new RebasedSeries(input, this));
         }
 
