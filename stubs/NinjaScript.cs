@@ -329,21 +329,32 @@ namespace NinjaTrader
         /// <summary>The colour of the current bar's body.</summary>
         public Color BarColor
         {
-            get { Color c; return BarColors.TryGetValue(CurrentBarArray.Length > 0 ? CurrentBarArray[0] : 0, out c) ? c : Color.Empty; }
-            set { if (CurrentBarArray.Length > 0) BarColors[CurrentBarArray[0]] = value; }
+            get { return ColorAt(BarColors); }
+            set { SetColor(BarColors, value); }
         }
 
         public Color CandleOutlineColor
         {
-            get { Color c; return CandleOutlineColors.TryGetValue(CurrentBarArray.Length > 0 ? CurrentBarArray[0] : 0, out c) ? c : Color.Empty; }
-            set { if (CurrentBarArray.Length > 0) CandleOutlineColors[CurrentBarArray[0]] = value; }
+            get { return ColorAt(CandleOutlineColors); }
+            set { SetColor(CandleOutlineColors, value); }
         }
 
         /// <summary>The chart's background behind the current bar.</summary>
         public Color BackColorAll
         {
-            get { Color c; return BackColors.TryGetValue(CurrentBarArray.Length > 0 ? CurrentBarArray[0] : 0, out c) ? c : Color.Empty; }
-            set { if (CurrentBarArray.Length > 0) BackColors[CurrentBarArray[0]] = value; }
+            get { return ColorAt(BackColors); }
+            set { SetColor(BackColors, value); }
+        }
+
+        Color ColorAt(Dictionary<int, Color> colors)
+        {
+            Color c;
+            return colors.TryGetValue(CurrentBarArray.Length > 0 ? CurrentBarArray[0] : 0, out c) ? c : Color.Empty;
+        }
+
+        void SetColor(Dictionary<int, Color> colors, Color value)
+        {
+            if (CurrentBarArray.Length > 0) colors[CurrentBarArray[0]] = value;
         }
 
         protected void Add(Plot plot)
