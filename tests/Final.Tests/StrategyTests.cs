@@ -90,7 +90,7 @@ namespace Final.Tests
         }
 
         [Fact]
-        public void Exits_FlatAllCancelsPendingEntries_AndClosesThePosition()
+        public void Exits_FlatAll_ClosesEachEntry()
         {
             ScriptedStrategy s = new ScriptedStrategy { Signals = bar => bar == 1 ? 1 : 0, StopLoss = 40, Target1 = 40, Target2Qnt = 1, Target2 = 40 };
             s.BeforeBar = x => { if (x.CurrentBar == 4) x.Flat("test"); };
