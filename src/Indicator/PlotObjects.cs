@@ -48,9 +48,8 @@ namespace NinjaTrader.Indicator
 
             protected internal override void GetMinMax(PlotObjects po, ref double min, ref double max)
             {
-                if (!fitToChart || !po.Visible(Math.Min(x1, x2), Math.Max(x1, x2))) return;
-                min = Math.Min(min, Math.Min(y1, y2));
-                max = Math.Max(max, Math.Max(y1, y2));
+                if (fitToChart)
+                    po.Widen(Math.Min(x1, x2), Math.Max(x1, x2), Math.Min(y1, y2), Math.Max(y1, y2), ref min, ref max);
             }
         }
 
@@ -71,9 +70,7 @@ namespace NinjaTrader.Indicator
 
             protected internal override void GetMinMax(PlotObjects po, ref double min, ref double max)
             {
-                if (!po.Visible(StartBar, EndBars)) return;
-                min = Math.Min(min, Price);
-                max = Math.Max(max, Price);
+                po.Widen(StartBar, EndBars, Price, Price, ref min, ref max);
             }
         }
 
@@ -141,9 +138,7 @@ namespace NinjaTrader.Indicator
 
             protected internal override void GetMinMax(PlotObjects po, ref double min, ref double max)
             {
-                if (!po.Visible(bar, bar)) return;
-                min = Math.Min(min, price);
-                max = Math.Max(max, price);
+                po.Widen(bar, bar, price, price, ref min, ref max);
             }
         }
 
@@ -248,9 +243,12 @@ namespace NinjaTrader.Indicator
             return (int)(bounds.Y + bounds.Height - (price - min) / ChartControl.MaxMinusMin(max, min) * bounds.Height);
         }
 
-        internal bool Visible(int firstBar, int lastBar)
+        /// <summary>Widens min and max to low and high when bars firstBar to lastBar are painted.</summary>
+        internal void Widen(int firstBar, int lastBar, double low, double high, ref double min, ref double max)
         {
-            return lastBar >= chartControl.FirstBarPainted && firstBar <= chartControl.LastBarPainted;
+            if (lastBar < chartControl.FirstBarPainted || firstBar > chartControl.LastBarPainted) return;
+            min = Math.Min(min, low);
+            max = Math.Max(max, high);
         }
 
         public void Add(IPO ipo)
