@@ -560,7 +560,7 @@ namespace NinjaTrader.Indicator {
         }
 
         private int Tick(double price) {
-            return (int)Math.Round(price / (TickSize * PricesPerRow));
+            return (int)Math.Round(price / (TickSize * PricesPerRow), MidpointRounding.AwayFromZero);
         }
         #endregion
 

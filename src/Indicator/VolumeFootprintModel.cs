@@ -76,9 +76,9 @@ namespace NinjaTrader.Indicator {
         private int Tick(double price)
         {
             // Converts a price to a row index, where a row is pricesPerRow ticks high. With
-            // tickSize 0.25 and 2 prices per row, 100.25 / 0.5 = 200.5, which Math.Round takes to
-            // 200 (to even).
-            return (int)Math.Round(price / (tickSize * pricesPerRow));
+            // tickSize 0.25 and 2 prices per row, 100.25 / 0.5 = 200.5, which is rounded away from
+            // zero to 201, so each row holds pricesPerRow prices.
+            return (int)Math.Round(price / (tickSize * pricesPerRow), MidpointRounding.AwayFromZero);
         }
 
         private Bar MapTimeToBar(DateTime time, ref int idx)

@@ -127,9 +127,10 @@ namespace Final.Tests
         [Fact]
         public void PricesPerRow_MergesRows_AndBlockOrdersOnly_KeepsLargeTrades()
         {
-            TestFootprint merged = Run(ThreeBars(), 0, f => f.PricesPerRow = 2);
-            Assert.Single(merged.model[0].cells);
-            Assert.Equal(10L, merged.model[0].cells[0].volume);
+            // one lot at each of 99.75, 100.00, 100.25, 100.50: two rows of two prices
+            List<HostTick> ticks = new[] { 99.75, 100.00, 100.25, 100.50, 101 }.Select((p, i) => TestHost.Tick(T0.AddSeconds(5 + i * 15), p, p, p + 0.25, 1)).ToList();
+            TestFootprint merged = Run(ticks, 0, f => f.PricesPerRow = 2);
+            Assert.Equal(new[] { 2L, 2L }, merged.model[0].cells.Select(c => c.volume).ToArray());
 
             TestFootprint blocks = Run(ThreeBars(), 0, f => { f.ShowBlockOrderOnly = true; f.BlockTradeSize = 4; });
             Assert.Equal(5L, blocks.model[0].volume);

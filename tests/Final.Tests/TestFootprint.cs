@@ -17,7 +17,7 @@ namespace Final.Tests
         internal VolumeFootprintModel.Cell Cell(int bar, double price)
         {
             VolumeFootprintModel.Bar b = model[bar];
-            int row = (int)Math.Round(price / (TickSize * PricesPerRow));
+            int row = (int)Math.Round(price / (TickSize * PricesPerRow), MidpointRounding.AwayFromZero);
             return b == null || row < b.topCell || row >= b.topCell + b.cells.Count ? null : b.cells[row - b.topCell];
         }
     }
