@@ -91,6 +91,8 @@ namespace NinjaTrader.Cbi
         internal long Version;
         /// <summary>A stop-limit whose stop a trade has reached: it works as a limit.</summary>
         internal bool Triggered;
+        /// <summary>A limit already through the market when placed (or, for a stop-limit, when triggered): it fills at the trade's price, not its own.</summary>
+        internal bool Marketable;
         /// <summary>The bar series the order was submitted on, and its bar when last submitted.</summary>
         internal int Bip, TouchedBar;
         /// <summary>Managed orders not live until cancelled: cancelled once a later bar passes without resubmission.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the charting platform: the strategy base with its order routing, run on a plain
 // order simulation (not an exchange) fed by the host's trades. Market orders fill at the next
-// trade; limit, stop and stop-limit orders when a later trade reaches them; managed stops and
+// trade; stop orders when a later trade reaches them; limit orders, and triggered stop-limits, when
+// a later trade goes through their limit (a trade at the limit only touches it); managed stops and
 // targets are placed when their entry fills; ATM strategies run on the same simulation. Each order
 // change and fill is written to the host's output. Not the platform itself; only the members the
 // project's code calls.
@@ -486,7 +487,7 @@ namespace NinjaTrader.Strategy
             foreach (SimOrder o in working.ToArray())
             {
                 if (o.Version < seen && (o.OrderState == OrderState.Working || o.OrderState == OrderState.Accepted) && Reached(o, tick.Last))
-                    Fill(o, tick.Last);
+                    Fill(o, UsesLimit(o.OrderType) && !o.Marketable ? o.LimitPrice : tick.Last);
             }
         }
 
@@ -498,14 +499,24 @@ namespace NinjaTrader.Strategy
                 case OrderType.Market:
                     return true;
                 case OrderType.Limit:
-                    return (price - o.LimitPrice) * dir <= Eps;
+                    return Through(o, price);
                 case OrderType.Stop:
                     return (price - o.StopPrice) * dir >= -Eps;
                 case OrderType.StopLimit:
-                    if ((price - o.StopPrice) * dir >= -Eps) o.Triggered = true;
-                    return o.Triggered && (price - o.LimitPrice) * dir <= Eps;
+                    if (!o.Triggered && (price - o.StopPrice) * dir >= -Eps)
+                    {
+                        o.Triggered = true;
+                        o.Marketable = Through(o, price);
+                    }
+                    return o.Triggered && Through(o, price);
             }
             return false;
+        }
+
+        /// <summary>A trade through the order's limit: below a buy's, above a sell's (a trade at the limit only touches it).</summary>
+        static bool Through(SimOrder o, double price)
+        {
+            return (price - o.LimitPrice) * (o.IsBuy ? 1 : -1) < -Eps;
         }
 
         void Fill(SimOrder o, double price)
@@ -576,6 +587,7 @@ namespace NinjaTrader.Strategy
         void Submit(SimOrder o)
         {
             o.Version = seen;
+            o.Marketable = o.OrderType == OrderType.Limit && !double.IsNaN(market) && Through(o, market);
             working.Add(o);
             SetState(o, OrderState.PendingSubmit);
             if (!o.Alive) return;
@@ -597,6 +609,7 @@ namespace NinjaTrader.Strategy
             if (UsesLimit(o.OrderType) && !double.IsNaN(limit)) o.LimitPrice = limit;
             if (UsesStop(o.OrderType) && !double.IsNaN(stop)) o.StopPrice = stop;
             o.Version = seen;
+            o.Marketable = (o.OrderType == OrderType.Limit || o.Triggered) && !double.IsNaN(market) && Through(o, market);
             SetState(o, WrongSide(o) ? OrderState.Rejected : OrderState.Working);
         }
 

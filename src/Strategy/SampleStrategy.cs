@@ -113,6 +113,7 @@ namespace NinjaTrader.Strategy
             useStopandTarget = UseStopAndTarget;
             stopLoss = StopLoss;
             stopLossLimitOffset = StopLimitOffset;
+            managedStopAndTarget_StopLoss_UseStopLimit = StopLimitOffset != 0;
             target1 = Target1;
             target2 = Target2;
             target3 = Target3;
@@ -156,6 +157,8 @@ namespace NinjaTrader.Strategy
             CheckEOD();
             if (openRange != null && CurrentBar > 0)
                 CalcOpenRange(openRange);
+            if (ChaseTrail != 0 || ChaseCancel != 0)
+                DoChaseIfTouched("", ChaseTrail, ChaseCancel);
             int signal = Signal();
             if (signal != 0)
             {
@@ -171,8 +174,6 @@ namespace NinjaTrader.Strategy
                     Alert(signal, signal > 0 ? "Crossover up" : "Crossover down", true, true, "");
             }
             executeSignals();
-            if (ChaseTrail != 0 || ChaseCancel != 0)
-                DoChaseIfTouched("", ChaseTrail, ChaseCancel);
             if (DrawPosition)
                 SetMessage(string.Format("{0}  P&L today {1:F2}  total {2:F2}", Position, dailyPnL, totalPnL));
             if (ColorBars)

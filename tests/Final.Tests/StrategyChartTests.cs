@@ -107,7 +107,7 @@ namespace Final.Tests
                 Assert.True(Pixels(bmp, stop, Color.Red) > 0 && Pixels(bmp, target, Color.Lime) > 0);
             }
 
-            s.Host.Live(TestHost.Tick(TestHost.Start.AddMinutes(6), 101, 101, 101.25, 1));
+            s.Host.Live(TestHost.Tick(TestHost.Start.AddMinutes(6), 101.25, 101.25, 101.5, 1));
             Assert.Null(OrderLine(s, "101.00"));
             Assert.Equal(-1, OrderLine(s, "98.00").ChartTraderOrderInfo.qnt);
         }

@@ -69,13 +69,23 @@ namespace Final.Tests
         {
             ModeStrategy s = new ModeStrategy { ManagedOrders = true, Signals = bar => bar == 1 ? 1 : 0, Target1Qnt = 2 };
             s.BeforeBar = x => { if (x.CurrentBar == 3) s.ScaleOut(1); };
-            StrategyRun.Run(s, 100, 100, 100, 100, 100, 100.5, 101, 102, 103, 103);
+            StrategyRun.Run(s, 100, 100, 100, 100, 100, 100.5, 101, 102, 103, 103.25);
 
             Assert.Equal(new[] { 0.0, 3.0 }, StrategyRun.Profits(s));
             Assert.Equal(1, s.Orders["Long1-Stop"].Quantity);
             Assert.Equal(OrderState.Cancelled, s.Orders["Long1-Stop"].OrderState);
             Assert.Equal(1, s.Orders["Long1-Target"].Quantity);
             Assert.Equal(OrderState.Filled, s.Orders["Long1-Target"].OrderState);
+        }
+
+        [Fact]
+        public void ManagedMode_StopLimitOffset_LiveStopsAreStopLimitsThatManyTicksBeyondTheStop()
+        {
+            ModeStrategy s = new ModeStrategy { ManagedOrders = true, StopLimitOffset = 2, StopLoss = 8, Signals = bar => bar == 1 ? 1 : 0 };
+            StrategyRun.RunLive(s, 4, 100, 100, 100, 100);
+
+            Assert.Equal(OrderType.StopLimit, s.Orders["Long1-Stop"].OrderType);
+            Assert.Equal(new[] { 98.0, 97.5 }, new[] { s.Orders["Long1-Stop"].StopPrice, s.Orders["Long1-Stop"].LimitPrice });
         }
 
         [Fact]
@@ -137,16 +147,16 @@ namespace Final.Tests
         }
 
         [Theory]
-        [InlineData(2, 0, 100.0, OrderState.Working)]
-        [InlineData(1, 2, 99.5, OrderState.Cancelled)]
-        [InlineData(1, 3, 99.5, OrderState.Working)]
-        public void Chase_TouchedLimitEntry_RepricedWithinTheTrail_CancelledFromTheCancelDistance(int trail, int cancel, double limit, OrderState state)
+        [InlineData(99.75, 99.75, OrderState.Filled)]
+        [InlineData(100.5, 99.5, OrderState.Cancelled)]
+        public void Chase_ALimitEntryItsBarTouched_RepricedAtTheCloseWithinTheTrail_CancelledFromTheCancelDistance(double close, double limit, OrderState state)
         {
             ModeStrategy s = new ModeStrategy
             {
-                EntryType = EEntryOrderType.Limit, LiveUntilCancelled = true, ChaseTrail = trail, ChaseCancel = cancel, Signals = bar => bar == 1 ? 1 : 0
+                EntryType = EEntryOrderType.Limit, LiveUntilCancelled = true, ChaseTrail = 2, ChaseCancel = 4, Signals = bar => bar == 1 ? 1 : 0
             };
-            Run(s, Ticks(30, 100, 100, 99.5, 100, 100.25, 100.25, 100.25, 100.25));
+            // the signal bar dips below the 99.50 limit before the order exists; the next bar touches it and closes away
+            Run(s, Ticks(30, 100, 100, 99.25, 100, 99.5, close, 99.25, 99.25));
 
             Assert.Equal(limit, s.Orders["Long1"].LimitPrice);
             Assert.Equal(state, s.Orders["Long1"].OrderState);

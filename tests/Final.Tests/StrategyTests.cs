@@ -67,7 +67,7 @@ namespace Final.Tests
         {
             ScriptedStrategy s = new ScriptedStrategy { Signals = bar => bar == 1 ? 1 : bar == 5 ? -1 : 0, StopLoss = 8, Target1 = 40 };
             s.BeforeBar = x => { if (x.CurrentBar == 5) x.SetInitialPrices(101, 96.5); };
-            StrategyRun.Run(s, 100, 100, 100, 99, 98, 97.5, 97.5, 97, 96.5, 96.5);
+            StrategyRun.Run(s, 100, 100, 100, 99, 98, 97.5, 97.5, 97, 96.5, 96.25);
 
             Assert.Equal(new[] { "Long1", "Stop loss", "Short1", "Profit target" }, StrategyRun.Fills(s));
             Assert.Equal(new[] { -2.0, 1.0 }, StrategyRun.Profits(s));
@@ -180,7 +180,7 @@ namespace Final.Tests
         [Fact]
         public void OrderList_DropsClosedEntries_AtOnceInHistory_AfterAPauseLive()
         {
-            double[] closes = new[] { 100.0, 100, 100 }.Concat(Enumerable.Repeat(100.5, 27)).ToArray();
+            double[] closes = new[] { 100.0, 100, 100 }.Concat(Enumerable.Repeat(100.75, 27)).ToArray();
             Func<int, int[]> tracked = live =>
             {
                 int[] counts = new int[30];
