@@ -8,7 +8,7 @@ using System.IO;
 
 namespace NinjaTrader.Cbi
 {
-    public enum InstrumentType { Future, Stock, Index, Currency, Option }
+    public enum InstrumentType { Future, Stock, Index }
 
     public class MasterInstrument
     {

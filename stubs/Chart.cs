@@ -13,7 +13,7 @@ using NinjaTrader.Data;
 
 namespace NinjaTrader.Gui.Chart
 {
-    public enum PlotStyle { Line, Bar, Dot, Square, Hash, Block, Cross, TriangleUp, TriangleDown }
+    public enum PlotStyle { Line, Bar, Dot }
 
     public class Plot
     {

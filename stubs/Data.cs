@@ -13,7 +13,7 @@ namespace NinjaTrader.Data
 
     public enum PriceType { Close, High, Low, Median, Open, Typical, Weighted }
 
-    public enum MaximumBarsLookBack { TwoHundredFiftySix, Infinite }
+    public enum MaximumBarsLookBack { Infinite }
 
     public class Period
     {
@@ -287,8 +287,6 @@ namespace NinjaTrader.Data
         public void Reset(int barsAgo) { SetAt(Current - barsAgo, double.NaN); }
 
         public bool IsValidPlot(int index) { return !double.IsNaN(Get(index)); }
-
-        public bool ContainsValue(int barsAgo) { return IsValidPlot(Current - barsAgo); }
 
         void SetAt(int index, double value)
         {

@@ -55,9 +55,6 @@ namespace NinjaTrader
         /// <summary>Counts the ticks processed; scripts run on an input use it to see a new tick.</summary>
         public long TickVersion { get; private set; }
         public HostTick LastTick { get; private set; }
-        public IList<NinjaScriptBase> Scripts { get { return scripts; } }
-        /// <summary>Exceptions scripts threw in their bar updates (each stopped the script).</summary>
-        public readonly List<Exception> Errors = new List<Exception>();
 
         public ChartHost(Instrument instrument, Session session, Period period)
         {

@@ -67,11 +67,8 @@ namespace NinjaTrader
         public IDataSeries Low { get { return lows[BarsInProgress]; } }
         public IDataSeries Close { get { return closes[BarsInProgress]; } }
         public IDataSeries Volume { get { return volumes[BarsInProgress]; } }
-        public IDataSeries Median { get { return medians[BarsInProgress]; } }
         public IDataSeries Typical { get { return typicals[BarsInProgress]; } }
-        public IDataSeries Weighted { get { return weighteds[BarsInProgress]; } }
         public DateTimeSeries Time { get { return times[BarsInProgress]; } }
-        public SeriesArray<IDataSeries> Opens { get { return opens; } }
         public SeriesArray<IDataSeries> Highs { get { return highs; } }
         public SeriesArray<IDataSeries> Lows { get { return lows; } }
         public SeriesArray<IDataSeries> Closes { get { return closes; } }
@@ -239,7 +236,6 @@ namespace NinjaTrader
             catch (Exception ex)
             {
                 // as the platform does: the error goes to the log and the script stops
-                Host.Errors.Add(ex);
                 Print(string.Format("Error on calling 'OnBarUpdate' method for {0} on bar {1}: {2}", Name, CurrentBar, ex.Message));
                 RunTermination();
             }
@@ -303,15 +299,12 @@ namespace NinjaTrader
         public bool DisplayInDataBox { get; set; }
         public bool PaintPriceMarkers { get; set; }
         public bool PlotsConfigurable { get; set; }
-        public bool AutoScale { get; set; }
         public int ZOrder { get; set; }
         public int Displacement { get; set; }
         public bool HorizontalGridLines { get; set; }
         public bool VerticalGridLines { get; set; }
         public IDataSeries Input { get; private set; }
         public IDataSeries[] Inputs { get { return new[] { Input }; } }
-        public Plot[] Plots { get { return plots.ToArray(); } }
-        public DataSeries[] Values { get { return values.ToArray(); } }
 
         /// <summary>The first plot's values (a series of its own when the indicator has no plot).</summary>
         public DataSeries Value
@@ -403,8 +396,7 @@ namespace NinjaTrader
                 {
                     double v = values[p].Get(i - Displacement);
                     if (double.IsNaN(v) || (!chart.ShowBarsRequired && i < BarsRequired)) { last = null; continue; }
-                    Point pt = new Point(chart.GetXByBarIdx(chart.Bars, i),
-                        (int)(bounds.Bottom - (v - min) / ChartControl.MaxMinusMin(max, min) * bounds.Height));
+                    Point pt = new Point(chart.GetXByBarIdx(chart.Bars, i), chart.GetYByValue(v));
                     if (plots[p].PlotStyle == PlotStyle.Dot)
                         graphics.FillEllipse(new SolidBrush(plots[p].Pen.Color), pt.X - 2, pt.Y - 2, 4, 4);
                     else if (last.HasValue)

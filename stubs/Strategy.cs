@@ -66,8 +66,6 @@ namespace NinjaTrader.Strategy
         public QuantityType QuantityType { get; set; }
         public TimeInForce TimeInForce { get; set; }
         public bool Unmanaged { get; set; }
-        /// <summary>Order decisions (ignored, expired or amended orders) go to OnOrderTrace.</summary>
-        public bool TraceOrders { get; set; }
 
         /// <summary>A disabled strategy gets no more bar updates or market data; its orders stay in the simulation.</summary>
         public bool Enabled
@@ -247,10 +245,7 @@ namespace NinjaTrader.Strategy
             if (string.IsNullOrEmpty(name)) name = action == OrderAction.Sell ? "Sell" : "Buy to cover";
             int available = Available(action, fromEntry ?? "", null);
             if (available <= 0 && !Unmanaged)
-            {
-                Trace(string.Format("Ignored exit '{0}' from entry '{1}': no open position to close", name, fromEntry));
                 return null;
-            }
             return Place(action, type, bip, live, Math.Min(quantity, available), limit, stop, name, fromEntry ?? "", false);
         }
 
@@ -258,10 +253,7 @@ namespace NinjaTrader.Strategy
         IOrder Place(OrderAction action, OrderType type, int bip, bool live, int quantity, double limit, double stop, string name, string fromEntry, bool isEntry)
         {
             if (Unmanaged)
-            {
-                Trace(string.Format("Ignored '{0}': managed order methods do not run in unmanaged mode", name));
                 return null;
-            }
             foreach (SimOrder o in working)
             {
                 if (o.Atm != null || o.Entry != null || o.Filled > 0 || type == OrderType.Market || o.Name != name
@@ -271,10 +263,7 @@ namespace NinjaTrader.Strategy
                 o.Expires = !live;
                 o.LiveUntilCancelled = live;
                 if (o.Quantity != quantity || (UsesLimit(type) && o.LimitPrice != limit) || (UsesStop(type) && o.StopPrice != stop))
-                {
-                    Trace(string.Format("Amended '{0}' to qty {1} limit {2} stop {3}", name, quantity, limit, stop));
                     Change(o, quantity, limit, stop);
-                }
                 return o;
             }
             SimOrder order = NewOrder(action, type, quantity, limit, stop, name, "", fromEntry);
@@ -479,10 +468,7 @@ namespace NinjaTrader.Strategy
             foreach (SimOrder o in working.ToArray())
             {
                 if (o.Alive && o.Expires && o.Bip < CurrentBarArray.Length && CurrentBarArray[o.Bip] > o.TouchedBar)
-                {
-                    Trace(string.Format("Cancelled expired order '{0}': not resubmitted on bar {1}", o.Name, CurrentBarArray[o.Bip]));
                     Cancel(o);
-                }
             }
             foreach (SimOrder o in working.ToArray())
             {
@@ -634,11 +620,6 @@ namespace NinjaTrader.Strategy
             if (!o.Alive) working.Remove(o);
             Print(string.Format("{0} {1}{2}", Stamp, Prefix(o), o));
             if (o.Atm == null) OnOrderUpdate(o);
-        }
-
-        void Trace(string message)
-        {
-            if (TraceOrders) OnOrderTrace(Now, message);
         }
 
         static bool UsesLimit(OrderType type) { return type == OrderType.Limit || type == OrderType.StopLimit; }

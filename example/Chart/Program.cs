@@ -18,7 +18,7 @@ static class Program
 {
     const string Usage = "usage: Chart.exe --data FILE (--indicator NAME | --strategy NAME) [--set Property=Value]... "
         + "[--period Minute:1] [--live N] [--png FILE] [--instrument NAME] [--tick-size 0.25] [--point-value 50] "
-        + "[--session 09:30-16:00] [--userdata DIR] [--atm NAME=STOPTICKS,TARGETTICKS[,QTY]]...";
+        + "[--session 00:00-00:00] [--userdata DIR] [--atm NAME=STOPTICKS,TARGETTICKS[,QTY]]...";
 
     [STAThread]
     static int Main(string[] args)

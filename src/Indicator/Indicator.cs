@@ -20,15 +20,6 @@ namespace NinjaTrader.Indicator
         readonly List<ToolStripItem> menuItems = new List<ToolStripItem>();
         static readonly Dictionary<string, double> tsdbgValues = new Dictionary<string, double>();
 
-        /// <summary>
-        /// The Linear Regression of input over period bars, run on the input's bars in step with
-        /// this indicator.
-        /// </summary>
-        public LinReg LinReg(IDataSeries input, int period)
-        {
-            return Child(input, period.ToString(), () => new LinReg { Period = period });
-        }
-
         /// <summary>Writes a line to the output window, prefixed with the indicator's name.</summary>
         internal void log(string fmt, params object[] args)
         {

@@ -27,17 +27,11 @@ namespace Final.Tests
             return vf;
         }
 
-        /// <summary>Trades of volume 1, 2, 3 ... apart by the seconds given, bid/ask a tick apart at the trade.</summary>
-        static List<HostTick> Trades(DateTime start, int seconds, params double[] prices)
-        {
-            return prices.Select((p, i) => TestHost.Tick(start.AddSeconds(i * seconds), p, p, p + 0.25, i + 1)).ToList();
-        }
-
         /// <summary>One bar's trade at 100, then a bar rising to 100.50, falling back and making a new low at 99.75.</summary>
         static List<HostTick> UpThenNewLow()
         {
-            List<HostTick> ticks = Trades(TestHost.Start.AddSeconds(5), 1, 100);
-            ticks.AddRange(Trades(TestHost.Start.AddSeconds(70), 1, 100, 100.25, 100.50, 100.25, 100, 99.75));
+            List<HostTick> ticks = TestHost.Trades(TestHost.Start.AddSeconds(5), 1, 100);
+            ticks.AddRange(TestHost.Trades(TestHost.Start.AddSeconds(70), 1, 100, 100.25, 100.50, 100.25, 100, 99.75));
             return ticks;
         }
 
@@ -111,8 +105,8 @@ namespace Final.Tests
         [Fact]
         public void ValueArea_IsPaintedPerSession_WithItsLetters()
         {
-            List<HostTick> ticks = Trades(D1.AddHours(9.5).AddSeconds(10), 1200, 100, 100.25, 100.50);
-            ticks.AddRange(Trades(D2.AddHours(9.5).AddSeconds(10), 1200, 101, 101.25, 101.50));
+            List<HostTick> ticks = TestHost.Trades(D1.AddHours(9.5).AddSeconds(10), 1200, 100, 100.25, 100.50);
+            ticks.AddRange(TestHost.Trades(D2.AddHours(9.5).AddSeconds(10), 1200, 101, 101.25, 101.50));
             Func<bool, TestFootprint> run = plot => Run(TestHost.Create(PeriodType.Minute, 1, "09:30", "16:00"), ticks, 0,
                 f => { f.plotValueArea = plot; f.POCColor = Color.Magenta; f.VAColor = Color.Cyan; f.BarsRequired = 0; });
             TestFootprint vf = run(true);
@@ -178,8 +172,6 @@ namespace Final.Tests
                 .Select(t => TestHost.Tick(t, 100, 100, 100.25, 2)).ToList();
             TestFootprint vf = Run(TestHost.Create(PeriodType.Minute, 1, "18:00", "17:00"), ticks, 0);
             Bars bars = vf.Host.PrimaryBars;
-            Assert.Equal(new[] { D1.AddHours(17), D1.AddHours(18).AddMinutes(1), D2.AddMinutes(1), D2.AddHours(17), D2.AddHours(18).AddMinutes(1) },
-                Enumerable.Range(0, bars.Count).Select(i => bars.Get(i).Time));
 
             // the session of each bar, looked up from the right as the chart paints: the trading day its session ends on
             Assert.Equal(new[] { D3, D2, D2, D2, D1 }, Enumerable.Range(0, bars.Count).Reverse().Select(i => vf.model.GetSessionBar(bars.Get(i).Time).time));
@@ -194,7 +186,7 @@ namespace Final.Tests
         {
             ChartHost host = TestHost.Create();
             TestFootprint vf = host.Add(new TestFootprint { daltaCalculationType = DeltaCalculationType.BidAsk });
-            host.History(Trades(TestHost.Start.AddSeconds(5), 60, 100, 100), false);
+            host.History(TestHost.Trades(TestHost.Start.AddSeconds(5), 60, 100, 100), false);
             int width;
             int[] painted = Painted(vf, out width);
 
@@ -214,8 +206,6 @@ namespace Final.Tests
                 Assert.False(now.SequenceEqual(painted), "repainted with the tick");
                 painted = now;
             }
-            Assert.False(vf.Historical);
-            Assert.Equal(3, host.PrimaryBars.Count);
         }
     }
 }

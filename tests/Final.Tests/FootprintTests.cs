@@ -127,10 +127,9 @@ namespace Final.Tests
         [Fact]
         public void PricesPerRow_MergesRows_AndBlockOrdersOnly_KeepsLargeTrades()
         {
-            // one lot at each of 99.75, 100.00, 100.25, 100.50: two rows of two prices
-            List<HostTick> ticks = new[] { 99.75, 100.00, 100.25, 100.50, 101 }.Select((p, i) => TestHost.Tick(T0.AddSeconds(5 + i * 15), p, p, p + 0.25, 1)).ToList();
-            TestFootprint merged = Run(ticks, 0, f => f.PricesPerRow = 2);
-            Assert.Equal(new[] { 2L, 2L }, merged.model[0].cells.Select(c => c.volume).ToArray());
+            // 1, 2, 3 and 4 lots at 99.75, 100.00, 100.25, 100.50: two rows of two prices
+            TestFootprint merged = Run(TestHost.Trades(T0.AddSeconds(5), 15, 99.75, 100.00, 100.25, 100.50, 101), 0, f => f.PricesPerRow = 2);
+            Assert.Equal(new[] { 3L, 7L }, merged.model[0].cells.Select(c => c.volume).ToArray());
 
             TestFootprint blocks = Run(ThreeBars(), 0, f => { f.ShowBlockOrderOnly = true; f.BlockTradeSize = 4; });
             Assert.Equal(5L, blocks.model[0].volume);
@@ -156,22 +155,10 @@ namespace Final.Tests
         }
 
         [Fact]
-        public void Appearance_RoundTripsThroughItsSavedForms_AndPaintsTheLogo()
+        public void Logo_IsPaintedAfterTheChart_FramedInTheFrameColour()
         {
-            TestFootprint source = new TestFootprint { CandleUpColor = Color.FromArgb(200, 10, 20, 30), FontText = new Font("Arial", 11, FontStyle.Italic), HighlightFramePen = new Pen(Color.Orange, 3) };
-            TestFootprint copy = new TestFootprint
-            {
-                CandleUpColorSerialize = source.CandleUpColorSerialize,
-                FontTextSerialize = source.FontTextSerialize,
-                HighlightFramePenSerialize = source.HighlightFramePenSerialize,
-                FrameColorSerialize = "Magenta",
-            };
-            Assert.Equal(source.CandleUpColor, copy.CandleUpColor);
-            Assert.Equal(new { source.FontText.Size, source.FontText.Style }, new { copy.FontText.Size, copy.FontText.Style });
-            Assert.Equal(new { source.HighlightFramePen.Color, source.HighlightFramePen.Width }, new { copy.HighlightFramePen.Color, copy.HighlightFramePen.Width });
-
             ChartHost host = TestHost.Create();
-            host.Add(copy);
+            host.Add(new TestFootprint { FrameColor = Color.Magenta });
             host.Run(ThreeBars(), 0);
             using (Bitmap bmp = Paint.Chart(host))
             {

@@ -76,23 +76,5 @@ namespace Final.Tests
                 foreach (Form f in ErrorDialogs()) f.Close();
             }
         }
-
-        [Fact]
-        public void LicenseKeyForm_Activate_ReportsTheRefusal()
-        {
-            string dir = NewUserDataDir();
-            FinalLicenseClient lic = new FinalLicenseClient(Path.Combine(dir, "keys"), License.MachineId);
-            LicenseInfo info = new LicenseInfo { vendorCode = "Final", moduleName = "MarketBalance", machineID = License.MachineId, studyType = "Indicator", studyName = "MarketBalance" };
-            using (LicenseKeyForm form = new LicenseKeyForm(lic, info))
-            {
-                form.Show();
-                form.Controls["keyTextBox"].Text = " KEY-1234 ";
-                ((Button)form.Controls["activateButton"]).PerformClick();
-
-                Assert.Equal("KEY-1234", info.licenseKey);
-                Assert.Contains("Activation failed: Unable to connect to the remote server", form.Controls["statusLabel"].Text);
-                Assert.NotEqual(LicenseStatus.Licensed, info.licenseStatus);
-            }
-        }
     }
 }

@@ -53,11 +53,8 @@ namespace Final.Tests
         /// <summary>Pixels of a colour in the rows around a price's y on the chart.</summary>
         static int AtPrice(ScriptedStrategy s, Bitmap bmp, double price, Color color)
         {
-            int y = s.ChartControl.ChartPanel.Top + s.ChartControl.GetYByValue(price), n = 0;
-            for (int x = 0; x < bmp.Width; x++)
-                for (int dy = -1; dy <= 1; dy++)
-                    if (bmp.GetPixel(x, y + dy).ToArgb() == color.ToArgb()) n++;
-            return n;
+            int y = s.ChartControl.ChartPanel.Top + s.ChartControl.GetYByValue(price);
+            return Paint.Count(bmp, color, new Rectangle(0, y - 1, bmp.Width, 3));
         }
 
         static ChartTraderLine OrderLine(ScriptedStrategy s, string price)
@@ -83,7 +80,7 @@ namespace Final.Tests
                 Assert.True(AtPrice(s, bmp, 103, DrawingStrategy.TargetColor) > 4 * bar, "the target");
                 Assert.True(AtPrice(s, bmp, 100, DrawingStrategy.EntryColor) > 4 * bar, "the entry");
                 int x = s.ChartControl.GetXByBarIdx(s.ChartControl.Bars, 10), y = s.ChartControl.ChartPanel.Top + s.ChartControl.GetYByValue(100.25);
-                Assert.True(Pixels(bmp, new Rectangle(x - 4, y - 12, 9, 10), Color.Blue) > 5, "the entry marker over the bar");
+                Assert.True(Paint.Count(bmp, Color.Blue, new Rectangle(x - 4, y - 12, 9, 10)) > 5, "the entry marker over the bar");
             }
             Assert.Equal("Long1\n1 @ 100.00", ((PlotObjects.Signal)s.canvas.po.GetDrawObject("Execution10L")).text);
             Assert.Equal("Long 1 @ 100.00", ((PlotObjects.Text)s.canvas.po.GetDrawObject("TEXT:draw-position")).text.Trim());
@@ -104,7 +101,7 @@ namespace Final.Tests
                 // the labels: the type's colour on black
                 Rectangle stop = Label(s, "98.00"), target = Label(s, "103.00");
                 Assert.Equal(Color.Black.ToArgb(), bmp.GetPixel(stop.Right - 3, stop.Top + stop.Height / 2).ToArgb());
-                Assert.True(Pixels(bmp, stop, Color.Red) > 0 && Pixels(bmp, target, Color.Lime) > 0);
+                Assert.True(Paint.Count(bmp, Color.Red, stop) > 0 && Paint.Count(bmp, Color.Lime, target) > 0);
             }
 
             s.Host.Live(TestHost.Tick(TestHost.Start.AddMinutes(6), 101.25, 101.25, 101.5, 1));
@@ -117,15 +114,6 @@ namespace Final.Tests
             Rectangle r = ((ChartTraderText)s.canvas.po.GetDrawObject("TEXT:RT_ORDER:" + price)).plottingBounds;
             r.Offset(0, s.ChartControl.ChartPanel.Top);
             return r;
-        }
-
-        static int Pixels(Bitmap bmp, Rectangle r, Color color)
-        {
-            int n = 0;
-            for (int x = r.Left; x < r.Right; x++)
-                for (int y = r.Top; y < r.Bottom; y++)
-                    if (bmp.GetPixel(x, y).ToArgb() == color.ToArgb()) n++;
-            return n;
         }
 
         [Fact]

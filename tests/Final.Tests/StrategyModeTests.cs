@@ -36,20 +36,6 @@ namespace Final.Tests
     {
         static readonly double[] Rising = { 100, 100, 100, 100.5, 101, 101.5, 102, 102.5, 103, 103.5 };
 
-        /// <summary>Trades secondsApart apart from the test start, at these prices.</summary>
-        static List<HostTick> Ticks(int secondsApart, params double[] prices)
-        {
-            return prices.Select((p, i) => TestHost.Tick(TestHost.Start.AddSeconds(i * secondsApart), p, p, p + 0.25, 1)).ToList();
-        }
-
-        static T Run<T>(T strategy, List<HostTick> ticks, int live = 0) where T : StrategyBase
-        {
-            ChartHost host = TestHost.Create();
-            host.Add(strategy);
-            host.Run(ticks, live);
-            return strategy;
-        }
-
         [Fact]
         public void ManagedMode_EachEntryGetsItsOwnOcoStopAndTarget_AFillCancelsItsPair()
         {
@@ -108,7 +94,7 @@ namespace Final.Tests
                 AtmMode = true, AtmStrategy = "ModeTest", Signals = bar => bar == 1 ? 1 : 0,
                 SessionStart = new TimeSpan(9, 30, 0), SessionEnd = new TimeSpan(9, 36, 0),
             };
-            Run(s, TestHost.Minutes(100, 100, 100, 100.5, 101, 101, 101, 101), 8);
+            StrategyRun.RunLive(s, 8, 100, 100, 100, 100.5, 101, 101, 101, 101);
             string output = StrategyRun.Output(s);
 
             Assert.Matches(@"ATM \w+ Fill 'Entry' Buy 1 @ 100\.00", output);
@@ -139,7 +125,7 @@ namespace Final.Tests
         public void Alert_DrawsItsArrowOnEachSignal_RaisesThePlatformAlertOncePerLiveBar()
         {
             ModeStrategy s = new ModeStrategy { Alerts = true, PerTick = true, Signals = bar => bar == 1 || bar == 3 ? 1 : 0 };
-            Run(s, Ticks(30, 100, 100, 100, 100, 100, 100, 100, 100, 100, 100), 6);
+            StrategyRun.RunTicks(s, TestHost.Trades(TestHost.Start, 30, 100, 100, 100, 100, 100, 100, 100, 100, 100, 100), 6);
 
             Assert.Single(Regex.Matches(StrategyRun.Output(s), "Alert ModeStrategy High: Crossover up"));
             Assert.NotNull(s.canvas.po.GetDrawObject("1Alert"));
@@ -156,7 +142,7 @@ namespace Final.Tests
                 EntryType = EEntryOrderType.Limit, LiveUntilCancelled = true, ChaseTrail = 2, ChaseCancel = 4, Signals = bar => bar == 1 ? 1 : 0
             };
             // the signal bar dips below the 99.50 limit before the order exists; the next bar touches it and closes away
-            Run(s, Ticks(30, 100, 100, 99.25, 100, 99.5, close, 99.25, 99.25));
+            StrategyRun.RunTicks(s, TestHost.Trades(TestHost.Start, 30, 100, 100, 99.25, 100, 99.5, close, 99.25, 99.25), 0);
 
             Assert.Equal(limit, s.Orders["Long1"].LimitPrice);
             Assert.Equal(state, s.Orders["Long1"].OrderState);
@@ -168,11 +154,7 @@ namespace Final.Tests
             ScriptedStrategy s = new ScriptedStrategy { OpenRangeBegin = new TimeSpan(23, 0, 0), OpenRangeEnd = new TimeSpan(1, 0, 0) };
             DateTime start = new DateTime(2026, 12, 1, 22, 50, 0);
             // the trades of 22:59 and 01:00 are just outside the window (bars are stamped with their close time)
-            Run(s, Enumerable.Range(0, 136).Select(i =>
-            {
-                double p = i == 9 ? 50 : i == 10 ? 99 : i == 129 ? 101 : i == 130 ? 150 : 100;
-                return TestHost.Tick(start.AddMinutes(i), p, p, p + 0.25, 1);
-            }).ToList());
+            StrategyRun.RunTicks(s, TestHost.Trades(start, 60, Enumerable.Range(0, 136).Select(i => i == 9 ? 50 : i == 10 ? 99 : i == 129 ? 101 : i == 130 ? 150 : 100.0).ToArray()), 0);
 
             Assert.Equal(101, s.openRange.High);
             Assert.Equal(99, s.openRange.Low);

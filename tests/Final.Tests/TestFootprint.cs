@@ -31,11 +31,13 @@ namespace Final.Tests
             return host.Chart.Snapshot();
         }
 
-        public static int Count(Bitmap bmp, Color color)
+        /// <summary>The pixels of a colour in an area of the bitmap (all of it by default).</summary>
+        public static int Count(Bitmap bmp, Color color, Rectangle? area = null)
         {
+            Rectangle r = area ?? new Rectangle(Point.Empty, bmp.Size);
             int n = 0;
-            for (int x = 0; x < bmp.Width; x++)
-                for (int y = 0; y < bmp.Height; y++)
+            for (int x = r.Left; x < r.Right; x++)
+                for (int y = r.Top; y < r.Bottom; y++)
                     if (bmp.GetPixel(x, y).ToArgb() == color.ToArgb()) n++;
             return n;
         }

@@ -22,12 +22,18 @@ namespace Final.Tests
             return host;
         }
 
-        /// <summary>One trade at the start of each minute, at each close; bid/ask a tick apart around it.</summary>
+        /// <summary>One trade at the start of each minute, at each close.</summary>
         public static List<HostTick> Minutes(params double[] closes)
         {
+            return Trades(Start, 60, closes);
+        }
+
+        /// <summary>Trades of volume 1, 2, 3 ... apart by the seconds given, bid/ask a tick apart at the trade.</summary>
+        public static List<HostTick> Trades(DateTime start, int seconds, params double[] prices)
+        {
             List<HostTick> ticks = new List<HostTick>();
-            for (int i = 0; i < closes.Length; i++)
-                ticks.Add(Tick(Start.AddMinutes(i), closes[i], closes[i], closes[i] + 0.25, 1));
+            for (int i = 0; i < prices.Length; i++)
+                ticks.Add(Tick(start.AddSeconds(i * seconds), prices[i], prices[i], prices[i] + 0.25, i + 1));
             return ticks;
         }
 

@@ -46,9 +46,15 @@ namespace Final.Tests
         /// <summary>As Run, with the last live trades as real-time data.</summary>
         public static T RunLive<T>(T strategy, int live, params double[] closes) where T : StrategyBase
         {
+            return RunTicks(strategy, TestHost.Minutes(closes), live);
+        }
+
+        /// <summary>Runs the strategy on these trades, the last live ones as real-time data.</summary>
+        public static T RunTicks<T>(T strategy, List<HostTick> ticks, int live) where T : StrategyBase
+        {
             ChartHost host = TestHost.Create();
             host.Add(strategy);
-            host.Run(TestHost.Minutes(closes), live);
+            host.Run(ticks, live);
             return strategy;
         }
 
