@@ -492,11 +492,17 @@ namespace NinjaTrader.Strategy
                     if (!o.Triggered && (price - o.StopPrice) * dir >= -Eps)
                     {
                         o.Triggered = true;
-                        o.Marketable = Through(o, price);
+                        SetMarketable(o, price);
                     }
                     return o.Triggered && Through(o, price);
             }
             return false;
+        }
+
+        /// <summary>A limit (or a triggered stop-limit) placed or triggered with the market already through it fills at the trade's price.</summary>
+        static void SetMarketable(SimOrder o, double market)
+        {
+            o.Marketable = (o.OrderType == OrderType.Limit || o.Triggered) && !double.IsNaN(market) && Through(o, market);
         }
 
         /// <summary>A trade through the order's limit: below a buy's, above a sell's (a trade at the limit only touches it).</summary>
@@ -573,7 +579,7 @@ namespace NinjaTrader.Strategy
         void Submit(SimOrder o)
         {
             o.Version = seen;
-            o.Marketable = o.OrderType == OrderType.Limit && !double.IsNaN(market) && Through(o, market);
+            SetMarketable(o, market);
             working.Add(o);
             SetState(o, OrderState.PendingSubmit);
             if (!o.Alive) return;
@@ -595,7 +601,7 @@ namespace NinjaTrader.Strategy
             if (UsesLimit(o.OrderType) && !double.IsNaN(limit)) o.LimitPrice = limit;
             if (UsesStop(o.OrderType) && !double.IsNaN(stop)) o.StopPrice = stop;
             o.Version = seen;
-            o.Marketable = (o.OrderType == OrderType.Limit || o.Triggered) && !double.IsNaN(market) && Through(o, market);
+            SetMarketable(o, market);
             SetState(o, WrongSide(o) ? OrderState.Rejected : OrderState.Working);
         }
 
