@@ -39,14 +39,12 @@ namespace Final.Tests
 
         static T Run<T>(T s, double[] closes, int live, bool twoTrades = false) where T : ScriptedStrategy
         {
-            ChartHost host = TestHost.Create();
-            host.Chart.Size = new Size(1000, 700);
-            host.Add(s);
             List<HostTick> ticks = TestHost.Minutes(closes);
             if (twoTrades)
                 for (int i = ticks.Count - 1; i >= 0; i--)
                     ticks.Insert(i + 1, TestHost.Tick(ticks[i].Time.AddSeconds(30), closes[i] + 0.25, closes[i], closes[i] + 0.25, 1));
-            host.Run(ticks, live);
+            StrategyRun.RunTicks(s, ticks, live);
+            s.Host.Chart.Size = new Size(1000, 700);
             return s;
         }
 
