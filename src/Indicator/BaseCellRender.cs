@@ -228,6 +228,8 @@ namespace NinjaTrader.Indicator
                 {
                     bright                          = HLSMAX-(i+1)*(sl-50)/(ColorCount-1);
                 }
+                // A base darker than lightness 50 steps out of 0..HLSMAX, so the shade is kept inside.
+                bright                              = Math.Max(0, Math.Min(HLSMAX, bright));
                 
 				// Here bright is passed as the lightness and l as the saturation.
 				list[i] = new SolidBrush(Color.FromArgb(alpha, HLStoRGB(h, bright, l)));

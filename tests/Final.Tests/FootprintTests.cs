@@ -155,6 +155,15 @@ namespace Final.Tests
         }
 
         [Fact]
+        public void BlackBaseColour_ShadesTheCells()
+        {
+            // black has lightness 0, under the 50 its shades step away from
+            TestFootprint vf = Run(ThreeBars(), 0, f => f.BaseUpColor = Color.Black);
+            Assert.Equal(10L, vf.model[0].volume);
+            Assert.DoesNotContain("Error", vf.Host.Output.ToString());
+        }
+
+        [Fact]
         public void Logo_IsPaintedAfterTheChart_FramedInTheFrameColour()
         {
             ChartHost host = TestHost.Create();
