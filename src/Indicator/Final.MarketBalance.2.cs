@@ -249,17 +249,17 @@ namespace NinjaTrader.Indicator
 				}
 
 				ds = ds.Add(openTimeOfDay);
-				// This steps from the anchor in sessionValue-day strides and stops on the first
-				// boundary that is not before sessionId.
+				// This steps from the anchor in sessionValue-day strides and stops on the last
+				// boundary that is not after sessionId.
 				while (ds <= sessionId)
 				{
-					// DaysBack sessions that lie after the reference date return -1.
-					if (marketProfile.sessionType == SessionTypeInternal.DaysBack && sessionId > marketProfile.initialRefDate)
+					// DaysBack sessions that lie after the reference day return -1.
+					if (marketProfile.sessionType == SessionTypeInternal.DaysBack && sessionId.Date > marketProfile.initialRefDate)
 				    {
 				        sessionOpenNo = -1;
 				        break;
 				    }
-				    if (ds < sessionId)
+				    if (ds.AddDays(marketProfile.sessionValue) <= sessionId)
 					{
 						ds = ds.AddDays(marketProfile.sessionValue);
 					}
@@ -340,7 +340,7 @@ namespace NinjaTrader.Indicator
 
 				while (ds <= sessionId)           
 				{
-					if (ds < sessionId)
+					if (ds.AddMonths(marketProfile.sessionValue) <= sessionId)
 					{
 						ds = ds.AddMonths(marketProfile.sessionValue);
 					}
@@ -360,9 +360,10 @@ namespace NinjaTrader.Indicator
 
 				sessionId = ds;
 				sessionOpenTime = sessionId;
-				sessionEndTime = ds;
-				// The target month wraps into 1..12. Example: November (11) + 3 = 14 becomes 2, so
-				// the walk runs to Feb 1 and the end becomes Jan 31 23:59:59.
+				sessionEndTime = ds.AddMonths(marketProfile.sessionValue - 1);
+				// The target month wraps into 1..12, and the walk starts in the session's last month,
+				// so twelve months or more still move. Example: November (11) + 3 = 14 becomes 2, so
+				// the walk runs from Jan 1 to Feb 1 and the end becomes Jan 31 23:59:59.
 				int targetMonth = ds.Month + marketProfile.sessionValue;
 				targetMonth = (targetMonth - 1) % 12 + 1;
 				while (targetMonth != sessionEndTime.Month)

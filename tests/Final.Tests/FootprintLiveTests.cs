@@ -164,6 +164,20 @@ namespace Final.Tests
             Assert.Equal(new[] { poc, vah, val }, new[] { session.POC, session.VAH, session.VAL });
         }
 
+        [Theory]
+        [InlineData(SessionTypeInternal.Month, 1, "2026-03-15 10:00", "2026-03-01", "2026-03-31 23:59:59", 0)]
+        [InlineData(SessionTypeInternal.Month, 12, "2026-01-01", "2026-01-01", "2026-12-31 23:59:59", 0)]
+        [InlineData(SessionTypeInternal.Day, 3, "2026-01-05 09:30", "2026-01-04 09:30", "2026-01-07 09:30", 0)]
+        [InlineData(SessionTypeInternal.DaysBack, 3, "2026-12-10 09:30", "2026-12-08 09:30", "2026-12-11 09:30", 0)]
+        public void SessionBounds_HoldTheSessionId(SessionTypeInternal type, int value, string id, string open, string end, int no)
+        {
+            // days back count from Dec 10: the 8th, 9th and 10th
+            MarketProfile profile = new MarketProfile(null, 0.25, false, TimeSpan.Zero, TimeSpan.Zero, "abc", "30", ValueAreaCalculation.Volume, type, value, 70, 2, 2) { initialRefDate = new DateTime(2026, 12, 10) };
+            DateTime sessionId = DateTime.Parse(id), sessionOpen = sessionId, sessionStart = sessionId, sessionEnd = sessionId.AddHours(6.5);
+            Assert.Equal(no, SessionData.CalcSessionEndTime(profile, null, sessionId, ref sessionOpen, ref sessionStart, ref sessionEnd));
+            Assert.Equal(new[] { DateTime.Parse(open), DateTime.Parse(end) }, new[] { sessionOpen, sessionEnd });
+        }
+
         [Fact]
         public void OvernightSession_EndsWithTheBarClosingAtItsEnd_AndItsProfileRunsFromItsBegin()
         {
