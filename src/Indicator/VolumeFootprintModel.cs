@@ -123,6 +123,8 @@ namespace NinjaTrader.Indicator {
                     }
                 }
                 if (bars.ContainsKey(idx + 1)) {
+                    // The following bar was linked across the gap: it drops that link for this bar.
+                    bars[idx + 1].prevBar = null;
                     bars[idx + 1].SetPrevBar(ret, this);
                 }
 

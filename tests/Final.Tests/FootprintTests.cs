@@ -51,6 +51,12 @@ namespace Final.Tests
             Assert.Null(vf.Cell(1, 100.25));
             Assert.Equal(10L, vf.model[0].volume);
             Assert.Equal(new[] { 6L, 3L, 10L }, Enumerable.Range(0, 3).Select(i => vf.model[i].cumulativeDelta).ToArray());
+
+            // a bar made in a gap is chained between its neighbours
+            vf.UNITTEST_UpdateHistory(4, T0.AddMinutes(5), 100, 100, 100.25, 2);
+            vf.UNITTEST_UpdateHistory(3, T0.AddMinutes(4), 100, 100, 100.25, 1);
+            Assert.Same(vf.model[3], vf.model[4].prevBar);
+            Assert.Same(vf.model[2], vf.model[3].prevBar);
         }
 
         [Fact]
