@@ -162,7 +162,7 @@ namespace NinjaTrader.Indicator {
         internal void Set(int barsBack, double price) {
             Markers.Set(barsBack, price);
             MarkersColor.Set(barsBack, Pen.Color.ToArgb());
-            MarkersDirection.Reset();
+            MarkersDirection.Reset(barsBack);
         }
 
         /// <summary>
