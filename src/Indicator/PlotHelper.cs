@@ -558,6 +558,7 @@ namespace NinjaTrader.Indicator {
                         graphics.DrawRectangle(markerPen, x - s, y - s, signalSize, signalSize);
                 } else {
                     markerPenFrame.Color = color;
+                    graphics.DrawRectangle(markerPenFrame, x - s, y - s, signalSize, signalSize);
                 }
             } else if (plotHelperType == PlotHelperType.Dot) {
                 if (!frame) {
