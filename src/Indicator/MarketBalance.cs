@@ -14,7 +14,7 @@ namespace NinjaTrader.Indicator {
     /// accumulated volume and the TPO bars that touched the price.
     /// </summary>
     internal class TickData {
-        private int lastBarIdx;
+        private int lastBarIdx = -1;
         internal int colOffset;
         internal double price;
         internal int ticks;
