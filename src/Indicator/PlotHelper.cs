@@ -542,6 +542,7 @@ namespace NinjaTrader.Indicator {
                     graphics.FillPath(markerBrush, gp);
                 }
             }
+            pen.Dispose();
             dbg = 11;
         }
         /// <summary>
@@ -583,6 +584,7 @@ namespace NinjaTrader.Indicator {
                 int w = (int)Math.Ceiling((double)chartControl.BarSpace / 2.0);
                 cp.Color = color;
                 graphics.DrawLine(cp, x - w, y, x + w, y);
+                cp.Dispose();
             } else if (plotHelperType == PlotHelperType.Cross) {
                 markerPenFrame.Color = color;
                 // markerPenFrame is shared with candle frames and wicks, and its width stays 2
