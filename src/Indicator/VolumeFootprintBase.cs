@@ -1139,6 +1139,7 @@ namespace NinjaTrader.Indicator {
                     }
                 }
             }
+            sb.Dispose();
         }
         private bool BarHasData(VolumeFootprintModel.Bar bar, IBar baseBar) {
             return bar != null && baseBar != null;
