@@ -1415,7 +1415,7 @@ namespace NinjaTrader.Indicator {
             lock (this) {
                 try {
                     using (StreamWriter sw = new StreamWriter(Core.UserDataDir + string.Format("\\log\\{0}_tsModel.txt", "HS"), true)) {
-                        sw.WriteLine(string.Format("//{1},{0},{2},{3}", prefix, time.ToString("yyyy.MM.dd HH:mm:ss"), open, volume, high, low, price)); // HS are indentification of a history bar
+                        sw.WriteLine(string.Format("//{1},{0},{2},{3},{4},{5},{6}", prefix, time.ToString("yyyy.MM.dd HH:mm:ss"), open, volume, high, low, price)); // HS are indentification of a history bar
                     }
                 } catch (Exception) { log("Failed to write to log file"); }
             }
