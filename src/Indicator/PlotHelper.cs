@@ -162,7 +162,7 @@ namespace NinjaTrader.Indicator {
         internal void Set(int barsBack, double price) {
             Markers.Set(barsBack, price);
             MarkersColor.Set(barsBack, Pen.Color.ToArgb());
-            MarkersDirection.Reset();
+            MarkersDirection.Reset(barsBack);
         }
 
         /// <summary>
@@ -542,6 +542,7 @@ namespace NinjaTrader.Indicator {
                     graphics.FillPath(markerBrush, gp);
                 }
             }
+            pen.Dispose();
             dbg = 11;
         }
         /// <summary>
@@ -558,6 +559,7 @@ namespace NinjaTrader.Indicator {
                         graphics.DrawRectangle(markerPen, x - s, y - s, signalSize, signalSize);
                 } else {
                     markerPenFrame.Color = color;
+                    graphics.DrawRectangle(markerPenFrame, x - s, y - s, signalSize, signalSize);
                 }
             } else if (plotHelperType == PlotHelperType.Dot) {
                 if (!frame) {
@@ -582,6 +584,7 @@ namespace NinjaTrader.Indicator {
                 int w = (int)Math.Ceiling((double)chartControl.BarSpace / 2.0);
                 cp.Color = color;
                 graphics.DrawLine(cp, x - w, y, x + w, y);
+                cp.Dispose();
             } else if (plotHelperType == PlotHelperType.Cross) {
                 markerPenFrame.Color = color;
                 // markerPenFrame is shared with candle frames and wicks, and its width stays 2

@@ -51,6 +51,12 @@ namespace Final.Tests
             Assert.Null(vf.Cell(1, 100.25));
             Assert.Equal(10L, vf.model[0].volume);
             Assert.Equal(new[] { 6L, 3L, 10L }, Enumerable.Range(0, 3).Select(i => vf.model[i].cumulativeDelta).ToArray());
+
+            // a bar made in a gap is chained between its neighbours
+            vf.UNITTEST_UpdateHistory(4, T0.AddMinutes(5), 100, 100, 100.25, 2);
+            vf.UNITTEST_UpdateHistory(3, T0.AddMinutes(4), 100, 100, 100.25, 1);
+            Assert.Same(vf.model[3], vf.model[4].prevBar);
+            Assert.Same(vf.model[2], vf.model[3].prevBar);
         }
 
         [Fact]
@@ -152,6 +158,15 @@ namespace Final.Tests
 
             Assert.Equal(new[] { 0L, 9L }, new[] { byQuotes.model[1].ask, byQuotes.model[1].bid });
             Assert.Equal(new[] { 9L, 0L }, new[] { byTicks.model[1].ask, byTicks.model[1].bid });
+        }
+
+        [Fact]
+        public void BlackBaseColour_ShadesTheCells()
+        {
+            // black has lightness 0, under the 50 its shades step away from
+            TestFootprint vf = Run(ThreeBars(), 0, f => f.BaseUpColor = Color.Black);
+            Assert.Equal(10L, vf.model[0].volume);
+            Assert.DoesNotContain("Error", vf.Host.Output.ToString());
         }
 
         [Fact]
