@@ -232,7 +232,7 @@ namespace NinjaTrader.Strategy
                 name = name.Replace(" " + execution.Instrument.FullName, "");
             }
 
-            if (name.StartsWith("Buy to cover") || name.StartsWith("Sell") || name.StartsWith("Close position"))
+            if (name.StartsWith("Buy to cover") || (name.StartsWith("Sell") && !name.StartsWith("Sell short")) || name.StartsWith("Close position"))
             {
                 // Generic exit names take the name set by SetNextTradeName, and the reset means it
                 // applies to a single fill.
@@ -371,11 +371,12 @@ namespace NinjaTrader.Strategy
             foreach (IOrder order in orderList.Values)
             {
                 OrderState state = order.OrderState;
-                // Only Accepted, PendingChange and Working orders get a line. Orders in other
-                // states stay listed but draw nothing.
+                // Only Accepted, PartFilled, PendingChange and Working orders get a line. Orders in
+                // other states stay listed but draw nothing.
                 switch (state)
                 {
                     case OrderState.Accepted:
+                    case OrderState.PartFilled:
                     case OrderState.PendingChange:
                     case OrderState.Working:
                         break;

@@ -220,9 +220,9 @@ namespace NinjaTrader.Strategy
                             stopChangeBar = barIndex;
                         }
                     }
-                    if (order.OrderType == OrderType.Limit || targetChangeBar < 0)
+                    if (order.OrderType == OrderType.Limit)
                     {
-                        if (targetPrice != order.LimitPrice)
+                        if (targetPrice != order.LimitPrice || targetChangeBar < 0)
                         {
                             targetPrice = order.LimitPrice;
                             targetAction = order.OrderAction;
@@ -343,7 +343,7 @@ namespace NinjaTrader.Strategy
             
             // Generic exit names take the name set by SetNextTradeName. That name is used once,
             // then goes back to "EOD".
-            if(name.StartsWith("Buy to cover") || name.StartsWith("Sell") || name.StartsWith("Close position"))
+            if(name.StartsWith("Buy to cover") || (name.StartsWith("Sell") && !name.StartsWith("Sell short")) || name.StartsWith("Close position"))
             {
                 name = nextExit;
                 nextExit = "EOD";

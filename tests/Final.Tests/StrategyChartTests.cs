@@ -129,7 +129,11 @@ namespace Final.Tests
             };
             po.SetCurrenBar(5);
             drawer.OnOrderUpdate(stop);
-            bar(5); bar(6); bar(7);
+            bar(5); bar(6);
+            // part filled, the rest keeps working
+            stop.OrderState = OrderState.PartFilled;
+            drawer.OnOrderUpdate(stop);
+            bar(7);
             stop.StopPrice = 99.5;
             bar(8);
             bar(10);
@@ -139,6 +143,40 @@ namespace Final.Tests
             Assert.Null(po.GetDrawObject("67"));
             Assert.Equal(99.5, ((PlotObjects.HashLine)po.GetDrawObject("87")).Price);
             Assert.Equal(10, ((PlotObjects.HashLine)po.GetDrawObject("107")).StartBar);
+        }
+
+        [Fact]
+        public void DrawStops_TargetLineFromALimitExitOnly_DrawnAgainForTheNextTradeAtTheSamePrice()
+        {
+            PlotObjects po = new PlotObjects(null, null);
+            DrawStops drawer = new DrawStops(po);
+            SimOrder entry = new SimOrder { Name = "Long1", OrderType = OrderType.Market, OrderState = OrderState.Filled, AvgFillPrice = 100 };
+            SimOrder target = new SimOrder { Name = "Profit target", OrderType = OrderType.Limit, OrderState = OrderState.Working, LimitPrice = 101 };
+            drawer.OnOrderUpdate(entry);
+            drawer.OnOrderUpdate(new SimOrder { Name = "Stop loss", OrderType = OrderType.Stop, OrderState = OrderState.Working, StopPrice = 98 });
+            Assert.Null(po.GetDrawObject("Target0"));
+            drawer.OnOrderUpdate(target);
+            po.SetCurrenBar(5);
+            drawer.Update(101, 99, new Position(new Instrument("ES 12-26", 0.25, 50, InstrumentType.Future)), 5);
+            drawer.OnOrderUpdate(entry);
+            drawer.OnOrderUpdate(target);
+            Assert.Equal(101, ((PlotObjects.Line)po.GetDrawObject("Target5")).y1);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Markers_ADefaultShortEntryKeepsItsName_TheNextExitTakesTheNameSet(bool segments)
+        {
+            PlotObjects po = new PlotObjects(null, null);
+            IDrawStop drawer = segments ? (IDrawStop)new DrawStops(po) : new DrawStops2(po);
+            Instrument es = new Instrument("ES 12-26", 0.25, 50, InstrumentType.Future);
+            drawer.SetNextTradeName("Target");
+            drawer.OnExecution(new SimExecution { Name = "Sell short", MarketPosition = MarketPosition.Short, Quantity = 1, Price = 100, Instrument = es });
+            drawer.OnExecution(new SimExecution { Name = "Buy to cover", MarketPosition = MarketPosition.Long, Quantity = 1, Price = 99, Instrument = es });
+            PlotObjects.Signal entry = (PlotObjects.Signal)po.GetDrawObject("Execution0S"), exit = (PlotObjects.Signal)po.GetDrawObject("Execution0L");
+            Assert.Equal(new[] { "1 @ 100.00\nSell short", "Target\n1 @ 99.00" }, new[] { entry.text, exit.text });
+            Assert.Equal(new[] { Color.Blue, Color.Gold }, new[] { entry.color, exit.color });
         }
 
         [Fact]
