@@ -761,8 +761,9 @@ public abstract partial class FinalStrategy : Strategy
 		{
 			log("OnOrderUpdate: {0}", order);
 			
-			// Rejected orders return early. A rejected stop protecting the open side is replaced
-			// by a market exit, a rejected target throws, and a rejected entry is only logged.
+			// Rejected orders return early, except market orders, which go on to the reset of the
+			// expected position below. A rejected stop protecting the open side is replaced by a
+			// market exit, a rejected target throws, and a rejected entry is only logged.
 			if(order.OrderState == OrderState.Rejected)
 			{
 				log("REJECTED ORDER!: Stop:{0} Target:{1} Order {2}", isStopLoss(order), isProfitTarget(order), order);
@@ -793,7 +794,8 @@ public abstract partial class FinalStrategy : Strategy
 					Log(string.Format("{0} (C) Entry order rejected, Ignore signal {1}", Name, order), LogLevel.Warning);
 				}
 				
-				return;
+				if(order.OrderType != OrderType.Market)
+					return;
 			}
 			
 			if(drawStopsLines != null && draStopFilter(order.Instrument.FullName))

@@ -30,6 +30,8 @@ namespace Final.Tests
         public void ScaleOut(int quantity) { self_ExitLong("", quantity); }
 
         public void RaiseAlert(int sign) { Alert(sign, "Again", true, true, ""); }
+
+        public void Update(IOrder order) { OnOrderUpdate(order); }
     }
 
     public class StrategyModeTests
@@ -119,6 +121,17 @@ namespace Final.Tests
 
             Assert.Contains("(C) Entry order rejected, Ignore signal", StrategyRun.Output(e));
             Assert.Equal(0, e.Performance.AllTrades.Count);
+
+            // a market entry the broker rejects: the position expected from it goes back to flat
+            ModeStrategy m = new ModeStrategy();
+            m.BeforeBar = x =>
+            {
+                if (x.CurrentBar != 2) return;
+                x.expectedPosition = MarketPosition.Long;
+                m.Update(new SimOrder { Name = "Long1", OrderAction = OrderAction.Buy, OrderType = OrderType.Market, OrderState = OrderState.Rejected, Instrument = x.Instrument });
+            };
+            StrategyRun.Run(m, 100, 100, 100, 100);
+            Assert.Equal(MarketPosition.Flat, m.expectedPosition);
         }
 
         [Fact]
