@@ -516,7 +516,7 @@ namespace NinjaTrader.Strategy
         {
 			TradeInfo info; 
 			// The settings are stored on the entry so that a later ApplyStopAndTarget reuses them.
-			// An unknown entry name stores nothing.
+			// An unknown entry name stores nothing, and in managed mode places nothing.
 			if (orderList.TryGetValue(entryName, out info))
             {
 				info.stop_calculationMode = calculationMode;
@@ -528,7 +528,8 @@ namespace NinjaTrader.Strategy
 			{
 				log("_SetStopLoss {0}", info);
 
-				ApplyStopOrder(info);
+				if (info != null)
+					ApplyStopOrder(info);
 			} else
 			{
 			
@@ -551,7 +552,8 @@ namespace NinjaTrader.Strategy
 			{
 				log("_SetProfitTarget {0} {1} {2} [{3}]", entryName, value, info, reason);
 
-				ApplyTargetOrder(info);
+				if (info != null)
+					ApplyTargetOrder(info);
 			} else
 			{
 				log("SetProfitTarget {0} {1} {2} [{3}]", entryName, calculationMode, value, reason);

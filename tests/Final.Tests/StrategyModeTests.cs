@@ -32,6 +32,8 @@ namespace Final.Tests
         public void RaiseAlert(int sign) { Alert(sign, "Again", true, true, ""); }
 
         public void Update(IOrder order) { OnOrderUpdate(order); }
+
+        public void SetExits(string entryName) { _SetStopLoss(entryName, CalculationMode.Ticks, 4, 0); _SetProfitTarget(entryName, CalculationMode.Ticks, 4, "Test"); }
     }
 
     public class StrategyModeTests
@@ -42,6 +44,8 @@ namespace Final.Tests
         public void ManagedMode_EachEntryGetsItsOwnOcoStopAndTarget_AFillCancelsItsPair()
         {
             ModeStrategy s = new ModeStrategy { ManagedOrders = true, Signals = bar => bar == 1 ? 1 : 0, Target1Qnt = 1, Target2Qnt = 1, Target1 = 4, Target2 = 8 };
+            // a stop and target set for a name no entry has change nothing
+            s.BeforeBar = x => { if (x.CurrentBar == 3) s.SetExits("Long9"); };
             StrategyRun.Run(s, Rising);
 
             Assert.Equal(new[] { "Long1", "Long2" }, StrategyRun.EntryNames(s));
@@ -50,6 +54,7 @@ namespace Final.Tests
             Assert.NotEqual(s.Orders["Long1-Stop"].Oco, s.Orders["Long2-Stop"].Oco);
             Assert.Equal(OrderState.Cancelled, s.Orders["Long1-Stop"].OrderState);
             Assert.Equal(OrderState.Cancelled, s.Orders["Long2-Stop"].OrderState);
+            Assert.DoesNotContain("Error on calling", StrategyRun.Output(s));
         }
 
         [Fact]
