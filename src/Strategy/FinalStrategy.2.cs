@@ -277,7 +277,7 @@ namespace NinjaTrader.Strategy
 			int totalFiller = 0;
 			foreach (TradeInfo tradeInfo in orderList.Values)
 			{
-				if(MatchEntry(entryName, tradeInfo))
+				if(MatchEntry(entryName, tradeInfo) && tradeInfo.Order != null)
 				{
 					avgFillPriceSum+=tradeInfo.Order.AvgFillPrice * tradeInfo.Order.Filled;
 					totalFiller+=tradeInfo.Order.Filled;

@@ -106,8 +106,8 @@ namespace NinjaTrader.Strategy {
 
                 return MarketPosition;
             }
-            // With no entry order this reports Long.
-            return MarketPosition.Long;
+            // With no entry order nothing is open, as MarketPosition reports.
+            return MarketPosition.Flat;
         } }
         /// <summary>
         /// Direction comes from the entry order's action, but only once something has filled. Other

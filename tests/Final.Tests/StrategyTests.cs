@@ -20,11 +20,23 @@ namespace Final.Tests
                 Target1Qnt = 1, Target2Qnt = 1, Target3Qnt = 1,
                 Target1 = 4, Target2 = 8, Target3 = 12, StopLoss = 8,
             };
+            // an entry whose submission returned null stays listed without an order
+            double avg = 0;
+            TradeInfo unsent = null;
+            s.BeforeBar = x =>
+            {
+                if (x.CurrentBar != 3) return;
+                x.orderList["Long4"] = new TradeInfo(null, double.NaN, double.NaN, 3, 0, "", 4) { Name = "Long4" };
+                avg = x.GetEntryAvgFillPrice("");
+                unsent = x.GetCurrentTrade("Long4");
+            };
             StrategyRun.Run(s, Rising);
 
             Assert.Equal(new[] { "Long1", "Long2", "Long3" }, StrategyRun.EntryNames(s));
             Assert.Equal(new[] { 1.0, 2.0, 3.0 }, StrategyRun.Profits(s));
             Assert.Equal(MarketPosition.Flat, s.Position.MarketPosition);
+            Assert.Equal(100, avg);
+            Assert.Null(unsent);
         }
 
         [Fact]
