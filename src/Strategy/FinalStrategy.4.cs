@@ -849,7 +849,7 @@ namespace NinjaTrader.Strategy
                     // This calls back into ManagedOrders under the exit's own name so the existing
                     // order is changed in place. For example, open 2 and exit filled 0 gives a new
                     // quantity of 2.
-                    ManagedOrders(order2.OrderAction == OrderAction.BuyToCover ? 1 : -1, true, order2.barsInProgressIndex, order2.LiveUntilCancelled,
+                    ManagedOrders(order2.OrderAction == OrderAction.Sell ? 1 : -1, true, order2.barsInProgressIndex, order2.LiveUntilCancelled,
                       (order.Filled - order.covered) - order2.Filled,
                       order2.LimitPrice,
                       order2.StopPrice,
