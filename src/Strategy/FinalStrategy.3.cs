@@ -76,7 +76,7 @@ public abstract partial class FinalStrategy : Strategy
 		tradeInfo.Qnt = qnt;
 		orderList[name] = tradeInfo;
 		
-		log("Long signal, enter {0} {1} {8} target {2} qnt {3} orderType {4} {5} maxTarget {6} usedStop {7}", name, index, !double.IsNaN(initialTarget) ? initialTarget : target, qnt, EntryOrderType, shortLimitPrice, maxTarget, !double.IsNaN(initialStopLoss) ? initialStopLoss : usedStopLoss, orderTypeStr);
+		log("Long signal, enter {0} {1} {8} target {2} qnt {3} orderType {4} {5} maxTarget {6} usedStop {7}", name, index, !double.IsNaN(initialTarget) ? initialTarget : target, qnt, EntryOrderType, longLimitPrice, maxTarget, !double.IsNaN(initialStopLoss) ? initialStopLoss : usedStopLoss, orderTypeStr);
 		
 		if(EntryOrderType == EEntryOrderType.Limit)
 		{
