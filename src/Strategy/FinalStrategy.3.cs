@@ -763,8 +763,9 @@ public abstract partial class FinalStrategy : Strategy
 			
 			// Rejected orders return early, except market orders, which go on to the reset of the
 			// expected position below. A rejected stop protecting the open side is replaced by a
-			// market exit, a rejected target throws, and a rejected entry is only logged.
-			if(order.OrderState == OrderState.Rejected)
+			// market exit, a rejected target throws, and a rejected entry is only logged. In managed
+			// mode this is done once, for the platform order, not again for its FinalOrder.
+			if(order.OrderState == OrderState.Rejected && !(order is FinalOrder))
 			{
 				log("REJECTED ORDER!: Stop:{0} Target:{1} Order {2}", isStopLoss(order), isProfitTarget(order), order);
 				
