@@ -188,7 +188,7 @@ namespace NinjaTrader
             barsList.Add(clock.barsList[bip]);
             currentBars = new[] { -1 };
             lastSeen = new[] { -1 };
-            SetInput(input == null ? (IDataSeries)clock.Closes[bip] : new RebasedSeries(input, this));
+            SetInput(input == null ? clock.Closes[bip] : new RebasedSeries(input, this));
         }
 
         internal virtual void SetInput(IDataSeries input) { }
