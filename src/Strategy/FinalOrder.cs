@@ -16,7 +16,7 @@ namespace NinjaTrader.Strategy
         internal IOrder ntOrder;
         internal int covered;
         internal int barsInProgressIndex;
-        internal int SubmitedOnBarNo;
+        internal int SubmittedOnBarNo;
         internal bool liveUntilCancelled;
         internal string fromEntrySignal;
         internal string ocoId;
@@ -45,7 +45,7 @@ namespace NinjaTrader.Strategy
 
         public override string ToString()
         {
-            return string.Format("{0} covered={1} bip={2} bar={3}", ntOrder, covered, barsInProgressIndex, SubmitedOnBarNo);
+            return string.Format("{0} covered={1} bip={2} bar={3}", ntOrder, covered, barsInProgressIndex, SubmittedOnBarNo);
         }
     }
 }

@@ -69,7 +69,7 @@ public abstract partial class FinalStrategy : Strategy
 		ValidateOrderPrice(1, EntryOrderType, ref longStopPrice, ref longLimitPrice);
 		
 		TradeInfo tradeInfo = new TradeInfo(null, double.NaN, double.NaN, CurrentBar, longExecutionBIP, EntryAdditionalInfo, index);
-		tradeInfo.expectedMarketPositon = MarketPosition.Long;
+		tradeInfo.expectedMarketPosition = MarketPosition.Long;
 		tradeInfo.EntryLimitPrice = longLimitPrice;
 		tradeInfo.EntryStopPrice = longStopPrice;
 		tradeInfo.Name = name;
@@ -105,7 +105,7 @@ public abstract partial class FinalStrategy : Strategy
 		
 		if(myOrder == null && !isSimulatedStopOrder)
 		{
-			OrderSubmiteError = true;
+			OrderSubmitError = true;
 			log("D2: Didn't add prder to order list, Order == null");
 		}
 		else
@@ -178,7 +178,7 @@ public abstract partial class FinalStrategy : Strategy
 		{
 			orderList[name].StopPrice = stopPrice;
 			orderList[name].TargetPrice = targetPrice;	
-			OnNewTradInfo(name, orderList[name]);
+			OnNewTradeInfo(name, orderList[name]);
 		}
 	}
 	
@@ -188,7 +188,7 @@ public abstract partial class FinalStrategy : Strategy
 	{
 	}
 
-	internal virtual void OnNewTradInfo(string orderName, TradeInfo tradeInfo)
+	internal virtual void OnNewTradeInfo(string orderName, TradeInfo tradeInfo)
 	{
 	}
 
@@ -460,15 +460,15 @@ public abstract partial class FinalStrategy : Strategy
 				{
 					double realAvgPrice = CurrentPosition.AvgPrice;
 					double avgPrice = realAvgPrice;
-					if(stopLostBasePrice == StopLossBasePriceMode.Close)
+					if(stopLossBasePrice == StopLossBasePriceMode.Close)
 					{
 						avgPrice = realAvgPrice;
 					}
-					else if(stopLostBasePrice == StopLossBasePriceMode.InitialEntry)
+					else if(stopLossBasePrice == StopLossBasePriceMode.InitialEntry)
 					{
 						avgPrice = initialEntryPrice;
 					}
-					else if(stopLostBasePrice == StopLossBasePriceMode.OrderAverage)
+					else if(stopLossBasePrice == StopLossBasePriceMode.OrderAverage)
 					{
 						avgPrice = tradeInfo.Order.AvgFillPrice;
 					}
@@ -799,7 +799,7 @@ public abstract partial class FinalStrategy : Strategy
 					return;
 			}
 			
-			if(drawStopsLines != null && draStopFilter(order.Instrument.FullName))
+			if(drawStopsLines != null && drawStopFilter(order.Instrument.FullName))
 			{
 				drawStopsLines.OnOrderUpdate(order);
 			}
@@ -893,7 +893,7 @@ public abstract partial class FinalStrategy : Strategy
 		}
 	}
 	
-	private bool draStopFilter(string symbol)
+	private bool drawStopFilter(string symbol)
 	{
 		// An empty filter draws stops for every symbol.
 		return string.IsNullOrEmpty(drawStops_filterSymbolName) || drawStops_filterSymbolName == symbol;

@@ -712,7 +712,7 @@ namespace NinjaTrader.Strategy
                 // The bar number is stamped on both new and modified orders. ManagedOnBarUpdate
                 // compares it with the current bar to find orders left over from an earlier bar,
                 // so each modification restarts that count.
-                order.SubmitedOnBarNo = CurrentBarArray[checkBIP];
+                order.SubmittedOnBarNo = CurrentBarArray[checkBIP];
             }
 
 
@@ -779,7 +779,7 @@ namespace NinjaTrader.Strategy
 
                     // заявки не являющиеся стоп-заявками
                     if (!order.LiveUntilCancelled && order.barsInProgressIndex == BarsInProgress
-                        && order.SubmitedOnBarNo != CurrentBar
+                        && order.SubmittedOnBarNo != CurrentBar
                         && order.Filled == 0 && (s == OrderState.Working || s == OrderState.Accepted))
                     {
                         cancelThisOrders.Add((FinalOrder)order);

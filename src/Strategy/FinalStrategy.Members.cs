@@ -53,7 +53,7 @@ namespace NinjaTrader.Strategy
         protected double initialEntryPrice = double.NaN;
         protected int profitFloor1, profitFloor2, profitFloor3;
         protected int profitRisk1, profitRisk2, profitRisk3;
-        protected StopLossBasePriceMode stopLostBasePrice = StopLossBasePriceMode.Close;
+        protected StopLossBasePriceMode stopLossBasePrice = StopLossBasePriceMode.Close;
         protected bool cancelPendingOrdersOnDailyGoals;
         protected bool dropQnt1Name;
         protected bool managedStopAndTarget_StopLoss_UseStopLimit;
@@ -109,7 +109,7 @@ namespace NinjaTrader.Strategy
         protected bool dataBox_Trace;
         /// <summary>Logs only within 24 hours from this time; MinValue: all.</summary>
         protected DateTime logFilter = DateTime.MinValue;
-        internal StringBuilder dataBoxExtreameLog = new StringBuilder(10000);
+        internal StringBuilder dataBoxExtremeLog = new StringBuilder(10000);
         internal double dbg;
         protected string _devMachineId;
         #endregion
@@ -203,7 +203,7 @@ namespace NinjaTrader.Strategy
             TradeInfo tradeInfo;
             if (execution.Order != null && orderList.TryGetValue(execution.Order.Name, out tradeInfo))
                 tradeInfo.FilledBarId = currentBarCounter;
-            if (drawStopsLines != null && draStopFilter(execution.Instrument.FullName))
+            if (drawStopsLines != null && drawStopFilter(execution.Instrument.FullName))
                 drawStopsLines.OnExecution(execution);
             if (execution.Order != null)
                 ApplyStopAndTarget(execution.Order.Name);

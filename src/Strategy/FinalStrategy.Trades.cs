@@ -522,7 +522,7 @@ namespace NinjaTrader.Strategy
 					// passed to UpdatePnL.
 					if(trade.ProfitPoints < 0)
 					{
-						dailyLossersCount++;
+						dailyLosersCount++;
 						this.tradeCount_losers++;
 					}
 					else
@@ -530,7 +530,7 @@ namespace NinjaTrader.Strategy
 						this.tradeCount_winners++;
 					}
 					this.tradeCount_totals++;
-					log("Trade exited, Trade PnL {0}, Daily Lossers {1} Daily PnL {2} ticks {6} : tradeCount_losers={3} , tradeCount_winners={4} , tradeCount_totals={5} dailyTradesSignalCount {7}", trade.ProfitPoints, dailyLossersCount, dailyPnL, tradeCount_losers, tradeCount_winners, tradeCount_totals, dailyPnLTicks, dailyTradesSignalCount);
+					log("Trade exited, Trade PnL {0}, Daily Lossers {1} Daily PnL {2} ticks {6} : tradeCount_losers={3} , tradeCount_winners={4} , tradeCount_totals={5} dailyTradesSignalCount {7}", trade.ProfitPoints, dailyLosersCount, dailyPnL, tradeCount_losers, tradeCount_winners, tradeCount_totals, dailyPnLTicks, dailyTradesSignalCount);
 					
 					UpdatePnL(trade, trade.ProfitPoints >= 0, trade.ProfitCurrency * trade.Quantity);
 				}
@@ -562,7 +562,7 @@ namespace NinjaTrader.Strategy
 		
 		protected virtual void ResetDailyValues()
 		{
-			dailyLossersCount=0;
+			dailyLosersCount=0;
 			dailyTradesSignalCount=0;
 			dailyPnLDirection=new PositionValue<double>(0);
 			dailyPnL=0;
@@ -645,7 +645,7 @@ namespace NinjaTrader.Strategy
 				
 				TradeInfo ti;
 				ti=new TradeInfo(null, double.NaN, double.NaN, this.CurrentBar, this.shortExecutionBIP, this.EntryAdditionalInfo, index);
-				ti.expectedMarketPositon=MarketPosition.Short;
+				ti.expectedMarketPosition=MarketPosition.Short;
 				ti.EntryLimitPrice = shortLimitPrice;
 				ti.EntryStopPrice = shortStopPrice;
 				ti.Name =orderName;
@@ -679,7 +679,7 @@ namespace NinjaTrader.Strategy
 				// unrecorded, because the check further down is skipped.
 				if(order == null && !simulateStopOrder)
 				{
-					this.OrderSubmiteError = true;
+					this.OrderSubmitError = true;
 					log("D1: Didn't add prder to order list, Order == null");
 				}
 				else
@@ -744,7 +744,7 @@ namespace NinjaTrader.Strategy
 				{
 					orderList[orderName].StopPrice=usedStopPrice;
 					orderList[orderName].TargetPrice=usedTargetPrice;
-					OnNewTradInfo(orderName, orderList[orderName]);
+					OnNewTradeInfo(orderName, orderList[orderName]);
 				}
 			}
 		}

@@ -103,7 +103,7 @@ namespace NinjaTrader.Strategy
         protected int tradeCount_losers;
         protected int tradeCount_winners;
         protected int tradeCount_totals;
-        protected int dailyLossersCount;
+        protected int dailyLosersCount;
         protected int dailyTradesSignalCount;
         int tradeCountSignal;
 
@@ -143,10 +143,10 @@ namespace NinjaTrader.Strategy
         protected bool useDataBox;
         protected bool dataBox_traceOnValueChange;
         protected bool forceDataBoxDump;
-        protected bool OrderSubmiteError = false;
+        protected bool OrderSubmitError = false;
         protected long expectedPositionTick;
 
-        int dataBoxExtreameLog_barNo = 0;
+        int dataBoxExtremeLog_barNo = 0;
         protected bool useExtremeLog;
         internal bool collectOrderChanges;
         protected bool managedOrders = false;
@@ -379,14 +379,14 @@ namespace NinjaTrader.Strategy
             {
                 // The extreme log buffer is capped. Past 28096 characters its earlier text is
                 // discarded and marked with <CUT>.
-                if (dataBoxExtreameLog.Length > 28096)
+                if (dataBoxExtremeLog.Length > 28096)
                 {
-                    dataBoxExtreameLog = new StringBuilder(10000);
-                    dataBoxExtreameLog.AppendLine("<CUT>");
+                    dataBoxExtremeLog = new StringBuilder(10000);
+                    dataBoxExtremeLog.AppendLine("<CUT>");
                 }
-                dataBoxExtreameLog.Append(logPrefix);
-                dataBoxExtreameLog.AppendFormat(msg, args);
-                dataBoxExtreameLog.AppendLine();
+                dataBoxExtremeLog.Append(logPrefix);
+                dataBoxExtremeLog.AppendFormat(msg, args);
+                dataBoxExtremeLog.AppendLine();
             }
         }
         protected void trace(string msg, params object[] args)
@@ -540,8 +540,8 @@ namespace NinjaTrader.Strategy
 
             // The submit-error flag is read and cleared in one step. A set flag lets the next
             // signal trade again on the same bar (see the same-bar check below).
-            bool symErr = OrderSubmiteError;
-            OrderSubmiteError = false;
+            bool symErr = OrderSubmitError;
+            OrderSubmitError = false;
 
             tickCounter++;
             currentBarCounter = CurrentBar;
@@ -763,7 +763,7 @@ namespace NinjaTrader.Strategy
                     {
                         if (ti.Order == null)
                         {
-                            int entrySign = ti.expectedMarketPositon == MarketPosition.Long ? 1 : -1;
+                            int entrySign = ti.expectedMarketPosition == MarketPosition.Long ? 1 : -1;
 
                             if (BarsInProgress == (entrySign > 0 ? longExecutionBIP : shortExecutionBIP))
                             {
@@ -861,11 +861,11 @@ namespace NinjaTrader.Strategy
                 // the bar number changes, so it accumulates across one bar.
                 if (BarsInProgress == 0 || useDataBox_OnOtherBIP)
                 {
-                    dataBox("Print@", dataBoxExtreameLog.ToString());
-                    if (dataBoxExtreameLog_barNo != CurrentBar)
+                    dataBox("Print@", dataBoxExtremeLog.ToString());
+                    if (dataBoxExtremeLog_barNo != CurrentBar)
                     {
-                        dataBoxExtreameLog = new StringBuilder(10000);
-                        dataBoxExtreameLog_barNo = CurrentBar;
+                        dataBoxExtremeLog = new StringBuilder(10000);
+                        dataBoxExtremeLog_barNo = CurrentBar;
                     }
                 }
 

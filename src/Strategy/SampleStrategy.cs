@@ -124,7 +124,7 @@ namespace NinjaTrader.Strategy
             beLevel = BreakEvenLevel;
             beOffset = BreakEvenOffset;
             useTrailingStop = TrailingStop;
-            stopLostBasePrice = TrailingBase;
+            stopLossBasePrice = TrailingBase;
             profitFloor1 = ProfitFloor1;
             profitRisk1 = ProfitRisk1;
             profitFloor2 = ProfitFloor2;

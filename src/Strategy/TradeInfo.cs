@@ -71,7 +71,7 @@ namespace NinjaTrader.Strategy {
         /// </summary>
         internal double StopPrice { get { return StopOrder != null && StopOrder.OrderState != OrderState.Cancelled ? StopOrder.StopPrice : stopPrice; } set { this.stopPrice = value; } }
         internal double TargetPrice { get { return TargetOrder != null && TargetOrder.OrderState != OrderState.Cancelled ? TargetOrder.LimitPrice : targetPrice; } set { this.targetPrice = value; } }
-        internal MarketPosition expectedMarketPositon = MarketPosition.Flat;
+        internal MarketPosition expectedMarketPosition = MarketPosition.Flat;
         /// <summary>
         /// NaN marks these values as not yet set.
         /// </summary>
