@@ -272,25 +272,25 @@ namespace NinjaTrader.Strategy
   
 					// When several orders share a price, the type of the last one in the list
 					// decides the colours and whether a cancel box is drawn.
-					foreach (ChartTraderOrderInfo1 ii in chartTraderOrderInfo.list)
+					foreach (ChartTraderOrder order in chartTraderOrderInfo.list)
 					{
-						log("DrawRTOrder {0} {1} {2} {3} {4}", tag, text, qnt, orderPrice, ii.orderType, ii.tradeInfo);
+						log("DrawRTOrder {0} {1} {2} {3} {4}", tag, text, qnt, orderPrice, order.orderType, order.tradeInfo);
 						
-						if (ii.orderType==ChartTraderOrderType.Entry)
+						if (order.orderType==ChartTraderOrderType.Entry)
 						{
 							textColor = Color.Orange;
 		                    backColor = Color.Black;
 		                    drawRTOrders_LineColor = this.drawRTOrders_LineColor;
 							drawCancelBox = true;
 						} else
-						if (ii.orderType==ChartTraderOrderType.Stoploss)
+						if (order.orderType==ChartTraderOrderType.Stoploss)
 						{
 							textColor = Color.Red;
 		                    backColor = Color.Black;
 		                    drawRTOrders_LineColor = this.drawRTOrders_LineColor_Stop;
 							drawCancelBox = false;
 						} else
-						if (ii.orderType==ChartTraderOrderType.Target)
+						if (order.orderType==ChartTraderOrderType.Target)
 						{
 							textColor = Color.Lime;
 		                    backColor = Color.Black;
@@ -394,7 +394,7 @@ namespace NinjaTrader.Strategy
 						log("UPDATE: {4} {3} Increment from {0} qnt = {1} , order {2}", rtOrderList[key], orderQnt, order, FormatPrice(rtOrderList[key].price), key);
 						// Buys and sells at one tick net out. A zero net is drawn as a removal.
 						rtOrderList[key].qnt += orderQnt;
-						rtOrderList[key].list.Add(new ChartTraderOrderInfo1{ tradeInfo=tradeInfo, orderType=chartTraderOrderType});
+						rtOrderList[key].list.Add(new ChartTraderOrder{ tradeInfo=tradeInfo, orderType=chartTraderOrderType});
 					}
 				}
 			}

@@ -59,7 +59,7 @@ namespace NinjaTrader.Strategy
     }
 
     /// <summary>An order of a trade drawn at a price.</summary>
-    internal class ChartTraderOrderInfo1
+    internal class ChartTraderOrder
     {
         internal TradeInfo tradeInfo;
         internal ChartTraderOrderType orderType;
@@ -70,13 +70,13 @@ namespace NinjaTrader.Strategy
     {
         internal int qnt;
         internal double price;
-        internal List<ChartTraderOrderInfo1> list = new List<ChartTraderOrderInfo1>();
+        internal List<ChartTraderOrder> list = new List<ChartTraderOrder>();
 
         internal ChartTraderOrderInfo(int qnt, TradeInfo tradeInfo, ChartTraderOrderType orderType, double price)
         {
             this.qnt = qnt;
             this.price = price;
-            list.Add(new ChartTraderOrderInfo1 { tradeInfo = tradeInfo, orderType = orderType });
+            list.Add(new ChartTraderOrder { tradeInfo = tradeInfo, orderType = orderType });
         }
 
         public override string ToString()
