@@ -198,9 +198,9 @@ namespace NinjaTrader.Strategy
 				{
 					UpdateOrderQnt(chartTraderOrderList, stopOrder, info, ChartTraderOrderType.Stoploss);
 				}
-				foreach (IOrder stopOrder in info.TargetOrders.Values)
+				foreach (IOrder targetOrder in info.TargetOrders.Values)
 				{
-					UpdateOrderQnt(chartTraderOrderList, stopOrder, info, ChartTraderOrderType.Target);
+					UpdateOrderQnt(chartTraderOrderList, targetOrder, info, ChartTraderOrderType.Target);
 				}
             }
 			dbg = 89.2;
