@@ -166,8 +166,6 @@ namespace NinjaTrader.Strategy
 		{
 			int x = drawOrders_LineLength;
 			
-			Color drawRTOrders_LineColor = this.drawRTOrders_LineColor;
-				
 			NinjaTrader.Indicator.PlotObjects.Line line = canvas.po.DrawLine("TAG:" + tag, x, value, -1, value, Color.FromArgb(128, drawRTOrders_LineColor));
 			line.width = 1;
 			line.dashStyle = System.Drawing.Drawing2D.DashStyle.Solid;
@@ -207,8 +205,7 @@ namespace NinjaTrader.Strategy
 
             foreach (var key in chartTraderOrderList.Keys)
             {
-				var qnt = chartTraderOrderList[key].qnt;
-                DrawRTOrder(RoundPrice(chartTraderOrderList[key].price), qnt, chartTraderOrderList[key]);
+                DrawRTOrder(RoundPrice(chartTraderOrderList[key].price), chartTraderOrderList[key].qnt, chartTraderOrderList[key]);
             }
 			
 			// Keys that are missing from the new map, or that net to zero, had a line drawn last
@@ -245,8 +242,7 @@ namespace NinjaTrader.Strategy
 		{
 			foreach (var key in RTOrderList.Keys)
             {
-				var qnt = RTOrderList[key].qnt;
-                DrawRTOrder(RoundPrice(RTOrderList[key].price), qnt, RTOrderList[key]);
+                DrawRTOrder(RoundPrice(RTOrderList[key].price), RTOrderList[key].qnt, RTOrderList[key]);
             }
 			
 		}
