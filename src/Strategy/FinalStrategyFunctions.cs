@@ -689,8 +689,8 @@ namespace NinjaTrader.Strategy
             // Reads Time[1], so this needs at least two bars.
             Bars.Session.GetNextBeginEnd(Time[1], out prevSessionBegin2, out prevSessionEnd2);
 
-            double or = openRange.Low;
-            double h = openRange.High;
+            double low = openRange.Low;
+            double high = openRange.High;
 			DateTime orTimeBegin;
             DateTime orTimeEnd;
             orTimeBegin = prevSessionBegin.Date.Add(openRange.TimeBegin);
@@ -727,15 +727,15 @@ namespace NinjaTrader.Strategy
                 // lastSessionORBegin is only set once the range has been scanned. On those repeat
                 // passes High is already Double.MinValue, so this guard keeps the previous
                 // session's values.
-                if (h != Double.MinValue)
+                if (high != Double.MinValue)
                 {				
-					openRange.PrevHigh = h;
-					openRange.PrevLow = or;
+					openRange.PrevHigh = high;
+					openRange.PrevLow = low;
 				}
                 // Double.MinValue marks a range that has not formed, here and in the drawing
                 // checks below. Low is seeded with Double.MaxValue, so Math.Max and Math.Min take
                 // the first in-window bar as is.
-                h = Double.MinValue;
+                high = Double.MinValue;
                 if (TimeGE(orTimeEnd.TimeOfDay))
                 {
                     if (Time[0].Date == orTimeEnd.Date)
@@ -743,20 +743,20 @@ namespace NinjaTrader.Strategy
                         // In a live pass that updates on every tick, bar 0 is still forming, so
                         // the scan starts at bar 1.
                         int i = CalculateOnBarClose || Historical ? 0 : 1;
-                        h = Double.MinValue;
-                        or = Double.MaxValue;
+                        high = Double.MinValue;
+                        low = Double.MaxValue;
 						int lowestBarX =0;
                         // Scans from the newest bar back to the oldest. Only the bar at index 0
                         // may lie after orTimeEnd. A bar past the window at any higher index
-                        // leaves h at Double.MinValue and stops the scan.
+                        // leaves high at Double.MinValue and stops the scan.
                         while (i < CurrentBar)
                         {
                             if (Time[i] > orTimeBegin)
                             {
                                 if (Time[i] <= orTimeEnd)
                                 {
-                                    h = Math.Max(h, High[i]);
-                                    or = Math.Min(or, Low[i]);
+                                    high = Math.Max(high, High[i]);
+                                    low = Math.Min(low, Low[i]);
 									// i grows toward older bars, so this ends holding the oldest
 									// bar inside the window, where the rectangle and lines begin.
 									lowestBarX = i;
@@ -764,7 +764,7 @@ namespace NinjaTrader.Strategy
                                 else
                                     if (i > 0)
                                     {
-                                        h = Double.MinValue;	// NOT YET FORMED
+                                        high = Double.MinValue;	// NOT YET FORMED
                                         break;
                                     }
                             }
@@ -773,9 +773,9 @@ namespace NinjaTrader.Strategy
 
                         openRange.lastSessionORBegin = orTimeBegin;
                         // DRAW BARCOLOR SECTION	
-                        if (h != Double.MinValue && openRange.ShowGraphics && !openRange.AreaColor.IsEmpty)
+                        if (high != Double.MinValue && openRange.ShowGraphics && !openRange.AreaColor.IsEmpty)
                         {
-                            canvas.po.DrawRectangle(openRange.Id + ".final." + openRange.lastSessionORBegin.ToString(), 0, h, lowestBarX, or, Color.Empty, openRange.AreaColor, 2);
+                            canvas.po.DrawRectangle(openRange.Id + ".final." + openRange.lastSessionORBegin.ToString(), 0, high, lowestBarX, low, Color.Empty, openRange.AreaColor, 2);
                         }
                         // END DRAW BARCOLOR SECTION	
 
@@ -786,18 +786,18 @@ namespace NinjaTrader.Strategy
             }
 
             // RESET THE CANVAS LINES
-            if (h != Double.MinValue  && openRange.ShowGraphics)
+            if (high != Double.MinValue  && openRange.ShowGraphics)
             {
 				// SessionStartBar is an absolute bar index, so CurrentBar minus it gives the
 				// bars-ago of the window's first bar. With SessionStartBar 488 at CurrentBar 498,
 				// the lines start 10 bars back and reach the current bar. The tag includes
 				// lastSessionORBegin, so each session keeps its own pair of lines.
-				canvas.po.DrawLine(openRange.Id + "final.high" + openRange.lastSessionORBegin.ToString(), (CurrentBar - openRange.SessionStartBar),  h, 0, h,  openRange.HighLine);
-				canvas.po.DrawLine(openRange.Id + "final.low" + openRange.lastSessionORBegin.ToString(), (CurrentBar - openRange.SessionStartBar), or, 0, or,  openRange.LowLine);
+				canvas.po.DrawLine(openRange.Id + "final.high" + openRange.lastSessionORBegin.ToString(), (CurrentBar - openRange.SessionStartBar),  high, 0, high,  openRange.HighLine);
+				canvas.po.DrawLine(openRange.Id + "final.low" + openRange.lastSessionORBegin.ToString(), (CurrentBar - openRange.SessionStartBar), low, 0, low,  openRange.LowLine);
             }
 
-            openRange.Low = or;
-            openRange.High = h;
+            openRange.Low = low;
+            openRange.High = high;
 
         }
 
