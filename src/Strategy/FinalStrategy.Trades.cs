@@ -256,7 +256,7 @@ namespace NinjaTrader.Strategy
 			return false;
 		}
 		
-		internal IList<TradeInfo> CurrentLiveOrders(string entryName, MarketPosition positon)
+		internal IList<TradeInfo> CurrentLiveOrders(string entryName, MarketPosition position)
 		{
 			var retval = new List<TradeInfo>();
 			foreach (TradeInfo tradeInfo in orderList.Values)
@@ -264,7 +264,7 @@ namespace NinjaTrader.Strategy
 				if(MatchEntry(entryName, tradeInfo))
 				{
 					// Flat acts as a wildcard and returns every matching trade.
-					if(tradeInfo.TotalMarketPosition == positon || positon == MarketPosition.Flat)
+					if(tradeInfo.TotalMarketPosition == position || position == MarketPosition.Flat)
 						retval.Add(tradeInfo);
 				}
 			}
@@ -274,20 +274,20 @@ namespace NinjaTrader.Strategy
 		internal double GetEntryAvgFillPrice(string entryName)
 		{
 			double avgFillPriceSum = 0;
-			int totalFiller = 0;
+			int totalFilled = 0;
 			foreach (TradeInfo tradeInfo in orderList.Values)
 			{
 				if(MatchEntry(entryName, tradeInfo) && tradeInfo.Order != null)
 				{
 					avgFillPriceSum+=tradeInfo.Order.AvgFillPrice * tradeInfo.Order.Filled;
-					totalFiller+=tradeInfo.Order.Filled;
+					totalFilled+=tradeInfo.Order.Filled;
 				}
 			}
 			// Returns NaN when nothing has filled, which avoids dividing by zero. Fills are
 			// weighted by quantity: 2 @ 100 and 1 @ 103 average 101.
-			if(totalFiller == 0)
+			if(totalFilled == 0)
 				return Double.NaN;
-			return avgFillPriceSum / (double)totalFiller;
+			return avgFillPriceSum / (double)totalFilled;
 		}
 		
 		internal bool SetStop(string entryName, double stopPrice, string reason)
