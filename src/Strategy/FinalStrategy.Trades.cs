@@ -287,7 +287,7 @@ namespace NinjaTrader.Strategy
 			// weighted by quantity: 2 @ 100 and 1 @ 103 average 101.
 			if(totalFilled == 0)
 				return Double.NaN;
-			return avgFillPriceSum / (double)totalFilled;
+			return avgFillPriceSum / totalFilled;
 		}
 		
 		internal bool SetStop(string entryName, double stopPrice, string reason)
