@@ -83,8 +83,7 @@ namespace NinjaTrader.Strategy
 				{
 					if(MatchEntry(entryName, tradeInfo))
 					{
-						var name = tradeInfo.Name;
-						_SetProfitTarget(name, CalculationMode.Price, targetPrice, reason);
+						_SetProfitTarget(tradeInfo.Name, CalculationMode.Price, targetPrice, reason);
 						tradeInfo.TargetPrice = targetPrice;
 						ret = true;
 					}
@@ -350,8 +349,7 @@ namespace NinjaTrader.Strategy
 				{
 					if(MatchEntry(entryName, tradeInfo))
 					{
-						var name=tradeInfo.Name;
-						_SetProfitTarget(name, CalculationMode.Ticks, target, "Change");
+						_SetProfitTarget(tradeInfo.Name, CalculationMode.Ticks, target, "Change");
 						ret = true;
 					}
 				}
@@ -369,8 +367,7 @@ namespace NinjaTrader.Strategy
 				{
 					if(MatchEntry(entryName, tradeInfo))
 					{
-						var name=tradeInfo.Name;
-						_SetProfitTarget(name, CalculationMode.Price, targetPrice, "Change");
+						_SetProfitTarget(tradeInfo.Name, CalculationMode.Price, targetPrice, "Change");
 						ret = true;
 					}
 				}
@@ -624,8 +621,6 @@ namespace NinjaTrader.Strategy
 					break;							
 				}
 					
-				string orderTypeString=orderTypeName;
-				
 				// Before a resting short entry, pending long entries are cancelled unless
 				// two-sided trading is allowed. Market entries skip this step.
 				if(liveUntilCancelled && !this.AllowTwoSideTrade && EntryOrderType != EEntryOrderType.Market)
@@ -653,7 +648,7 @@ namespace NinjaTrader.Strategy
 				// The TradeInfo is stored under its name before submission and stays in orderList
 				// even if submission returns null.
 				orderList[orderName]=ti;
-				log("Short signal, enter {0} {1} {7} target {2} qnt {3} orderType {4} maxTarget {5} usedStop {6}", orderName, index, !double.IsNaN(initialTarget) ? initialTarget : target, qnt, orderType, maxTarget, !double.IsNaN(initialStopLoss) ? initialStopLoss : usedStopLoss, orderTypeString);
+				log("Short signal, enter {0} {1} {7} target {2} qnt {3} orderType {4} maxTarget {5} usedStop {6}", orderName, index, !double.IsNaN(initialTarget) ? initialTarget : target, qnt, orderType, maxTarget, !double.IsNaN(initialStopLoss) ? initialStopLoss : usedStopLoss, orderTypeName);
 				if(EntryOrderType == EEntryOrderType.Limit)
 				{
 					order=self_EnterShortLimit(shortExecutionBIP, liveUntilCancelled, qnt, shortLimitPrice, orderName);
