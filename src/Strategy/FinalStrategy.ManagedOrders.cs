@@ -747,7 +747,7 @@ namespace NinjaTrader.Strategy
                         {
                             if (orderToCancel.FromEntrySignal == order2.Name)
                                 if (orderToCancel.OrderState != OrderState.PartFilled)
-                                    cancelThisOrders.Add((FinalOrder)orderToCancel);
+                                    cancelThisOrders.Add(orderToCancel);
                         }
 
                         foreach (IOrder orderToCancel in cancelThisOrders)
@@ -782,7 +782,7 @@ namespace NinjaTrader.Strategy
                         && order.SubmittedOnBarNo != CurrentBar
                         && order.Filled == 0 && (s == OrderState.Working || s == OrderState.Accepted))
                     {
-                        cancelThisOrders.Add((FinalOrder)order);
+                        cancelThisOrders.Add(order);
                     }
                     else if (
                         (order.OrderState == OrderState.Filled && order.Filled - order.covered == 0)
@@ -790,7 +790,7 @@ namespace NinjaTrader.Strategy
                         (order.OrderState == OrderState.Cancelled) // очищаем память чтобы использовать позднее
                         )
                     {
-                        cancelThisOrders.Add((FinalOrder)order);
+                        cancelThisOrders.Add(order);
                     }
                 }
 
@@ -965,7 +965,7 @@ namespace NinjaTrader.Strategy
             {
                 if (orderToCancel.ntOrder == order)
                 {
-                    foundorder = (FinalOrder)orderToCancel;
+                    foundorder = orderToCancel;
                     break;
                 }
             }
