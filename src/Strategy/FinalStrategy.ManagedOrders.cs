@@ -961,11 +961,11 @@ namespace NinjaTrader.Strategy
         private void ManagedOnOrderUpdate(IOrder order)
         {
             FinalOrder foundorder = null;
-            foreach (FinalOrder orderToCancel in managedOrderList.Values)
+            foreach (FinalOrder managedOrder in managedOrderList.Values)
             {
-                if (orderToCancel.ntOrder == order)
+                if (managedOrder.ntOrder == order)
                 {
-                    foundorder = orderToCancel;
+                    foundorder = managedOrder;
                     break;
                 }
             }
