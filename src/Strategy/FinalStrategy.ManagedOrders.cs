@@ -179,9 +179,8 @@ namespace NinjaTrader.Strategy
             if (sign !=0)
             if (enableAlerts && alert_alertBar != CurrentBar && !Historical)
             {
-                string str1 = GetType().Name;
                 // The alert id is the runtime type name. The alert re-arms after 10 seconds.
-                base.Alert(str1, Priority.High, msg, alertFileName,10, Color.White, Color.Black);
+                base.Alert(GetType().Name, Priority.High, msg, alertFileName,10, Color.White, Color.Black);
                 alert_alertBar = CurrentBar;
             }
         }
