@@ -287,29 +287,28 @@ namespace NinjaTrader.Strategy
         }
 
 
-        public IOrder self_EnterLongLimit(int barsInProgressIndex, bool liveUntilCancelled, int quantity, double stopPrice, string signalName)
+        public IOrder self_EnterLongLimit(int barsInProgressIndex, bool liveUntilCancelled, int quantity, double limitPrice, string signalName)
         {
             if (managedOrders)
             {
-                // The argument named stopPrice goes into the limit-price slot here, so a Limit
-                // order results.
-                return ManagedOrders(1, false, barsInProgressIndex, liveUntilCancelled, quantity, stopPrice, double.NaN, signalName, null);
+                // Only the limit price is given, so a Limit order results.
+                return ManagedOrders(1, false, barsInProgressIndex, liveUntilCancelled, quantity, limitPrice, double.NaN, signalName, null);
             }
             else
             {
-                return base.EnterLongLimit(barsInProgressIndex, liveUntilCancelled, quantity, stopPrice, signalName);
+                return base.EnterLongLimit(barsInProgressIndex, liveUntilCancelled, quantity, limitPrice, signalName);
             }
         }
 
-        public IOrder self_EnterShortLimit(int barsInProgressIndex, bool liveUntilCancelled, int quantity, double stopPrice, string signalName)
+        public IOrder self_EnterShortLimit(int barsInProgressIndex, bool liveUntilCancelled, int quantity, double limitPrice, string signalName)
         {
             if (managedOrders)
             {
-                return ManagedOrders(-1, false, barsInProgressIndex, liveUntilCancelled, quantity, stopPrice, double.NaN, signalName, null);
+                return ManagedOrders(-1, false, barsInProgressIndex, liveUntilCancelled, quantity, limitPrice, double.NaN, signalName, null);
             }
             else
             {
-                return base.EnterShortLimit(barsInProgressIndex, liveUntilCancelled, quantity, stopPrice, signalName);
+                return base.EnterShortLimit(barsInProgressIndex, liveUntilCancelled, quantity, limitPrice, signalName);
             }
 
         }
