@@ -350,12 +350,12 @@ namespace NinjaTrader.Strategy
             }
             
             
-            string t;
+            string orderName;
 			if(!(name.StartsWith("Target") || name.StartsWith("Stop") || name.StartsWith("Close") || name.StartsWith("EOD")))
 			{
                 // Only the name (argument 1) goes into the label; the market position argument is
                 // not shown.
-                t = string.Format("{1}", execution.MarketPosition.ToString(),name);
+                orderName = string.Format("{1}", execution.MarketPosition.ToString(),name);
             }
             else
             {
@@ -367,14 +367,14 @@ namespace NinjaTrader.Strategy
                 {
                     alertName = "Stop Hit";
                 }
-                t = string.Format("{0}",name);
+                orderName = string.Format("{0}",name);
             }
             
 			
 			// The signal name heads the label only once per group; each fill then adds a "quantity
 			// @ price" line.
 			if(fillsText.Count==0 && addSignalName)
-				fillsText.Add(t);
+				fillsText.Add(orderName);
 
 			int quantity = execution.Quantity;
 			double price = execution.Price;
