@@ -159,7 +159,7 @@ namespace NinjaTrader.Strategy
                     }
                     signal = po.DrawEntry(e.tag,
                         enableDrawExecutionsText ? e.text : "",
-                        po.CurrentBar - e.barNo + 0,
+                        po.CurrentBar - e.barNo + executionDrawOffset,
                         e.price, e.isLong,
                         top, bottom);
                     
