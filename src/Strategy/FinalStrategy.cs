@@ -540,7 +540,7 @@ namespace NinjaTrader.Strategy
 
             // The submit-error flag is read and cleared in one step. A set flag lets the next
             // signal trade again on the same bar (see the same-bar check below).
-            bool symErr = OrderSubmitError;
+            bool submitError = OrderSubmitError;
             OrderSubmitError = false;
 
             tickCounter++;
@@ -599,7 +599,7 @@ namespace NinjaTrader.Strategy
                 {
                     // At most one entry per bar, unless multiple signals per bar are allowed or
                     // the previous submission failed.
-                    if (AllowMultipleSignalsSameBar || (lastTradeBar != CurrentBar) || symErr)
+                    if (AllowMultipleSignalsSameBar || (lastTradeBar != CurrentBar) || submitError)
                     {
 
                         if (useStopandTarget == true)
