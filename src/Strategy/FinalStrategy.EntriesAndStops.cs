@@ -371,8 +371,7 @@ public abstract partial class FinalStrategy : Strategy
 		
 		if(entryName.StartsWith("!"))
 		{
-			string namePart = entryName.Substring(1);
-			return !MatchEntry(namePart, tradeInfo);
+			return !MatchEntry(entryName.Substring(1), tradeInfo);
 		}
 		
 		if(entryName.EndsWith("*") && entryName.StartsWith("*") && name.Contains(entryName.Substring(1, entryName.Length-2)))
