@@ -179,9 +179,8 @@ namespace NinjaTrader.Strategy
             if (sign !=0)
             if (enableAlerts && alert_alertBar != CurrentBar && !Historical)
             {
-                string str1 = GetType().Name;
                 // The alert id is the runtime type name. The alert re-arms after 10 seconds.
-                base.Alert(str1, Priority.High, msg, alertFileName,10, Color.White, Color.Black);
+                base.Alert(GetType().Name, Priority.High, msg, alertFileName,10, Color.White, Color.Black);
                 alert_alertBar = CurrentBar;
             }
         }
@@ -288,29 +287,28 @@ namespace NinjaTrader.Strategy
         }
 
 
-        public IOrder self_EnterLongLimit(int barsInProgressIndex, bool liveUntilCancelled, int quantity, double stopPrice, string signalName)
+        public IOrder self_EnterLongLimit(int barsInProgressIndex, bool liveUntilCancelled, int quantity, double limitPrice, string signalName)
         {
             if (managedOrders)
             {
-                // The argument named stopPrice goes into the limit-price slot here, so a Limit
-                // order results.
-                return ManagedOrders(1, false, barsInProgressIndex, liveUntilCancelled, quantity, stopPrice, double.NaN, signalName, null);
+                // Only the limit price is given, so a Limit order results.
+                return ManagedOrders(1, false, barsInProgressIndex, liveUntilCancelled, quantity, limitPrice, double.NaN, signalName, null);
             }
             else
             {
-                return base.EnterLongLimit(barsInProgressIndex, liveUntilCancelled, quantity, stopPrice, signalName);
+                return base.EnterLongLimit(barsInProgressIndex, liveUntilCancelled, quantity, limitPrice, signalName);
             }
         }
 
-        public IOrder self_EnterShortLimit(int barsInProgressIndex, bool liveUntilCancelled, int quantity, double stopPrice, string signalName)
+        public IOrder self_EnterShortLimit(int barsInProgressIndex, bool liveUntilCancelled, int quantity, double limitPrice, string signalName)
         {
             if (managedOrders)
             {
-                return ManagedOrders(-1, false, barsInProgressIndex, liveUntilCancelled, quantity, stopPrice, double.NaN, signalName, null);
+                return ManagedOrders(-1, false, barsInProgressIndex, liveUntilCancelled, quantity, limitPrice, double.NaN, signalName, null);
             }
             else
             {
-                return base.EnterShortLimit(barsInProgressIndex, liveUntilCancelled, quantity, stopPrice, signalName);
+                return base.EnterShortLimit(barsInProgressIndex, liveUntilCancelled, quantity, limitPrice, signalName);
             }
 
         }
@@ -712,7 +710,7 @@ namespace NinjaTrader.Strategy
                 // The bar number is stamped on both new and modified orders. ManagedOnBarUpdate
                 // compares it with the current bar to find orders left over from an earlier bar,
                 // so each modification restarts that count.
-                order.SubmitedOnBarNo = CurrentBarArray[checkBIP];
+                order.SubmittedOnBarNo = CurrentBarArray[checkBIP];
             }
 
 
@@ -747,7 +745,7 @@ namespace NinjaTrader.Strategy
                         {
                             if (orderToCancel.FromEntrySignal == order2.Name)
                                 if (orderToCancel.OrderState != OrderState.PartFilled)
-                                    cancelThisOrders.Add((FinalOrder)orderToCancel);
+                                    cancelThisOrders.Add(orderToCancel);
                         }
 
                         foreach (IOrder orderToCancel in cancelThisOrders)
@@ -779,10 +777,10 @@ namespace NinjaTrader.Strategy
 
                     // заявки не являющиеся стоп-заявками
                     if (!order.LiveUntilCancelled && order.barsInProgressIndex == BarsInProgress
-                        && order.SubmitedOnBarNo != CurrentBar
+                        && order.SubmittedOnBarNo != CurrentBar
                         && order.Filled == 0 && (s == OrderState.Working || s == OrderState.Accepted))
                     {
-                        cancelThisOrders.Add((FinalOrder)order);
+                        cancelThisOrders.Add(order);
                     }
                     else if (
                         (order.OrderState == OrderState.Filled && order.Filled - order.covered == 0)
@@ -790,7 +788,7 @@ namespace NinjaTrader.Strategy
                         (order.OrderState == OrderState.Cancelled) // очищаем память чтобы использовать позднее
                         )
                     {
-                        cancelThisOrders.Add((FinalOrder)order);
+                        cancelThisOrders.Add(order);
                     }
                 }
 
@@ -961,11 +959,11 @@ namespace NinjaTrader.Strategy
         private void ManagedOnOrderUpdate(IOrder order)
         {
             FinalOrder foundorder = null;
-            foreach (FinalOrder orderToCancel in managedOrderList.Values)
+            foreach (FinalOrder managedOrder in managedOrderList.Values)
             {
-                if (orderToCancel.ntOrder == order)
+                if (managedOrder.ntOrder == order)
                 {
-                    foundorder = (FinalOrder)orderToCancel;
+                    foundorder = managedOrder;
                     break;
                 }
             }

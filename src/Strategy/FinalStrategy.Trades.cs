@@ -83,8 +83,7 @@ namespace NinjaTrader.Strategy
 				{
 					if(MatchEntry(entryName, tradeInfo))
 					{
-						var name = tradeInfo.Name;
-						_SetProfitTarget(name, CalculationMode.Price, targetPrice, reason);
+						_SetProfitTarget(tradeInfo.Name, CalculationMode.Price, targetPrice, reason);
 						tradeInfo.TargetPrice = targetPrice;
 						ret = true;
 					}
@@ -256,7 +255,7 @@ namespace NinjaTrader.Strategy
 			return false;
 		}
 		
-		internal IList<TradeInfo> CurrentLiveOrders(string entryName, MarketPosition positon)
+		internal IList<TradeInfo> CurrentLiveOrders(string entryName, MarketPosition position)
 		{
 			var retval = new List<TradeInfo>();
 			foreach (TradeInfo tradeInfo in orderList.Values)
@@ -264,7 +263,7 @@ namespace NinjaTrader.Strategy
 				if(MatchEntry(entryName, tradeInfo))
 				{
 					// Flat acts as a wildcard and returns every matching trade.
-					if(tradeInfo.TotalMarketPosition == positon || positon == MarketPosition.Flat)
+					if(tradeInfo.TotalMarketPosition == position || position == MarketPosition.Flat)
 						retval.Add(tradeInfo);
 				}
 			}
@@ -274,20 +273,20 @@ namespace NinjaTrader.Strategy
 		internal double GetEntryAvgFillPrice(string entryName)
 		{
 			double avgFillPriceSum = 0;
-			int totalFiller = 0;
+			int totalFilled = 0;
 			foreach (TradeInfo tradeInfo in orderList.Values)
 			{
 				if(MatchEntry(entryName, tradeInfo) && tradeInfo.Order != null)
 				{
 					avgFillPriceSum+=tradeInfo.Order.AvgFillPrice * tradeInfo.Order.Filled;
-					totalFiller+=tradeInfo.Order.Filled;
+					totalFilled+=tradeInfo.Order.Filled;
 				}
 			}
 			// Returns NaN when nothing has filled, which avoids dividing by zero. Fills are
 			// weighted by quantity: 2 @ 100 and 1 @ 103 average 101.
-			if(totalFiller == 0)
+			if(totalFilled == 0)
 				return Double.NaN;
-			return avgFillPriceSum / (double)totalFiller;
+			return avgFillPriceSum / totalFilled;
 		}
 		
 		internal bool SetStop(string entryName, double stopPrice, string reason)
@@ -350,8 +349,7 @@ namespace NinjaTrader.Strategy
 				{
 					if(MatchEntry(entryName, tradeInfo))
 					{
-						var name=tradeInfo.Name;
-						_SetProfitTarget(name, CalculationMode.Ticks, target, "Change");
+						_SetProfitTarget(tradeInfo.Name, CalculationMode.Ticks, target, "Change");
 						ret = true;
 					}
 				}
@@ -369,8 +367,7 @@ namespace NinjaTrader.Strategy
 				{
 					if(MatchEntry(entryName, tradeInfo))
 					{
-						var name=tradeInfo.Name;
-						_SetProfitTarget(name, CalculationMode.Price, targetPrice, "Change");
+						_SetProfitTarget(tradeInfo.Name, CalculationMode.Price, targetPrice, "Change");
 						ret = true;
 					}
 				}
@@ -522,7 +519,7 @@ namespace NinjaTrader.Strategy
 					// passed to UpdatePnL.
 					if(trade.ProfitPoints < 0)
 					{
-						dailyLossersCount++;
+						dailyLosersCount++;
 						this.tradeCount_losers++;
 					}
 					else
@@ -530,7 +527,7 @@ namespace NinjaTrader.Strategy
 						this.tradeCount_winners++;
 					}
 					this.tradeCount_totals++;
-					log("Trade exited, Trade PnL {0}, Daily Lossers {1} Daily PnL {2} ticks {6} : tradeCount_losers={3} , tradeCount_winners={4} , tradeCount_totals={5} dailyTradesSignalCount {7}", trade.ProfitPoints, dailyLossersCount, dailyPnL, tradeCount_losers, tradeCount_winners, tradeCount_totals, dailyPnLTicks, dailyTradesSignalCount);
+					log("Trade exited, Trade PnL {0}, Daily Lossers {1} Daily PnL {2} ticks {6} : tradeCount_losers={3} , tradeCount_winners={4} , tradeCount_totals={5} dailyTradesSignalCount {7}", trade.ProfitPoints, dailyLosersCount, dailyPnL, tradeCount_losers, tradeCount_winners, tradeCount_totals, dailyPnLTicks, dailyTradesSignalCount);
 					
 					UpdatePnL(trade, trade.ProfitPoints >= 0, trade.ProfitCurrency * trade.Quantity);
 				}
@@ -562,7 +559,7 @@ namespace NinjaTrader.Strategy
 		
 		protected virtual void ResetDailyValues()
 		{
-			dailyLossersCount=0;
+			dailyLosersCount=0;
 			dailyTradesSignalCount=0;
 			dailyPnLDirection=new PositionValue<double>(0);
 			dailyPnL=0;
@@ -624,8 +621,6 @@ namespace NinjaTrader.Strategy
 					break;							
 				}
 					
-				string orderTypeString=orderTypeName;
-				
 				// Before a resting short entry, pending long entries are cancelled unless
 				// two-sided trading is allowed. Market entries skip this step.
 				if(liveUntilCancelled && !this.AllowTwoSideTrade && EntryOrderType != EEntryOrderType.Market)
@@ -645,7 +640,7 @@ namespace NinjaTrader.Strategy
 				
 				TradeInfo ti;
 				ti=new TradeInfo(null, double.NaN, double.NaN, this.CurrentBar, this.shortExecutionBIP, this.EntryAdditionalInfo, index);
-				ti.expectedMarketPositon=MarketPosition.Short;
+				ti.expectedMarketPosition=MarketPosition.Short;
 				ti.EntryLimitPrice = shortLimitPrice;
 				ti.EntryStopPrice = shortStopPrice;
 				ti.Name =orderName;
@@ -653,7 +648,7 @@ namespace NinjaTrader.Strategy
 				// The TradeInfo is stored under its name before submission and stays in orderList
 				// even if submission returns null.
 				orderList[orderName]=ti;
-				log("Short signal, enter {0} {1} {7} target {2} qnt {3} orderType {4} maxTarget {5} usedStop {6}", orderName, index, !double.IsNaN(initialTarget) ? initialTarget : target, qnt, orderType, maxTarget, !double.IsNaN(initialStopLoss) ? initialStopLoss : usedStopLoss, orderTypeString);
+				log("Short signal, enter {0} {1} {7} target {2} qnt {3} orderType {4} maxTarget {5} usedStop {6}", orderName, index, !double.IsNaN(initialTarget) ? initialTarget : target, qnt, orderType, maxTarget, !double.IsNaN(initialStopLoss) ? initialStopLoss : usedStopLoss, orderTypeName);
 				if(EntryOrderType == EEntryOrderType.Limit)
 				{
 					order=self_EnterShortLimit(shortExecutionBIP, liveUntilCancelled, qnt, shortLimitPrice, orderName);
@@ -679,7 +674,7 @@ namespace NinjaTrader.Strategy
 				// unrecorded, because the check further down is skipped.
 				if(order == null && !simulateStopOrder)
 				{
-					this.OrderSubmiteError = true;
+					this.OrderSubmitError = true;
 					log("D1: Didn't add prder to order list, Order == null");
 				}
 				else
@@ -744,7 +739,7 @@ namespace NinjaTrader.Strategy
 				{
 					orderList[orderName].StopPrice=usedStopPrice;
 					orderList[orderName].TargetPrice=usedTargetPrice;
-					OnNewTradInfo(orderName, orderList[orderName]);
+					OnNewTradeInfo(orderName, orderList[orderName]);
 				}
 			}
 		}
