@@ -128,7 +128,7 @@ namespace NinjaTrader.Indicator
         /// </summary>
         public override long GetValue(VolumeFootprintModel.Cell cell, int tick)
         {
-            return ind.model.ComulativeDelta((VolumeFootprintModel.Bar)cell);
+            return ind.model.CumulativeDelta((VolumeFootprintModel.Bar)cell);
         }
         public override void Draw(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, 
             VolumeFootprintModel.Cell cell, Graphics graphics, Rectangle rect, RectangleF rectF, long value)
@@ -142,7 +142,7 @@ namespace NinjaTrader.Indicator
             }
 
             // Scaled against the model-wide cumulative delta, not a per-session figure.
-            Draw(graphics, rect, rectF, value, value, model.cumlative.delta,
+            Draw(graphics, rect, rectF, value, value, model.cumulative.delta,
                 downColorArray, upColorArray);
         }
     }
@@ -216,12 +216,12 @@ namespace NinjaTrader.Indicator
         }
         public override long GetValue(VolumeFootprintModel.Cell cell, int tick)
         {
-            return ind.model.ComulativeVolume((VolumeFootprintModel.Bar)cell);
+            return ind.model.CumulativeVolume((VolumeFootprintModel.Bar)cell);
         }
         public override void Draw(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, 
             VolumeFootprintModel.Cell cell, Graphics graphics, Rectangle rect, RectangleF rectF, long value)
         {
-            Draw(graphics, rect, rectF, value, value, model.cumlative.volume, 
+            Draw(graphics, rect, rectF, value, value, model.cumulative.volume, 
                 volumeColorArray, volumeColorArray);
         }
     }
@@ -239,12 +239,12 @@ namespace NinjaTrader.Indicator
         /// </summary>
         public override long GetValue(VolumeFootprintModel.Cell cell, int tick)
         {
-            var comulativeVolume = ind.model.ComulativeVolume((VolumeFootprintModel.Bar)cell);
-            var comulativeDelta = ind.model.ComulativeDelta((VolumeFootprintModel.Bar)cell);
+            var cumulativeVolume = ind.model.CumulativeVolume((VolumeFootprintModel.Bar)cell);
+            var cumulativeDelta = ind.model.CumulativeDelta((VolumeFootprintModel.Bar)cell);
             // With no cumulative volume, or when the delta is unavailable, the int.MinValue marker
             // is returned and the cell is drawn as not-a-number.
-            if (comulativeVolume > 0 && comulativeDelta != int.MinValue)
-                return (1000 * comulativeDelta / comulativeVolume);
+            if (cumulativeVolume > 0 && cumulativeDelta != int.MinValue)
+                return (1000 * cumulativeDelta / cumulativeVolume);
             return int.MinValue;
         }
         public override void Draw(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar,

@@ -33,10 +33,10 @@ namespace NinjaTrader.Indicator {
         internal Dictionary<DateTime, SessionBar> sessionTotals = new Dictionary<DateTime, SessionBar>();
         private SessionBar actionBarSession;
         internal MaxCollection maxSessions;
-        internal MaxCollection cumlative;
-        internal int cumlative_VolumeDeltaRation;
+        internal MaxCollection cumulative;
+        internal int cumulative_VolumeDeltaRatio;
         internal long volumeLimit = long.MaxValue;
-        private DeltaCalculationType daltaCalculationType;
+        private DeltaCalculationType deltaCalculationType;
         private DateTime hist_lastTime = DateTime.MinValue;
         private int hist_lastIdx = 1;
         private readonly TimeSpan sessionBegin;
@@ -47,23 +47,23 @@ namespace NinjaTrader.Indicator {
         internal long maxVolumeCell;
         private long minTradeSize;
         private DateTime _sessionId;
-        internal int ambigiousCount = 0;
+        internal int ambiguousCount = 0;
         private bool historical;
         internal bool needSync = true;
 
         internal VolumeFootprintModel(Indicator ind, double tickSize, int pricesPerRow, Bars basedBars, TimeSpan sessionBegin,
-            TimeSpan sessionEnd, DeltaCalculationType daltaCalculationType, ActionBarType actionBarType, int maxContinuationBarSize,
+            TimeSpan sessionEnd, DeltaCalculationType deltaCalculationType, ActionBarType actionBarType, int maxContinuationBarSize,
             int minTradeSize)
         {
             this.tickSize = tickSize;
             this.basedBars = basedBars;
             this.ind = ind;
             maxSessions = new MaxCollection();
-            cumlative = new MaxCollection();
+            cumulative = new MaxCollection();
             this.pricesPerRow = pricesPerRow;
             this.sessionBegin = sessionBegin;
             this.sessionEnd = sessionEnd;
-            this.daltaCalculationType = daltaCalculationType;
+            this.deltaCalculationType = deltaCalculationType;
             actionBar = new ActionBar(actionBarType, maxContinuationBarSize, tickSize * pricesPerRow);
             this.minTradeSize = minTradeSize;
             // volumeBar stays 0 unless the base series is volume-based. Only then does UpdateHist
@@ -262,19 +262,19 @@ namespace NinjaTrader.Indicator {
                         b = basedBars.Get(idx);
                         
                         // A tick stamped exactly at a bar's time, at a price equal to the next
-                        // bar's open, could belong to either bar. An ambigiousCount of -1 makes it
+                        // bar's open, could belong to either bar. An ambiguousCount of -1 makes it
                         // skip once to the next bar, and MaxValue then stops further skips.
                         if (needSync && histDbg && time == b.Time && idx + 1 < basedBars.Count) {
                             var next = basedBars.Get(idx + 1);
                             if (next.Open == price) {
-                                ind.log("{0} Location is ambigiuos can be this or next bar ambigiousCount: {1}", time, ambigiousCount);
-                                if (ambigiousCount == -1) {
-                                    ambigiousCount = int.MaxValue;
+                                ind.log("{0} Location is ambigiuos can be this or next bar ambigiousCount: {1}", time, ambiguousCount);
+                                if (ambiguousCount == -1) {
+                                    ambiguousCount = int.MaxValue;
                                     ind.log("SKIP to next bar, maybe to find better place");
                                     idx++;
                                     continue;
                                 }
-                                ambigiousCount++;
+                                ambiguousCount++;
                             }
                         }
                         bar = GetBarByIdx(idx, time);
@@ -360,7 +360,7 @@ namespace NinjaTrader.Indicator {
             lastBid = bidPrice;
             // Quote-based classification only applies to live data. Historical ticks always use
             // the tick rule below.
-            if (daltaCalculationType == DeltaCalculationType.BidAsk && !historical) {
+            if (deltaCalculationType == DeltaCalculationType.BidAsk && !historical) {
                 ret = TradeClass.None;
                 // A trade at or below the bid is Bid, and at or above the ask is Ask. Inside the
                 // spread, or with a missing or crossed quote, it falls back to price direction,
@@ -418,8 +418,8 @@ namespace NinjaTrader.Indicator {
             }
             deltaDirty = deltaDirty || bar.deltaDirty;
 
-            cumlative.delta = Math.Max(cumlative.delta, Math.Abs(ComulativeDelta(bar)));
-            cumlative.volume = Math.Max(cumlative.volume, ComulativeVolume(bar));
+            cumulative.delta = Math.Max(cumulative.delta, Math.Abs(CumulativeDelta(bar)));
+            cumulative.volume = Math.Max(cumulative.volume, CumulativeVolume(bar));
 
             actionBar.ActionBarUpdate(time, volume, isBid, bar, prc, volumeLimit);
 
@@ -461,12 +461,12 @@ namespace NinjaTrader.Indicator {
                 // The limit is lowered only when buckets 9 and 10 together hold under 1% of all
                 // cells. Otherwise it stays at maxVolumeCell.
                 if ((cellDistribution[10] + cellDistribution[9]) * 100 < cellCount) {
-                    long extreameCount = 0;
+                    long extremeCount = 0;
                     int xx = 10;
                     // Walks down from the top bucket and stops at the first bucket that, or whose
                     // lower neighbour, holds at least 1% of the cells.
                     for (; xx > 1; xx--) {
-                        if (cellDistribution[xx] * 100 >= cellCount || cellDistribution[xx -1] * 100 >= cellCount || extreameCount * 100 >= cellCount * 3) {
+                        if (cellDistribution[xx] * 100 >= cellCount || cellDistribution[xx -1] * 100 >= cellCount || extremeCount * 100 >= cellCount * 3) {
                             break;
                         }
                     }
@@ -533,11 +533,11 @@ namespace NinjaTrader.Indicator {
             }
         }
 
-        internal long ComulativeDelta(Bar bar)
+        internal long CumulativeDelta(Bar bar)
         {
             return bar.cumulativeDelta;
         }
-        internal long ComulativeVolume(Bar bar)
+        internal long CumulativeVolume(Bar bar)
         {
             return bar.cumulativeVolume;
         }
@@ -637,7 +637,7 @@ namespace NinjaTrader.Indicator {
                 
             }
 
-            internal int IsExtreamCell(Cell cell) {
+            internal int IsExtremeCell(Cell cell) {
                 if (volumeStdDirty) {
                     stdVolume = 0;
                     double mean = 0;

@@ -111,7 +111,7 @@ namespace NinjaTrader.Indicator
 	}
 	
 	/// <summary>
-	/// Fills only the cells that IsExtreamCell marks 1 or -1, using alpha 96, lightness 180
+	/// Fills only the cells that IsExtremeCell marks 1 or -1, using alpha 96, lightness 180
 	/// versions of the up and down colors. The frame is always black.
 	/// </summary>
 	class HighLowVolumeCellRender : BaseCellRender
@@ -144,12 +144,12 @@ namespace NinjaTrader.Indicator
         {
             Pen         pen                     = penNormal;
             Brush       textBrush               = this.textBrush;
-            int extream                         = bar.IsExtreamCell(cell);
-            if (extream==1)
+            int extreme                         = bar.IsExtremeCell(cell);
+            if (extreme==1)
             {
                 graphics.FillRectangle(brushHighValue, rect);
             }
-            else if (extream==-1)
+            else if (extreme==-1)
             {
                 graphics.FillRectangle(brushLowValue, rect);
             }
