@@ -16,7 +16,7 @@ namespace NinjaTrader.Indicator {
         internal int lastBid;
         internal int lastAsk;
         private int lastPrice;
-        private TradeClass lastIsBid;
+        private TradeClass lastTradeClass;
         private bool tickDir;
         private bool downTick;
         private Bar currentBar;
@@ -226,7 +226,7 @@ namespace NinjaTrader.Indicator {
             // Both update paths lock the model, because they share lastPrice, the current bar and
             // session, and the historical flag.
             lock (this) {
-                // Marks the ticks as historical, so GetIsBid uses the tick rule and NaN quotes are
+                // Marks the ticks as historical, so GetTradeClass uses the tick rule and NaN quotes are
                 // accepted in UpdateTick.
                 historical = true;
                 int idx = 0;
@@ -350,7 +350,7 @@ namespace NinjaTrader.Indicator {
             }
         }
 
-        private TradeClass GetIsBid(int price, int bidPrice, int askPrice) {
+        private TradeClass GetTradeClass(int price, int bidPrice, int askPrice) {
             TradeClass ret = TradeClass.None;
             if (price > lastPrice)
                 downTick = false;
@@ -374,7 +374,7 @@ namespace NinjaTrader.Indicator {
                 }
                 else {
                     if (price == lastPrice)
-                        ret = lastIsBid;
+                        ret = lastTradeClass;
                     else if (price > lastPrice)
                         ret = TradeClass.Ask;
                     else
@@ -386,12 +386,12 @@ namespace NinjaTrader.Indicator {
             }
 
             lastPrice = price;
-            lastIsBid = ret;
+            lastTradeClass = ret;
             return ret;
         }
 
         private void UpdateTick(Bar bar, DateTime time, double price, long volume, double bid, double ask, int barIdx) {
-            // Live ticks without both quotes are dropped before GetIsBid, so they do not move
+            // Live ticks without both quotes are dropped before GetTradeClass, so they do not move
             // lastPrice or the tick direction.
             if (!historical && (double.IsNaN(bid) || double.IsNaN(ask))) {
                 return;
@@ -401,9 +401,9 @@ namespace NinjaTrader.Indicator {
             Cell cell = bar[prc];
             // The side is worked out before the minTradeSize check, so lastPrice and downTick
             // follow every trade, including ones too small to be counted.
-            TradeClass isBid = GetIsBid(Tick(price), Tick(bid), Tick(ask));
+            TradeClass tradeClass = GetTradeClass(Tick(price), Tick(bid), Tick(ask));
             if (volume < minTradeSize) return;
-            bar.Update(volume, isBid, cell, volumeLimit);
+            bar.Update(volume, tradeClass, cell, volumeLimit);
             maxVolumeCell = Math.Max(maxVolumeCell, cell.volume);
 
             dbgDelta = bar.Delta;
@@ -421,11 +421,11 @@ namespace NinjaTrader.Indicator {
             cumulative.delta = Math.Max(cumulative.delta, Math.Abs(CumulativeDelta(bar)));
             cumulative.volume = Math.Max(cumulative.volume, CumulativeVolume(bar));
 
-            actionBar.ActionBarUpdate(time, volume, isBid, bar, prc, volumeLimit);
+            actionBar.ActionBarUpdate(time, volume, tradeClass, bar, prc, volumeLimit);
 
             var inSession = InSession(time);
             var session = MapTimeToSessionBar(time);
-            session.SessionBarUpdate(inSession, prc, volume, isBid, bar, cell, volumeLimit);
+            session.SessionBarUpdate(inSession, prc, volume, tradeClass, bar, cell, volumeLimit);
             actionBarSession = session;
         }
 
@@ -552,13 +552,13 @@ namespace NinjaTrader.Indicator {
                 }
             }
 
-            internal void Update(long volume, TradeClass isBid)
+            internal void Update(long volume, TradeClass tradeClass)
             {
                 // TradeClass.None adds to volume only, so volume can exceed bid + ask.
-                if (isBid == TradeClass.Bid) {
+                if (tradeClass == TradeClass.Bid) {
                     bid += volume;
                 }
-                else if (isBid == TradeClass.Ask) {
+                else if (tradeClass == TradeClass.Ask) {
                     ask +=volume;
                 }
                 this.volume += volume;
@@ -616,14 +616,14 @@ namespace NinjaTrader.Indicator {
                 cumulativeDelta = 0;
             }
 
-            internal void Update(long volume, TradeClass isBid, Cell cell, long volumeLimit) {
+            internal void Update(long volume, TradeClass tradeClass, Cell cell, long volumeLimit) {
                 volumeStdDirty = true;
                 // The cell delta is read before the update, so cumulativeDelta below grows by
                 // exactly the change this trade makes.
                 long delta = cell.Delta;
 
-                cell.Update(volume, isBid);
-                Update(volume, isBid);
+                cell.Update(volume, tradeClass);
+                Update(volume, tradeClass);
                 // max only ever grows in max.Update. If the cell holding the largest |delta| just
                 // shrank, the bar is flagged so CalcDelta can recompute the maximum from scratch.
                 if (Math.Abs(cell.Delta) < Math.Abs(delta) && max.delta == Math.Abs(delta)) {
@@ -783,18 +783,18 @@ namespace NinjaTrader.Indicator {
                 this.barsTotalsMax = new MaxCollection();
             }
 
-            internal void SessionBarUpdate(bool inSession, int tick, long volume, TradeClass isBid, Bar bar, Cell cell, long volumeLimit) {
+            internal void SessionBarUpdate(bool inSession, int tick, long volume, TradeClass tradeClass, Bar bar, Cell cell, long volumeLimit) {
                 Cell sCell = this[tick];
                 // Out-of-session trades are left out of the session's own rows but still feed the
                 // limited rows and maxima.
                 if (inSession) {
-                    Update(volume, isBid, sCell, volumeLimit);
+                    Update(volume, tradeClass, sCell, volumeLimit);
                 }
                 if (cell.volume < volumeLimit) {
                     
                     Cell lCell = this.GetLimitCell(tick);
                     if (lCell != null) {
-                        lCell.Update(volume, isBid);
+                        lCell.Update(volume, tradeClass);
                         max.Update(lCell);
                     }
                 }
@@ -848,7 +848,7 @@ namespace NinjaTrader.Indicator {
                 this.tickSize = tickSize;
             }
 
-            internal void ActionBarUpdate(DateTime time, long volume, TradeClass isBid, Bar lastBar, int tick, long volumeLimit) {
+            internal void ActionBarUpdate(DateTime time, long volume, TradeClass tradeClass, Bar lastBar, int tick, long volumeLimit) {
                 // Ticks older than the last one applied are ignored.
                 if (time < lastUpdate) {
                     return;
@@ -862,7 +862,7 @@ namespace NinjaTrader.Indicator {
                     }
                 }
                 Cell cell = this[tick];
-                Update(volume, isBid, cell, volumeLimit);
+                Update(volume, tradeClass, cell, volumeLimit);
                 lastLow = lastBar.topCell;
                 lastHigh = lastBar.topCell + lastBar.cells.Count - 1;
 
