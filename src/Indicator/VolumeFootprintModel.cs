@@ -186,7 +186,7 @@ namespace NinjaTrader.Indicator {
         }
 
         internal void CleanHistory() {
-            long tmp = 0;
+            long maxVolume = 0;
             // Runs in index order, so each bar's prevBar totals are already recomputed before it
             // is used. The chain restarts at a session boundary.
             for (var bi = 0; bi < basedBars.Count; bi++) {
@@ -202,7 +202,7 @@ namespace NinjaTrader.Indicator {
                         }
                     }
                     foreach (Cell cell in bar.cells) {
-                        tmp = Math.Max(cell.volume, tmp);
+                        maxVolume = Math.Max(cell.volume, maxVolume);
                     }
 
                     if (bar.prevBar != null) {
@@ -219,7 +219,7 @@ namespace NinjaTrader.Indicator {
             }
             Indicator.msglog("vf", "Set distributionDirty (1)");
             distributionDirty = true;
-            maxVolumeCell = tmp;
+            maxVolumeCell = maxVolume;
         }
         internal void UpdateHist(DateTime time, double price, long volume, double bid, double ask)
         {
@@ -462,21 +462,21 @@ namespace NinjaTrader.Indicator {
                 // cells. Otherwise it stays at maxVolumeCell.
                 if ((cellDistribution[10] + cellDistribution[9]) * 100 < cellCount) {
                     long extremeCount = 0;
-                    int xx = 10;
+                    int bucket = 10;
                     // Walks down from the top bucket and stops at the first bucket that, or whose
                     // lower neighbour, holds at least 1% of the cells.
-                    for (; xx > 1; xx--) {
-                        if (cellDistribution[xx] * 100 >= cellCount || cellDistribution[xx -1] * 100 >= cellCount || extremeCount * 100 >= cellCount * 3) {
+                    for (; bucket > 1; bucket--) {
+                        if (cellDistribution[bucket] * 100 >= cellCount || cellDistribution[bucket -1] * 100 >= cellCount || extremeCount * 100 >= cellCount * 3) {
                             break;
                         }
                     }
-                    if (xx == 10) {
+                    if (bucket == 10) {
                         newVolumeLimit = maxVolumeCell;
                     } else {
-                        xx = Math.Min(10, xx + 1);
+                        bucket = Math.Min(10, bucket + 1);
                         // The cut is one bucket above the stop. With max 1000 and a stop at 6, the
                         // limit is ceil(1000 * 7 / 10) = 700.
-                        newVolumeLimit = (int)Math.Ceiling(maxVolumeCell * (double)xx / 10.0);
+                        newVolumeLimit = (int)Math.Ceiling(maxVolumeCell * (double)bucket / 10.0);
                     }
                 }
                 // The +1 lets a cell exactly at the computed limit still pass the "volume <
@@ -505,15 +505,15 @@ namespace NinjaTrader.Indicator {
                     session.cellsMax.volume = Math.Max(Math.Abs(bar.maxVolumeLimit), session.cellsMax.volume);
                     session.barsTotalsMin_delta = Math.Min(session.barsTotalsMin_delta, bar.min_delta);
                     session.barsTotalsMax_delta = Math.Max(session.barsTotalsMax_delta, bar.max_delta);
-                    var tmp = bar.topCell;
-                    var end = tmp + bar.cells.Count;
-                    for (; tmp < end; tmp++) {
-                        Cell c = bar[tmp];
-                        Cell sCell = session[tmp];
+                    var tick = bar.topCell;
+                    var end = tick + bar.cells.Count;
+                    for (; tick < end; tick++) {
+                        Cell c = bar[tick];
+                        Cell sCell = session[tick];
                         if (inSession) {
                             sCell.UpdateCell(c);
                         }
-                        Cell cell = session.GetLimitCell(tmp);
+                        Cell cell = session.GetLimitCell(tick);
                         if (cell != null && c.volume < volumeLimit) {
                             cell.UpdateCell(c);
                             maxSessions.Update(cell);
