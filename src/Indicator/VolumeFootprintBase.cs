@@ -692,7 +692,7 @@ namespace NinjaTrader.Indicator {
 
                         #region Plot DATA
                         Rectangle drawBounds = new Rectangle();
-                        RectangleF commissionBounds = new RectangleF();
+                        RectangleF textBounds = new RectangleF();
                         int barSpace = ChartControl.BarSpace;
                         int lastRealBarIdx = CalculateOnBarClose ? ChartControl.BarsPainted - 2 : ChartControl.BarsPainted - 1;
                         int barIdxEnd = lastRealBarIdx;
@@ -782,8 +782,8 @@ namespace NinjaTrader.Indicator {
                                     drawBounds.Width = barSize;
                                 }
                                 debug = 1.41;
-                                commissionBounds.X = drawBounds.X;
-                                commissionBounds.Width = drawBounds.Width;
+                                textBounds.X = drawBounds.X;
+                                textBounds.Width = drawBounds.Width;
                                 debug = 1.411;
 
                                 if (BarHasData(modelBar, baseBar) || (modelBar != null && modelBar.updatedInRealTime)) {
@@ -796,29 +796,29 @@ namespace NinjaTrader.Indicator {
                                             VolumeFootprintModel.Cell cell = modelBar[y];
                                             drawBounds.Y = GetY(y + 1);
                                             drawBounds.Height = GetY(y) - drawBounds.Y;
-                                            commissionBounds.Y = drawBounds.Y;
-                                            commissionBounds.Height = drawBounds.Height;
+                                            textBounds.Y = drawBounds.Y;
+                                            textBounds.Height = drawBounds.Height;
 
                                             debug = 45.71;
                                             long cellVolume = cellRender.GetValue(cell, y);
                                             debug = 45.72;
                                             debug = 45.73;
-                                            cellRender.Draw(sessionBar, modelBar, cell, graphics, drawBounds, commissionBounds, cellVolume);
+                                            cellRender.Draw(sessionBar, modelBar, cell, graphics, drawBounds, textBounds, cellVolume);
                                             debug = 45.74;
                                             if (cellRender.SplitMode) {
                                                 drawBounds.X = GetX(barSpace, i, local_CurrentBar) + barSize2 + cw;
                                                 drawBounds.Width = GetX(barSpace, i, local_CurrentBar) + barSize + cw - drawBounds.X;
-                                                commissionBounds.X = drawBounds.X;
-                                                commissionBounds.Width = drawBounds.Width;
-                                                cellRender.Draw_RightSplit(sessionBar, modelBar, cell, graphics, drawBounds, commissionBounds, cellVolume);
+                                                textBounds.X = drawBounds.X;
+                                                textBounds.Width = drawBounds.Width;
+                                                cellRender.Draw_RightSplit(sessionBar, modelBar, cell, graphics, drawBounds, textBounds, cellVolume);
                                                 drawBounds.Width = barSize2;
                                                 if (barSizeDivided) {
                                                     drawBounds.X = GetX(barSpace, i, local_CurrentBar);
                                                 } else {
                                                     drawBounds.X = GetX(barSpace, i, local_CurrentBar) + cw;
                                                 }
-                                                commissionBounds.X = drawBounds.X;
-                                                commissionBounds.Width = drawBounds.Width;
+                                                textBounds.X = drawBounds.X;
+                                                textBounds.Width = drawBounds.Width;
                                             }
                                             debug = 1.74;
                                         }
@@ -901,17 +901,17 @@ namespace NinjaTrader.Indicator {
                                         VolumeFootprintModel.Cell cell = modelBar[y];
                                         drawBounds.Y = GetY(y + 1);
                                         drawBounds.Height = GetY(y) - drawBounds.Y;
-                                        commissionBounds.Y = drawBounds.Y;
-                                        commissionBounds.Height = drawBounds.Height;
+                                        textBounds.Y = drawBounds.Y;
+                                        textBounds.Height = drawBounds.Height;
                                         debug = 44.71;
                                         long cellVolume = cellRender.GetValue(cell, y);
                                         debug = 44.72;
-                                        cellRender.DrawPass2(sessionBar, modelBar, cell, false, graphics, drawBounds, commissionBounds, cellVolume);
+                                        cellRender.DrawPass2(sessionBar, modelBar, cell, false, graphics, drawBounds, textBounds, cellVolume);
                                         debug = 44.73;
                                         if (cellRender.SplitMode) {
                                             drawBounds.X = GetX(barSpace, i, local_CurrentBar) + barSize2 + cw;
                                             drawBounds.Width = GetX(barSpace, i, local_CurrentBar) + barSize + cw - drawBounds.X;
-                                            cellRender.DrawPass2(sessionBar, modelBar, cell, true, graphics, drawBounds, commissionBounds, cellVolume);
+                                            cellRender.DrawPass2(sessionBar, modelBar, cell, true, graphics, drawBounds, textBounds, cellVolume);
                                             drawBounds.Width = barSize2;
                                             if (barSizeDivided) {
                                                 drawBounds.X = GetX(barSpace, i, local_CurrentBar);
@@ -1341,13 +1341,13 @@ namespace NinjaTrader.Indicator {
             drawBounds.X = bounds.X;
             drawBounds.Y = bounds.Y;
             drawBounds.Height = bounds.Height;
-            RectangleF commissionBounds = new RectangleF();
-            commissionBounds.X = drawBounds.X;
-            commissionBounds.Y = drawBounds.Y;
-            commissionBounds.Height = drawBounds.Height;
+            RectangleF textBounds = new RectangleF();
+            textBounds.X = drawBounds.X;
+            textBounds.Y = drawBounds.Y;
+            textBounds.Height = drawBounds.Height;
             foreach (ICellRender cellRender in leftColomnsList) {
                 drawBounds.Width = cellRender.Width;
-                commissionBounds.Width = cellRender.Width;
+                textBounds.Width = cellRender.Width;
                 graphics.DrawRectangle(framePen, drawBounds);
                 VolumeFootprintModel.Bar bar = model.GetSessionBar(sessionTime);
                 VolumeFootprintModel.Cell cell = null;
@@ -1355,9 +1355,9 @@ namespace NinjaTrader.Indicator {
                     cell = bar[tick];
                 }
                 long volumeValue = cellRender.GetValue(cell, tick);
-                cellRender.Draw(null, bar, cell, graphics, drawBounds, commissionBounds, volumeValue);
+                cellRender.Draw(null, bar, cell, graphics, drawBounds, textBounds, volumeValue);
                 drawBounds.X += cellRender.Width;
-                commissionBounds.X = drawBounds.X;
+                textBounds.X = drawBounds.X;
             }
         }
         private void DrawBottomArea(Graphics graphics, Rectangle bounds, int barSpace, int barWidth, int col, int idx, VolumeFootprintModel.Bar bar) {
@@ -1366,19 +1366,19 @@ namespace NinjaTrader.Indicator {
             drawBounds.Height = bestRowHeight;
             drawBounds.Width = barWidth;
 
-            RectangleF commissionBounds = new RectangleF();
-            commissionBounds.X = drawBounds.X;
-            commissionBounds.Height = drawBounds.Height;
-            commissionBounds.Width = drawBounds.Width;
+            RectangleF textBounds = new RectangleF();
+            textBounds.X = drawBounds.X;
+            textBounds.Height = drawBounds.Height;
+            textBounds.Width = drawBounds.Width;
             int localBarIdxStart = 0;
             VolumeFootprintModel.SessionBar sessionBar = model.GetSessionBar(bar.time);
             if (sessionBar != null) {
                 foreach (ICellRender cellRender in bottomColomnsList) {
                     drawBounds.Y = GetBottomY(bounds, localBarIdxStart);
-                    commissionBounds.Y = drawBounds.Y;
+                    textBounds.Y = drawBounds.Y;
                     if (bar != null) {
                         long volumeValue = cellRender.GetValue(bar, localBarIdxStart);
-                        cellRender.Draw(sessionBar, null, bar, graphics, drawBounds, commissionBounds, volumeValue);
+                        cellRender.Draw(sessionBar, null, bar, graphics, drawBounds, textBounds, volumeValue);
                     } else {
                         graphics.DrawRectangle(totalsGridPen, drawBounds);
                     }
@@ -1392,14 +1392,14 @@ namespace NinjaTrader.Indicator {
             drawBounds.X = bounds.X;
             drawBounds.Y = bounds.Y;
             drawBounds.Height = bounds.Height;
-            RectangleF commissionBounds = new RectangleF();
-            commissionBounds.X = drawBounds.X;
-            commissionBounds.Y = drawBounds.Y;
-            commissionBounds.Height = drawBounds.Height;
+            RectangleF textBounds = new RectangleF();
+            textBounds.X = drawBounds.X;
+            textBounds.Y = drawBounds.Y;
+            textBounds.Height = drawBounds.Height;
             drawBounds.Width = cellRender.Width - 1;
-            commissionBounds.Width = cellRender.Width - 1;
+            textBounds.Width = cellRender.Width - 1;
             graphics.DrawRectangle(framePen, drawBounds);
-            cellRender.Draw(null, null, null, graphics, drawBounds, commissionBounds, 0);
+            cellRender.Draw(null, null, null, graphics, drawBounds, textBounds, 0);
         }
         #endregion
 
