@@ -18,13 +18,13 @@ using System.Reflection;
 
 namespace NinjaTrader.Indicator {
     public abstract class VolumeFootprintBase : Indicator {
-        private const bool customPlotMode_CandleBarAtLeftInstedOfMiddle = true;
+        private const bool customPlotMode_CandleBarAtLeftInsteadOfMiddle = true;
         private const bool usePFGHistory = true;
         private const int setupCandleWidth = 7;
 
-        private const bool cleanBadHostory = false;
+        private const bool cleanBadHistory = false;
         private const bool use1TickData = false;
-        private const string _tpoCharDeafult = "ABCDEFGHIJKLMNPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
+        private const string _tpoCharDefault = "ABCDEFGHIJKLMNPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
         private const bool useAskBid = false;
 
         internal void dump(string msg) {
@@ -109,7 +109,7 @@ namespace NinjaTrader.Indicator {
         DateTime lastTime;
         int lastBar;
         double askPrice, bidPrice;
-        internal List<SolidBrush> tpoBrushs;
+        internal List<SolidBrush> tpoBrushes;
         private DataSeries phVAH;
         private DataSeries phVAL;
         private DataSeries phPOC;
@@ -164,7 +164,7 @@ namespace NinjaTrader.Indicator {
         private List<PendingTick> pendingUpdates = new List<PendingTick>();
         private List<PendingTick> pendingBars = new List<PendingTick>();
 
-        private Font watterMarkFont = new Font("Arial", 24);
+        private Font waterMarkFont = new Font("Arial", 24);
         private Brush waterMarkBrush = new SolidBrush(Color.FromArgb(128, Color.LightGray));
         string[] chartTotalTypeNames = new string[] {
                                    "Session Letter"
@@ -221,9 +221,9 @@ namespace NinjaTrader.Indicator {
         CellValueMode valueMode = CellValueMode.Delta;
         CellValueMode priceActionBarValueMode = CellValueMode.Delta;
         // Plotting objects
-        internal List<ICellRender> leftColomnsList = new List<ICellRender>();
-        internal List<ICellRender> bottomColomnsList = new List<ICellRender>();
-        internal List<ICellRender> leftTotalsColomnsList = new List<ICellRender>();
+        internal List<ICellRender> leftColumnsList = new List<ICellRender>();
+        internal List<ICellRender> bottomColumnsList = new List<ICellRender>();
+        internal List<ICellRender> leftTotalsColumnsList = new List<ICellRender>();
 
         private double historyCurrentAsk = double.NaN;
         private double historyCurrentBid = double.NaN;
@@ -251,10 +251,10 @@ namespace NinjaTrader.Indicator {
 
         internal ActionBarType actionBarType = ActionBarType.Pullback;
 
-        internal string _TPOChars = _tpoCharDeafult;
+        internal string _TPOChars = _tpoCharDefault;
         internal bool showTotals = true;
 
-        #region memnu control interface
+        #region menu control interface
         internal bool showMenu = true;
 
         private double _minMultiplier = 2;                                  // in ticks
@@ -337,7 +337,7 @@ namespace NinjaTrader.Indicator {
                 phVAL = new DataSeries(this);
                 phPOC = new DataSeries(this);
 
-                tpoBrushs = MarketProfile.FillTPOBrush(LettersColorSchema.EachLetterDifferentColor, Color.Empty);
+                tpoBrushes = MarketProfile.FillTPOBrush(LettersColorSchema.EachLetterDifferentColor, Color.Empty);
                 if (LoadHistory) {
                     log("Request 1 tick bars");
                     Add(Instrument.FullName, PeriodType.Tick, 1, MarketDataType.Last);
@@ -980,7 +980,7 @@ namespace NinjaTrader.Indicator {
                             graphics.FillRectangle(totalsBackground, rectBottom);
 
                             debug = 1.105;
-                            for (int i = 0; i < bottomColomnsList.Count; i++) {
+                            for (int i = 0; i < bottomColumnsList.Count; i++) {
                                 int tY = GetBottomY(bounds, i);
                                 graphics.DrawLine(totalsGridPen, rectBottom.X, tY, rectBottom.X + rectBottom.Width, tY);
                             }
@@ -1030,7 +1030,7 @@ namespace NinjaTrader.Indicator {
                                 drawBounds.Width = leftSideWidth - 1;
 
                                 int rw2idx = 0;
-                                foreach (ICellRender cellRender in leftTotalsColomnsList) {
+                                foreach (ICellRender cellRender in leftTotalsColumnsList) {
                                     debug = 1.93;
                                     drawBounds.Y = GetBottomY(bounds, rw2idx);
                                     DrawLeftAreaTotals(graphics, drawBounds, rw2idx, cellRender);
@@ -1175,7 +1175,7 @@ namespace NinjaTrader.Indicator {
         ///  we need to find y for this particular bottom row
         /// </summary>
         int GetBottomY(Rectangle bounds, int tick) {
-            return (int)(bounds.Y + bounds.Height - bottomSideHeight + bestRowHeight * (bottomColomnsList.Count - tick - 1));
+            return (int)(bounds.Y + bounds.Height - bottomSideHeight + bestRowHeight * (bottomColumnsList.Count - tick - 1));
         }
 
         private void PFGTickHandler(DateTime time, double last, double bid, double ask, int volume) {
@@ -1204,13 +1204,13 @@ namespace NinjaTrader.Indicator {
             cellRender = GetCellRender(valueMode, tsValueTypeMenu);
             priceActionBarCellRender = GetCellRender(priceActionBarValueMode, tsPriceActionBarValueTypeMenu);
 
-            leftColomnsList.Clear();
+            leftColumnsList.Clear();
             if (showLeftSideArea) {
                 AddLeftTotal(new PriceCellRender(this, 64), TotalType.LeftPrice);
                 AddLeftTotal(new RowVolumeCellRender(this, 64), TotalType.LeftVolume);
                 AddLeftTotal(new VolumeHistogramSplitedCellRender(this, 128), TotalType.LeftHistogram);
                 int bodyWidth = 0;
-                foreach (ICellRender cellRender in leftColomnsList) {
+                foreach (ICellRender cellRender in leftColumnsList) {
                     bodyWidth += cellRender.Width;
                 }
                 leftSideWidth = bodyWidth + 1;
@@ -1218,8 +1218,8 @@ namespace NinjaTrader.Indicator {
                 leftSideWidth = 0;
             }
 
-            bottomColomnsList.Clear();
-            leftTotalsColomnsList.Clear();
+            bottomColumnsList.Clear();
+            leftTotalsColumnsList.Clear();
             if (showTotalBottomArea) {
                 AddTotal(new SessionLetterCellRender(this, cellRender.Width), TotalType.SessionLetter);
                 AddTotal(new BarAskCellRender(this, cellRender.Width), TotalType.Ask);
@@ -1233,9 +1233,9 @@ namespace NinjaTrader.Indicator {
                 AddTotal(new BarCumulativeDeltaVolumeRatio(this, cellRender.Width), TotalType.CumDeltaVolumeRatio);
                 AddTotal(new BarVolumeCellRender(this, cellRender.Width), TotalType.Volume);
                 AddTotal(new BarCumulativeVolume(this, cellRender.Width), TotalType.CumVolume);
-                bottomSideHeight = bottomColomnsList.Count * bestRowHeight;
-                bottomColomnsList.Reverse();
-                leftTotalsColomnsList.Reverse();
+                bottomSideHeight = bottomColumnsList.Count * bestRowHeight;
+                bottomColumnsList.Reverse();
+                leftTotalsColumnsList.Reverse();
             } else {
                 bottomSideHeight = 0;
             }
@@ -1274,13 +1274,13 @@ namespace NinjaTrader.Indicator {
 
         void AddTotal(ICellRender render, TotalType type) {
             if (totalFieldList.Contains(type)) {
-                bottomColomnsList.Add(render);
-                leftTotalsColomnsList.Add(new TitleCellRender(this, chartTotalTypeNames[(int)type], leftSideWidth));
+                bottomColumnsList.Add(render);
+                leftTotalsColumnsList.Add(new TitleCellRender(this, chartTotalTypeNames[(int)type], leftSideWidth));
             }
         }
         void AddLeftTotal(ICellRender render, TotalType type) {
             if (totalFieldList.Contains(type)) {
-                leftColomnsList.Add(render);
+                leftColumnsList.Add(render);
             }
         }
 
@@ -1345,7 +1345,7 @@ namespace NinjaTrader.Indicator {
             textBounds.X = drawBounds.X;
             textBounds.Y = drawBounds.Y;
             textBounds.Height = drawBounds.Height;
-            foreach (ICellRender cellRender in leftColomnsList) {
+            foreach (ICellRender cellRender in leftColumnsList) {
                 drawBounds.Width = cellRender.Width;
                 textBounds.Width = cellRender.Width;
                 graphics.DrawRectangle(framePen, drawBounds);
@@ -1373,7 +1373,7 @@ namespace NinjaTrader.Indicator {
             int localBarIdxStart = 0;
             VolumeFootprintModel.SessionBar sessionBar = model.GetSessionBar(bar.time);
             if (sessionBar != null) {
-                foreach (ICellRender cellRender in bottomColomnsList) {
+                foreach (ICellRender cellRender in bottomColumnsList) {
                     drawBounds.Y = GetBottomY(bounds, localBarIdxStart);
                     textBounds.Y = drawBounds.Y;
                     if (bar != null) {
@@ -1433,13 +1433,13 @@ namespace NinjaTrader.Indicator {
                 log("Start Get 1 Tick Bars:");
                 Bars historyBars = null;
                 historyBars = Bars.GetBars(Bars.Instrument, new Period(PeriodType.Tick, 1, MarketDataType.Last), Bars.From, Bars.To, (Session)Bars.Session.Clone(), Bars.SplitAdjust, Bars.DividendAdjust);
-                DateTime lastUpadated = DateTime.MinValue;
+                DateTime lastUpdated = DateTime.MinValue;
                 for (; barIndex < historyBars.Count; barIndex++) {
                     IBar b = historyBars.Get(barIndex);
 
-                    if (lastUpadated < DateTime.Now) {
+                    if (lastUpdated < DateTime.Now) {
                         SetBackgroundMessage(string.Format("Load Data {0}", b.Time.ToString()));
-                        lastUpadated = DateTime.Now.AddSeconds(1.20d);
+                        lastUpdated = DateTime.Now.AddSeconds(1.20d);
                     }
                     model.UpdateHist(b.Time, b.Open, b.Volume, double.NaN, double.NaN);
                 }

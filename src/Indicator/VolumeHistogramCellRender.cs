@@ -256,15 +256,15 @@ namespace NinjaTrader.Indicator
                 if (idx>=0)
                 {
                     // The modulo repeats letters and brushes once idx passes their counts.
-                    // Example: with 30 letters, idx 31 shows the second letter. tpoBrushs must not
+                    // Example: with 30 letters, idx 31 shows the second letter. tpoBrushes must not
                     // be empty.
                     text                            = ind._TPOChars.Substring(idx % ind._TPOChars.Length, 1);
-                    backBrush                       = ind.tpoBrushs[idx % ind.tpoBrushs.Count];
+                    backBrush                       = ind.tpoBrushes[idx % ind.tpoBrushes.Count];
                 }
                 else
                 {
                     text                            = "-";
-                    backBrush                       = ind.tpoBrushs[0];
+                    backBrush                       = ind.tpoBrushes[0];
                 }
             }
             graphics.FillRectangle(backBrush, rect);

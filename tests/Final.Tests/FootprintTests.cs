@@ -117,17 +117,17 @@ namespace Final.Tests
             ToolStripSplitButton totals = chart.Tool("FINAL_TOTAL_MENU");
             ToolStripItem bid = totals.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Bid");
             Assert.False(((ToolStripMenuItem)bid).Checked);
-            int rows = vf.bottomColomnsList.Count, height = vf.bottomSideHeight;
+            int rows = vf.bottomColumnsList.Count, height = vf.bottomSideHeight;
 
             bid.PerformClick();
-            Assert.Equal(rows + 1, vf.bottomColomnsList.Count);
+            Assert.Equal(rows + 1, vf.bottomColumnsList.Count);
             Assert.Equal(height + vf.bestRowHeight, vf.bottomSideHeight);
 
             int width = vf.leftSideWidth;
             chart.Context("Totals").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Left Price").PerformClick();
             Assert.Equal(width - 64, vf.leftSideWidth);
             chart.Context("Totals").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Ask").PerformClick();
-            Assert.Equal(rows, vf.bottomColomnsList.Count);
+            Assert.Equal(rows, vf.bottomColumnsList.Count);
         }
 
         [Fact]
