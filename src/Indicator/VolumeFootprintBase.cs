@@ -927,19 +927,19 @@ namespace NinjaTrader.Indicator {
                         }
                         #endregion
                         if (showLeftSideArea) {
-                            Rectangle rect1 = new Rectangle();
-                            rect1.X = bounds.X;
-                            rect1.Y = bounds.Y;
-                            rect1.Height = bounds.Height - bottomSideHeight;
-                            rect1.Width = leftSideWidth;
-                            graphics.SetClip(rect1);
-                            rect1.Height -= 1;
-                            rect1.Width -= 1;
+                            Rectangle leftArea = new Rectangle();
+                            leftArea.X = bounds.X;
+                            leftArea.Y = bounds.Y;
+                            leftArea.Height = bounds.Height - bottomSideHeight;
+                            leftArea.Width = leftSideWidth;
+                            graphics.SetClip(leftArea);
+                            leftArea.Height -= 1;
+                            leftArea.Width -= 1;
                             debug = 1.81;
-                            drawBounds.X = rect1.X;
-                            drawBounds.Width = rect1.Width;
+                            drawBounds.X = leftArea.X;
+                            drawBounds.Width = leftArea.Width;
                             if (!showCells) {
-                                graphics.FillRectangle(backBrush, rect1);
+                                graphics.FillRectangle(backBrush, leftArea);
                             }
                             int local_CurrentBar = firstVisibleBar + lastRealBarIdx;
 
@@ -963,10 +963,10 @@ namespace NinjaTrader.Indicator {
                                 }
                             }
                             debug = 1.101;
-                            rect1.X = bounds.X;
-                            rect1.Y = bounds.Y + bounds.Height + 1;
-                            rect1.Width = leftSideWidth - 30;
-                            rect1.Height = 22;
+                            leftArea.X = bounds.X;
+                            leftArea.Y = bounds.Y + bounds.Height + 1;
+                            leftArea.Width = leftSideWidth - 30;
+                            leftArea.Height = 22;
                         }
                         if (showTotalBottomArea) {
                             debug = 1.104;
@@ -1019,22 +1019,22 @@ namespace NinjaTrader.Indicator {
                             }
                             debug = 1.109;
                             if (showLeftSideArea) {
-                                Rectangle rw2 = new Rectangle();
-                                rw2.X = bounds.X;
-                                rw2.Y = rectBottom.Y;
-                                rw2.Height = rectBottom.Height;
-                                rw2.Width = leftSideWidth;
-                                graphics.SetClip(rw2);
+                                Rectangle leftTotalsArea = new Rectangle();
+                                leftTotalsArea.X = bounds.X;
+                                leftTotalsArea.Y = rectBottom.Y;
+                                leftTotalsArea.Height = rectBottom.Height;
+                                leftTotalsArea.Width = leftSideWidth;
+                                graphics.SetClip(leftTotalsArea);
                                 drawBounds.X = bounds.X;
                                 drawBounds.Height = bestRowHeight;
                                 drawBounds.Width = leftSideWidth - 1;
 
-                                int rw2idx = 0;
+                                int row = 0;
                                 foreach (ICellRender cellRender in leftTotalsColumnsList) {
                                     debug = 1.93;
-                                    drawBounds.Y = GetBottomY(bounds, rw2idx);
-                                    DrawLeftAreaTotals(graphics, drawBounds, rw2idx, cellRender);
-                                    rw2idx++;
+                                    drawBounds.Y = GetBottomY(bounds, row);
+                                    DrawLeftAreaTotals(graphics, drawBounds, row, cellRender);
+                                    row++;
                                 }
                             }
                         }
@@ -1120,26 +1120,25 @@ namespace NinjaTrader.Indicator {
 
         void PlotVALine(DataSeries ds, Graphics graphics, Rectangle bounds, double min, double max, Color color) {
             Bars bars = BarsArray[0];
-            int b = ChartControl.BarSpace;
+            int barSpace = ChartControl.BarSpace;
             base.ChartControl.ChartStyle.GetBarPaintWidth(base.ChartControl.BarWidth);
-            int p2 = base.ChartControl.BarsPainted;
-            Brush sb = new SolidBrush(Color.FromArgb(96, color));
+            Brush brush = new SolidBrush(Color.FromArgb(96, color));
             Rectangle rect = new Rectangle();
-            for (int j = p2; j >= 0; j--) {
-                int num2 = (base.ChartControl.LastBarPainted - base.ChartControl.BarsPainted) + 1 + j - base.Displacement;
-                if (base.ChartControl.ShowBarsRequired || ((num2 - base.Displacement) >= base.BarsRequired)) {
-                    if ((num2 >= 0) && (num2 < bars.Count)) {
-                        double close = ds.Get(num2);
+            for (int j = base.ChartControl.BarsPainted; j >= 0; j--) {
+                int barIdx = (base.ChartControl.LastBarPainted - base.ChartControl.BarsPainted) + 1 + j - base.Displacement;
+                if (base.ChartControl.ShowBarsRequired || ((barIdx - base.Displacement) >= base.BarsRequired)) {
+                    if ((barIdx >= 0) && (barIdx < bars.Count)) {
+                        double close = ds.Get(barIdx);
                         int y = this.Tick(close);
-                        rect.X = this.GetX(b, j, num2);
-                        rect.Width = b;
+                        rect.X = this.GetX(barSpace, j, barIdx);
+                        rect.Width = barSpace;
                         rect.Y = this.GetY(y + 1) + 1;
                         rect.Height = this.GetY(y) - rect.Y;
-                        graphics.FillRectangle(sb, rect);
+                        graphics.FillRectangle(brush, rect);
                     }
                 }
             }
-            sb.Dispose();
+            brush.Dispose();
         }
         private bool BarHasData(VolumeFootprintModel.Bar bar, IBar baseBar) {
             return bar != null && baseBar != null;
@@ -1160,12 +1159,12 @@ namespace NinjaTrader.Indicator {
 
         int GetX(int barSpace, int i, int idx) {
             Bars bars = BarsArray[0];
-            int localBarIdxStart = (ChartControl.CanvasRight - ChartControl.BarMarginRight) - barSpace / 2 - (ChartControl.BarsPainted - 1) * ChartControl.BarSpace;
-            localBarIdxStart += i * ChartControl.BarSpace;
+            int x = (ChartControl.CanvasRight - ChartControl.BarMarginRight) - barSpace / 2 - (ChartControl.BarsPainted - 1) * ChartControl.BarSpace;
+            x += i * ChartControl.BarSpace;
             if (idx >= bars.Count) {
-                localBarIdxStart += 10; // action bar
+                x += 10; // action bar
             }
-            return localBarIdxStart;
+            return x;
         }
         int GetY(int tick) {
             return (int)(bounds.Y + bounds.Height - ((tick - 0.5) * TickSize * (PricesPerRow) - min) / NinjaTrader.Gui.Chart.ChartControl.MaxMinusMin(max, min) * (float)bounds.Height);
@@ -1174,8 +1173,8 @@ namespace NinjaTrader.Indicator {
         /// <summary>
         ///  we need to find y for this particular bottom row
         /// </summary>
-        int GetBottomY(Rectangle bounds, int tick) {
-            return (int)(bounds.Y + bounds.Height - bottomSideHeight + bestRowHeight * (bottomColumnsList.Count - tick - 1));
+        int GetBottomY(Rectangle bounds, int row) {
+            return (int)(bounds.Y + bounds.Height - bottomSideHeight + bestRowHeight * (bottomColumnsList.Count - row - 1));
         }
 
         private void PFGTickHandler(DateTime time, double last, double bid, double ask, int volume) {
@@ -1370,24 +1369,24 @@ namespace NinjaTrader.Indicator {
             textBounds.X = drawBounds.X;
             textBounds.Height = drawBounds.Height;
             textBounds.Width = drawBounds.Width;
-            int localBarIdxStart = 0;
+            int row = 0;
             VolumeFootprintModel.SessionBar sessionBar = model.GetSessionBar(bar.time);
             if (sessionBar != null) {
                 foreach (ICellRender cellRender in bottomColumnsList) {
-                    drawBounds.Y = GetBottomY(bounds, localBarIdxStart);
+                    drawBounds.Y = GetBottomY(bounds, row);
                     textBounds.Y = drawBounds.Y;
                     if (bar != null) {
-                        long volumeValue = cellRender.GetValue(bar, localBarIdxStart);
+                        long volumeValue = cellRender.GetValue(bar, row);
                         cellRender.Draw(sessionBar, null, bar, graphics, drawBounds, textBounds, volumeValue);
                     } else {
                         graphics.DrawRectangle(totalsGridPen, drawBounds);
                     }
-                    localBarIdxStart++;
+                    row++;
                 }
             }
         }
 
-        private void DrawLeftAreaTotals(Graphics graphics, Rectangle bounds, int tick, ICellRender cellRender) {
+        private void DrawLeftAreaTotals(Graphics graphics, Rectangle bounds, int row, ICellRender cellRender) {
             Rectangle drawBounds = new Rectangle();
             drawBounds.X = bounds.X;
             drawBounds.Y = bounds.Y;
