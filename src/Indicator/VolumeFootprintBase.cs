@@ -515,8 +515,7 @@ namespace NinjaTrader.Indicator {
             totalsBackground = new SolidBrush(totalsBackgroundColor);
             backBrush = new SolidBrush(ChartControl.BackColor);
             CandleOutlinePen = new Pen(Candle_OutlineColor);
-            Color tb = ChartControl.BackColor;
-            if (tb.ToArgb() == Color.Black.ToArgb()) {
+            if (ChartControl.BackColor.ToArgb() == Color.Black.ToArgb()) {
                 textColor = Color.White;
                 missingFramePen = new Pen(Color.White);
             }
@@ -530,7 +529,7 @@ namespace NinjaTrader.Indicator {
             valueAreaBrush = new SolidBrush(valueAreaColor);
             framePen = new Pen(frameColor);
             totalsGridPen = new Pen(Color.Black);
-            bestRowHeight = (int)Math.Ceiling((double)textFont.GetHeight()) - 1;
+            bestRowHeight = (int)Math.Ceiling(textFont.GetHeight()) - 1;
             valueMode = (CellValueMode)DefaultViewType;
             priceActionBarValueMode = (CellValueMode)DefaultPriceActionViewType;
             ChartControl.AfterPaint += new PaintEventHandler(this.ChartPaint);
@@ -606,8 +605,8 @@ namespace NinjaTrader.Indicator {
                 }
             }
             double center = (newMax + newMin) / 2;
-            double extraPlot = ((double)bottomSideHeight * footprintHeightRange) / (footprintHeight);
-            min = center - ((double)(footprintHeightRange / 2)) - extraPlot;
+            double extraPlot = (bottomSideHeight * footprintHeightRange) / (footprintHeight);
+            min = center - (footprintHeightRange / 2) - extraPlot;
             min = Math.Min(min, newMin_History);
             max = min + footprintHeightRange;
             if (max < newMax_History) {
@@ -824,23 +823,23 @@ namespace NinjaTrader.Indicator {
                                         }
                                     }
                                 }
-                                Pen candlePen2 = CandleOutlinePen;
+                                Pen candlePen = CandleOutlinePen;
                                 if (!BarHasExactData(modelBar, baseBar)) {
-                                    candlePen2 = CandleOutlinePen;
+                                    candlePen = CandleOutlinePen;
                                 }
-                                if (candlePen2.Color != Color.Empty) {
+                                if (candlePen.Color != Color.Empty) {
                                     debug = 1.81;
                                     drawBounds.Y = GetY(Tick(baseBar.High) + 1);
                                     drawBounds.Height = GetY(Tick(baseBar.Low)) - drawBounds.Y;
 
                                     debug = 1.82;
-                                    graphics.DrawRectangle(candlePen2, drawBounds);
+                                    graphics.DrawRectangle(candlePen, drawBounds);
 
                                     debug = 1.83;
                                     if (cellRender.SplitMode) {
                                         drawBounds.X = GetX(barSpace, i, local_CurrentBar) + barSize2 + cw;
                                         drawBounds.Width = GetX(barSpace, i, local_CurrentBar) + barSize + cw - drawBounds.X;
-                                        graphics.DrawRectangle(candlePen2, drawBounds);
+                                        graphics.DrawRectangle(candlePen, drawBounds);
                                         drawBounds.Width = barSize2;
                                         if (barSizeDivided) {
                                             drawBounds.X = GetX(barSpace, i, local_CurrentBar);
@@ -1066,33 +1065,31 @@ namespace NinjaTrader.Indicator {
 
         private void DrawCandle(Graphics graphics, Rectangle rect, IBar baseBar) {
             if (drawCandleBars == ColoredBars.HighLowPlot) {
-                Brush candleBrush1;
+                Brush candleBrush;
                 double high, low;
 
                 if (baseBar.Open < baseBar.Close) {
                     high = baseBar.Close;
                     low = baseBar.Open;
-                    candleBrush1 = upBarBrush;
+                    candleBrush = upBarBrush;
                 } else if (baseBar.Open > baseBar.Close) {
                     high = baseBar.Open;
                     low = baseBar.Close;
-                    candleBrush1 = downBarBrush;
+                    candleBrush = downBarBrush;
                 } else {
                     high = baseBar.Open;
                     low = baseBar.Close;
-                    candleBrush1 = dojiBarBrush;
+                    candleBrush = dojiBarBrush;
                 }
-                DrawVerticalBar(graphics, rect, high, low, candleBrush1);
+                DrawVerticalBar(graphics, rect, high, low, candleBrush);
                 return;
             }
 
             if (drawCandleBars == ColoredBars.BoxPlot) {
-                double tickSize = TickSize;
-                double cp = (baseBar.High + baseBar.Low) / 2;
                 double bl = baseBar.Low;
                 double bh = baseBar.High; //high price of the bar
-                double barSize = bh - bl + tickSize;
-                double midPoint = cp;
+                double barSize = bh - bl + TickSize;
+                double midPoint = (baseBar.High + baseBar.Low) / 2;
                 double barQ1 = Math.Min(bh, midPoint + barSize * 0.25);
                 double barQ3 = Math.Max(bl, midPoint - barSize * 0.25);
                 double barQ98 = Math.Min(bh, midPoint + barSize * 0.4);
@@ -1733,7 +1730,7 @@ namespace NinjaTrader.Indicator {
         }
 
         internal bool isValid_ValueMode(int tag) {
-            return tag <= 7;
+            return tag <= (int)ValueMode.Histogram;
         }
         #endregion
 
