@@ -184,7 +184,7 @@ namespace NinjaTrader.Indicator
 		/// Frames the bar's max-volume cell. It is kept apart from Draw so the frame can be painted
 		/// over the regular frames of neighbouring cells.
 		/// </summary>
-		public virtual void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSize,
+		public virtual void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSide,
 		                        Graphics graphics, Rectangle rect, RectangleF rectF, long value)
 		{
             if (bar.isMaxVolume(cell))

@@ -91,14 +91,14 @@ namespace NinjaTrader.Indicator
             }
         }
 
-        public override void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSize, 
+        public override void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSide, 
                                 Graphics graphics, Rectangle rect, RectangleF rectF, long value)
         {
             if (bar.isMaxVolume(cell))
             {
                 // Only the winning side of the max-volume cell is framed. On a tie, both sides are
                 // framed.
-                if ((rightSize && cell.bid<=cell.ask) || (!rightSize && cell.bid>=cell.ask))
+                if ((rightSide && cell.bid<=cell.ask) || (!rightSide && cell.bid>=cell.ask))
                 {
                     DrawFrame(graphics, rect);
                 }

@@ -78,7 +78,7 @@ namespace NinjaTrader.Indicator {
 			}
 		}
 
-		public override void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSize, System.Drawing.Graphics graphics, System.Drawing.Rectangle rect, System.Drawing.RectangleF rectF, long value) {
+		public override void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSide, System.Drawing.Graphics graphics, System.Drawing.Rectangle rect, System.Drawing.RectangleF rectF, long value) {
 		}
 		
 		public override bool SplitMode {
@@ -136,7 +136,7 @@ namespace NinjaTrader.Indicator {
 			}
 		}
 
-		public override void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSize, System.Drawing.Graphics graphics, System.Drawing.Rectangle rect, System.Drawing.RectangleF rectF, long value) {
+		public override void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSide, System.Drawing.Graphics graphics, System.Drawing.Rectangle rect, System.Drawing.RectangleF rectF, long value) {
 		}
 
 	}

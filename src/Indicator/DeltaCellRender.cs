@@ -20,7 +20,7 @@ namespace NinjaTrader.Indicator
 		{
 		}
 		
-        public override void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSize, 
+        public override void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSide, 
                                 Graphics graphics, Rectangle rect, RectangleF rectF, long value)
         {
             if (bar.isMaxDelta(cell))

@@ -37,12 +37,12 @@ namespace NinjaTrader.Indicator
           long value);
 
         /// <summary>
-        /// A second drawing pass, which unlike Draw also takes a rightSize flag.
+        /// A second drawing pass, which unlike Draw also takes a rightSide flag.
         /// </summary>
         void DrawPass2(VolumeFootprintModel.SessionBar session,
                        VolumeFootprintModel.Bar bar,
                        VolumeFootprintModel.Cell cell,
-                       bool rightSize,
+                       bool rightSide,
                        Graphics graphics,
                        Rectangle rect,
                        RectangleF rectF,

@@ -35,7 +35,7 @@ namespace NinjaTrader.Indicator
             }
         }
         
-		public override void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSize, 
+		public override void DrawPass2(VolumeFootprintModel.SessionBar session, VolumeFootprintModel.Bar bar, VolumeFootprintModel.Cell cell, bool rightSide, 
 		                        Graphics graphics, Rectangle rect, RectangleF rectF, long value)
         {
             if (session.cellsMax.volume>0)
@@ -45,7 +45,7 @@ namespace NinjaTrader.Indicator
                 int histWidth                       = Math.Min(rect.Width, (int)Math.Round(rect.Width*(double)cell.volume/(double)session.cellsMax.volume));
                 Rectangle rectHist                  = new Rectangle(rect.X, rect.Y, histWidth, rect.Height);
                 // line shows
-                base.DrawPass2(session, bar, cell, rightSize, graphics, rectHist, rectF, value);
+                base.DrawPass2(session, bar, cell, rightSide, graphics, rectHist, rectF, value);
             }
         }
 	}
