@@ -94,7 +94,7 @@ namespace NinjaTrader.Indicator
                 {
                     // Linear scale. Example: value 50, max 200 gives round(19*0.25) = round(4.75)
                     // = 5. A negative value gives a negative index, which is negated below.
-                    index = (int)Math.Round((ColorCount-1) * ((double)value/(double)maxValue));
+                    index = (int)Math.Round((ColorCount-1) * ((double)value/maxValue));
                 }
             }
             else
@@ -207,32 +207,30 @@ namespace NinjaTrader.Indicator
             graphics.DrawRectangle(frameHighlightPen, rect);
 		}
 		/// <summary>
-		/// Builds ColorCount brushes that share the base hue and step through lightness. Because of
-		/// the argument order, sl receives the lightness and l the saturation. Example with sl 120:
-		/// lightness runs from 237 down to 167, or from 18 up to 88 when reversed.
+		/// Builds ColorCount brushes that share the base hue and step through lightness. Example
+		/// with lum 120: lightness runs from 237 down to 167, or from 18 up to 88 when reversed.
 		/// </summary>
 		protected SolidBrush[] BuildColorArray(Int32 alpha, Color baseColor)
 		{
-			Int32 h=0, l=0, sl=0, bright=0;
+			Int32 h=0, sat=0, lum=0, bright=0;
             SolidBrush[] list                   = new SolidBrush[ColorCount];
 
-			RGBtoHLS(baseColor, ref h, ref sl, ref l);
+			RGBtoHLS(baseColor, ref h, ref lum, ref sat);
 			
 			for (int i = 0; i < list.Length; i++)
 			{
                 if (reverseColors)
                 {
-                    bright                          = 15+(i+1)*(sl-50)/(ColorCount-1);
+                    bright                          = 15+(i+1)*(lum-50)/(ColorCount-1);
                 }
                 else
                 {
-                    bright                          = HLSMAX-(i+1)*(sl-50)/(ColorCount-1);
+                    bright                          = HLSMAX-(i+1)*(lum-50)/(ColorCount-1);
                 }
                 // A base darker than lightness 50 steps out of 0..HLSMAX, so the shade is kept inside.
                 bright                              = Math.Max(0, Math.Min(HLSMAX, bright));
                 
-				// Here bright is passed as the lightness and l as the saturation.
-				list[i] = new SolidBrush(Color.FromArgb(alpha, HLStoRGB(h, bright, l)));
+				list[i] = new SolidBrush(Color.FromArgb(alpha, HLStoRGB(h, bright, sat)));
 			}
 			
 			return list;

@@ -35,14 +35,14 @@ namespace NinjaTrader.Indicator
             // Alignment itself.
             stringFormat.Alignment              = StringAlignment.Center;
             graphics.DrawString("x", textFont, textBrush, rectF, stringFormat);
-            // halfW holds the full width. Example: width 100 gives a bid area of 45 and an ask
+            // Example: width 100 gives a bid area of 45 and an ask
             // area from X+55 to X+100.
-            float halfW                         = rectF.Width;
+            float cellWidth                     = rectF.Width;
             stringFormat.Alignment              = StringAlignment.Far;
-            rectF.Width                         = halfW/2 - 5;
+            rectF.Width                         = cellWidth/2 - 5;
             graphics.DrawString(Format(cell.bid), textFont, textBrush, rectF, stringFormat);
             stringFormat.Alignment              = StringAlignment.Near;
-            rectF.X                             += halfW/2 + 5;
+            rectF.X                             += cellWidth/2 + 5;
             graphics.DrawString(Format(cell.ask), textFont, textBrush, rectF, stringFormat);
         }
 	}
