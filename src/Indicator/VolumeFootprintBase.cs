@@ -1204,7 +1204,7 @@ namespace NinjaTrader.Indicator {
             if (showLeftSideArea) {
                 AddLeftTotal(new PriceCellRender(this, 64), TotalType.LeftPrice);
                 AddLeftTotal(new RowVolumeCellRender(this, 64), TotalType.LeftVolume);
-                AddLeftTotal(new VolumeHistogramSplitedCellRender(this, 128), TotalType.LeftHistogram);
+                AddLeftTotal(new VolumeHistogramSplitCellRender(this, 128), TotalType.LeftHistogram);
                 int bodyWidth = 0;
                 foreach (ICellRender cellRender in leftColumnsList) {
                     bodyWidth += cellRender.Width;

@@ -28,7 +28,7 @@ namespace NinjaTrader.Indicator
             // Guards the division. With no session volume the cell stays blank.
             if (session.cellsMax.volume>0)
             {
-                int histWidth                       = Math.Min(rect.Width, (int)Math.Round(rect.Width*(double)cell.volume/(double)session.cellsMax.volume));
+                int histWidth                       = Math.Min(rect.Width, (int)Math.Round(rect.Width*(double)cell.volume/session.cellsMax.volume));
                 Rectangle rectHist                  = new Rectangle(rect.X, rect.Y, histWidth, rect.Height);
            		graphics.FillRectangle(ColorRelation(cell.Delta, session.cellsMax.delta, downColorArray, upColorArray, ref textBrush), rectHist);
                 graphics.DrawRectangle(framePen, rectHist);
@@ -42,7 +42,7 @@ namespace NinjaTrader.Indicator
             {
                 // Recomputes the same width so the highlight frame wraps the bar rather than the
                 // whole cell.
-                int histWidth                       = Math.Min(rect.Width, (int)Math.Round(rect.Width*(double)cell.volume/(double)session.cellsMax.volume));
+                int histWidth                       = Math.Min(rect.Width, (int)Math.Round(rect.Width*(double)cell.volume/session.cellsMax.volume));
                 Rectangle rectHist                  = new Rectangle(rect.X, rect.Y, histWidth, rect.Height);
                 // line shows
                 base.DrawPass2(session, bar, cell, rightSide, graphics, rectHist, rectF, value);
@@ -55,9 +55,9 @@ namespace NinjaTrader.Indicator
 	/// the bar's max volume and shaded against the bar's max ask and max bid. Example: width 100,
 	/// max 500, ask 200, bid 100 gives 40 then 20 pixels.
 	/// </summary>
-	class VolumeHistogramSplitedCellRender : BaseCellRender
+	class VolumeHistogramSplitCellRender : BaseCellRender
 	{
-		internal VolumeHistogramSplitedCellRender(VolumeFootprintBase ind, Int32 width)
+		internal VolumeHistogramSplitCellRender(VolumeFootprintBase ind, Int32 width)
             : base(ind, StringAlignment.Far, width)
 		{
 		}
@@ -71,7 +71,7 @@ namespace NinjaTrader.Indicator
             // A bar max volume of zero leaves the cell blank and also guards both divisions.
             if (bar.max.volume!=0)
             {
-                int histWidth                       = Math.Min(rect.Width, (int)Math.Round(rect.Width*(double)cell.ask/(double)bar.max.volume));
+                int histWidth                       = Math.Min(rect.Width, (int)Math.Round(rect.Width*(double)cell.ask/bar.max.volume));
                 Rectangle rectHist                  = new Rectangle(rect.X, rect.Y, histWidth, rect.Height);
            		// The same array is passed twice so ask and bid, both non-negative, keep their own
            		// colors.
@@ -79,7 +79,7 @@ namespace NinjaTrader.Indicator
                 graphics.DrawRectangle(framePen, rectHist);
                 
                 rect.X                              += histWidth;
-                histWidth                           = Math.Min(rect.Width, (int)Math.Round(rect.Width*(double)cell.bid/(double)bar.max.volume));
+                histWidth                           = Math.Min(rect.Width, (int)Math.Round(rect.Width*(double)cell.bid/bar.max.volume));
                 rectHist                            = new Rectangle(rect.X, rect.Y, histWidth, rect.Height);
            		graphics.FillRectangle(ColorRelation(cell.bid, bar.max.bid, downColorArray, downColorArray, ref textBrush), rectHist);
                 graphics.DrawRectangle(framePen, rectHist);
@@ -239,14 +239,14 @@ namespace NinjaTrader.Indicator
         {
             // The cast throws InvalidCastException unless the object passed is a
             // VolumeFootprintModel.Bar.
-            DateTime        time                    = ((VolumeFootprintModel.Bar)(object)cell).time;
+            DateTime        time                    = ((VolumeFootprintModel.Bar)cell).time;
             string          text;
             Brush           backBrush, charBrush    = letterBrush;
             // A time of DateTime.MaxValue gets a word label, drawn in the normal text brush on the
             // totals background.
             if (time == DateTime.MaxValue)
             {
-                text                                = (ind.actionBarType==0 ? "Cont." : "Pullb.");
+                text                                = (ind.actionBarType==ActionBarType.Continuation ? "Cont." : "Pullb.");
                 backBrush                           = emptyBrush;
                 charBrush                           = textBrush;
             }
