@@ -31,7 +31,7 @@ namespace NinjaTrader.Indicator
 			internal TPOSessionOfDay(MarketProfile marketProfile, DateTime start, DateTime end, Indicator Indicator, string tpoSizeInMinutes, int sessionNo)
 			{
 				TimeSpan sessionLength = end - start;
-				BuildLettersIndecies(marketProfile, start, sessionLength, tpoSizeInMinutes, out _tpoIndexList);
+				BuildLetterIndices(marketProfile, start, sessionLength, tpoSizeInMinutes, out _tpoIndexList);
 				begin = start;
 				this.end = end;
 				this.sessionNo = sessionNo;
@@ -64,13 +64,13 @@ namespace NinjaTrader.Indicator
 
 		internal delegate int Delegate_CalcSessionEndTime(MarketProfile marketProfile, SessionData sessionData, DateTime sessionId, ref DateTime sessionOpenTime, ref DateTime sessionStartTime, ref DateTime sessionEndTime);
 
-		internal delegate bool Delegate_BuildLettersIndecies(MarketProfile marketProfile, DateTime letterStartTime, TimeSpan sessionLength, string tpoSizeInMinutes, out SortedList<TimeSpan, int> tpoIndexList);
+		internal delegate bool Delegate_BuildLetterIndices(MarketProfile marketProfile, DateTime letterStartTime, TimeSpan sessionLength, string tpoSizeInMinutes, out SortedList<TimeSpan, int> tpoIndexList);
 
 		internal Delegate_GetSessionBeginEnd _GetSessionBeginEnd;
 
 		internal Delegate_CalcSessionEndTime _CalcSessionEndTime;
 
-		internal Delegate_BuildLettersIndecies _BuildLettersIndecies;
+		internal Delegate_BuildLetterIndices _BuildLetterIndices;
 
 		internal double dbg;
 
@@ -106,7 +106,7 @@ namespace NinjaTrader.Indicator
 
 		internal DateTime sessionStartDate;
 
-		internal bool useSessiionTimes;
+		internal bool useSessionTimes;
 
 		internal TimeSpan sessionStartTime;
 
@@ -134,7 +134,7 @@ namespace NinjaTrader.Indicator
 
 		internal bool POCbasedOnVAMid;
 
-		internal Bars _NTSessionManagment;
+		internal Bars _NTSessionManagement;
 
 		internal SessionData lastUsedSessionData;
 
@@ -142,18 +142,18 @@ namespace NinjaTrader.Indicator
 
 		private DateTime customSplit_NextSessionEnd = DateTime.MaxValue;
 
-		internal Bars NTSessionManagment
+		internal Bars NTSessionManagement
 		{
 			get
 			{
-				return _NTSessionManagment;
+				return _NTSessionManagement;
 			}
 			set
 			{
 				// Only Day, Minute, Week and Second count as time-based. Other period types leave
 				// isTickBased as it was.
-				_NTSessionManagment = value;
-				PeriodType id = _NTSessionManagment.Period.Id;
+				_NTSessionManagement = value;
+				PeriodType id = _NTSessionManagement.Period.Id;
 				if (id == PeriodType.Day || id == PeriodType.Minute || id == PeriodType.Week || id == PeriodType.Second)
 				{
 					isTickBased = false;
@@ -166,14 +166,14 @@ namespace NinjaTrader.Indicator
 			Indicator.log(msg, args);
 		}
 
-		internal MarketProfile(Indicator Indicator, double tickSize, bool useSessiionTimes, TimeSpan sessionStartTime, TimeSpan sessionEndTime, string TPOChars, string tpoSizeInMinutes, global::ValueAreaCalculation VAVolumeBased, SessionTypeInternal sessionType, int sessionValue, double valueAreaSize, int InitialBalanceTime, int openRangeTime)
+		internal MarketProfile(Indicator Indicator, double tickSize, bool useSessionTimes, TimeSpan sessionStartTime, TimeSpan sessionEndTime, string TPOChars, string tpoSizeInMinutes, global::ValueAreaCalculation VAVolumeBased, SessionTypeInternal sessionType, int sessionValue, double valueAreaSize, int InitialBalanceTime, int openRangeTime)
 		{
 			sessionsData = new List<SessionData>();
 			IBLength = InitialBalanceTime;
 			ORPeriod = openRangeTime;
 			this.Indicator = Indicator;
 			TickSize = tickSize;
-			this.useSessiionTimes = useSessiionTimes;
+			this.useSessionTimes = useSessionTimes;
 			this.sessionStartTime = sessionStartTime;
 			this.sessionEndTime = sessionEndTime;
 			this.tpoSizeInMinutes = tpoSizeInMinutes;
@@ -182,7 +182,7 @@ namespace NinjaTrader.Indicator
 			TimeSpan sessionLength = new TimeSpan(24, 0, 0);
 			// The hook delegate is still null here, so this always runs the default parser. A bad
 			// size list therefore throws at construction.
-			BuildLettersIndecies(this, DateTime.MinValue, sessionLength, tpoSizeInMinutes, out tpoIndexList);
+			BuildLetterIndices(this, DateTime.MinValue, sessionLength, tpoSizeInMinutes, out tpoIndexList);
 			this.VAVolumeBased = VAVolumeBased;
 			this.sessionType = sessionType;
 			// Clamped to at least 1 so the Minutes and Seconds bucket division never divides by
@@ -191,7 +191,7 @@ namespace NinjaTrader.Indicator
 			this.valueAreaSize = valueAreaSize;
 		}
 
-		private TPOSessionOfDay GetSesssionOfDay(DateTime time)
+		private TPOSessionOfDay GetSessionOfDay(DateTime time)
 		{
 			using (List<TPOSessionOfDay>.Enumerator enumerator = sessionOfDays.GetEnumerator())
 			{
@@ -216,17 +216,17 @@ namespace NinjaTrader.Indicator
 		/// </summary>
 		internal DateTime GetTPOStart(DateTime time, out TimeSpan tpoSize, out int tpoLetterIndex)
 		{
-			TPOSessionOfDay sesssionOfDay = GetSesssionOfDay(time);
-			if (sesssionOfDay == null)
+			TPOSessionOfDay sessionOfDay = GetSessionOfDay(time);
+			if (sessionOfDay == null)
 			{
 				tpoLetterIndex = -1;
 				tpoSize = TimeSpan.Zero;
 				return DateTime.MinValue;
 			}
-			DateTime dateTime = sesssionOfDay.GetSessionStartDateTime(time);
+			DateTime dateTime = sessionOfDay.GetSessionStartDateTime(time);
 			TimeSpan timeSpan = TimeSpan.Zero;
 			tpoLetterIndex = 0;
-			using (IEnumerator<TimeSpan> enumerator = sesssionOfDay._tpoIndexList.Keys.GetEnumerator())
+			using (IEnumerator<TimeSpan> enumerator = sessionOfDay._tpoIndexList.Keys.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
@@ -234,14 +234,14 @@ namespace NinjaTrader.Indicator
 					if (dateTime.Add(current) >= time)
 					{
 						tpoSize = current - timeSpan;
-						tpoLetterIndex = sesssionOfDay._tpoIndexList[current];
+						tpoLetterIndex = sessionOfDay._tpoIndexList[current];
 						return dateTime.Add(timeSpan);
 					}
 					timeSpan = current;
 					tpoLetterIndex++;
 				}
 			}
-			throw new Exception(string.Format("GetTPOStart Failed to find {0} {1} Session:{2} startTime {3}", time, time.DayOfWeek, sesssionOfDay, dateTime));
+			throw new Exception(string.Format("GetTPOStart Failed to find {0} {1} Session:{2} startTime {3}", time, time.DayOfWeek, sessionOfDay, dateTime));
 		}
 
 		/// <summary>
@@ -252,9 +252,9 @@ namespace NinjaTrader.Indicator
 		/// as an integer, and the last size must be positive, or the fill loop cannot reach
 		/// sessionLength.
 		/// </summary>
-		internal static void BuildLettersIndecies(MarketProfile marketProfile, DateTime letterStartTime, TimeSpan sessionLength, string tpoSizeInMinutes, out SortedList<TimeSpan, int> tpoIndexList)
+		internal static void BuildLetterIndices(MarketProfile marketProfile, DateTime letterStartTime, TimeSpan sessionLength, string tpoSizeInMinutes, out SortedList<TimeSpan, int> tpoIndexList)
 		{
-			if (marketProfile._BuildLettersIndecies != null && marketProfile._BuildLettersIndecies(marketProfile, letterStartTime, sessionLength, tpoSizeInMinutes, out tpoIndexList))
+			if (marketProfile._BuildLetterIndices != null && marketProfile._BuildLetterIndices(marketProfile, letterStartTime, sessionLength, tpoSizeInMinutes, out tpoIndexList))
 			{
 				return;
 			}
@@ -285,7 +285,7 @@ namespace NinjaTrader.Indicator
 
 		/// <summary>
 		/// Records the session with sessionNo 0 and uses the start as its id and open time. The
-		/// customSessionTumes flag makes SaveCustomSessions write it out.
+		/// customSessionTimes flag makes SaveCustomSessions write it out.
 		/// </summary>
 		internal SessionData CreateCustomSession(int barStart, int barEnd, DateTime timeStart, DateTime timeEnd)
 		{
@@ -293,7 +293,7 @@ namespace NinjaTrader.Indicator
 			sessionOfDays.Add(item);
 			SessionData sessionData = new SessionData(this, barStart, barEnd, timeStart, timeStart, timeEnd, timeStart, 0);
 			sessionData.priceRangeOrTPOChanged = true;
-			sessionData.customSessionTumes = true;
+			sessionData.customSessionTimes = true;
 			if (sessionsData.Count > 0)
 			{
 				sessionData.prevSession = sessionsData[sessionsData.Count - 1];
@@ -374,7 +374,7 @@ namespace NinjaTrader.Indicator
 				dbg = 10.9;
 				DateTime SessionBegin;
 				DateTime SessionEnd;
-				if (useSessiionTimes)
+				if (useSessionTimes)
 				{
 					dbg = 10.11;
 					DateTime date = time.Date;
@@ -423,7 +423,7 @@ namespace NinjaTrader.Indicator
 					if (!flag)
 					{
 						sessionData = new SessionData(this, barNo, -1, dateTime, orCreateSessionOfDay.begin, orCreateSessionOfDay.end, time, orCreateSessionOfDay.sessionNo);
-						AdjusCustomSplit(sessionData);
+						AdjustCustomSplit(sessionData);
 						if (sessionsData.Count > 0)
 						{
 							sessionData.prevSession = sessionsData[sessionsData.Count - 1];
@@ -447,13 +447,13 @@ namespace NinjaTrader.Indicator
 				return;
 			}
 			dbg = 10.13;
-			NTSessionManagment.Session.GetNextBeginEnd(time, ref SessionBegin, ref SessionEnd);
+			NTSessionManagement.Session.GetNextBeginEnd(time, ref SessionBegin, ref SessionEnd);
 			// When the session returned ends before time, it is queried once more starting from
 			// that end.
 			if (SessionEnd < time)
 			{
 				DateTime dateTime = SessionEnd;
-				NTSessionManagment.Session.GetNextBeginEnd(dateTime, ref SessionBegin, ref SessionEnd);
+				NTSessionManagement.Session.GetNextBeginEnd(dateTime, ref SessionBegin, ref SessionEnd);
 				log("GetNextBeginEnd error, try to search the next wesssion, Time {0} fake Time {1} Session Begin {2} End {3}", time, dateTime, SessionBegin, SessionEnd);
 			}
 		}
@@ -480,7 +480,7 @@ namespace NinjaTrader.Indicator
 		/// example, with a session from 18:00 to 17:00 and a split from 18:00 to 09:30, the first
 		/// part ends at 09:30 and the next part runs from 09:30 to 17:00.
 		/// </summary>
-		private void AdjusCustomSplit(SessionData data)
+		private void AdjustCustomSplit(SessionData data)
 		{
 			// Reset on every new session so a remainder is only carried forward from the split
 			// found just now.
@@ -510,13 +510,13 @@ namespace NinjaTrader.Indicator
 					customSplit_NextSessionBegin = customSplitDatum.End;
 					customSplit_NextSessionEnd = data.sessionEndTime;
 					data.sessionEndTime = customSplitDatum.End;
-					data.customSessionTumes = true;
+					data.customSessionTimes = true;
 				}
 				else if (customSplitDatum.Begin > data.sessionStartTime && customSplitDatum.Begin < data.sessionEndTime)
 				{
 					log("Set session End time to {0}", customSplitDatum.Begin);
 					data.sessionEndTime = customSplitDatum.Begin;
-					data.customSessionTumes = true;
+					data.customSessionTimes = true;
 					customSplit_NextSessionBegin = DateTime.MaxValue;
 					customSplit_NextSessionEnd = DateTime.MaxValue;
 				}
@@ -527,7 +527,7 @@ namespace NinjaTrader.Indicator
 		{
 			// The lookup is 1 ms past the session id because inSession includes the end. A
 			// previous session ending exactly at this id would otherwise match first.
-			TPOSessionOfDay tPOSessionOfDay = GetSesssionOfDay(sessionTime.AddMilliseconds(1.0));
+			TPOSessionOfDay tPOSessionOfDay = GetSessionOfDay(sessionTime.AddMilliseconds(1.0));
 			if (tPOSessionOfDay == null)
 			{
 				DateTime sessionOpenTime = SessionBegin;
@@ -778,7 +778,7 @@ namespace NinjaTrader.Indicator
 		}
 
 		/// <summary>
-		/// Only sessions flagged customSessionTumes are written, with their open time as the split
+		/// Only sessions flagged customSessionTimes are written, with their open time as the split
 		/// begin. The file is overwritten, and customSplitData is replaced only after serialisation
 		/// succeeds.
 		/// </summary>
@@ -788,7 +788,7 @@ namespace NinjaTrader.Indicator
 			List<CustomSessionSplit> list = new List<CustomSessionSplit>();
 			foreach (SessionData sessionsDatum in sessionsData)
 			{
-				if (sessionsDatum.customSessionTumes)
+				if (sessionsDatum.customSessionTimes)
 				{
 					list.Add(new CustomSessionSplit(sessionsDatum.Name, sessionsDatum.sessionOpenTime, sessionsDatum.sessionEndTime));
 					log("Save Custom Sessions: {0} {1} {2}", sessionsDatum.Name, sessionsDatum.sessionOpenTime, sessionsDatum.sessionEndTime);

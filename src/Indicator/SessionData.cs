@@ -65,15 +65,15 @@ namespace NinjaTrader.Indicator
         private System.Collections.Generic.Dictionary<double, long> prevVolumes = new Dictionary<double, long>();
         internal long stat_totalVolume;
         internal int stat_totalTPOCount;
-        internal int stat_TPOBellowPOC;
+        internal int stat_TPOBelowPOC;
         internal int stat_TPOAbovePOC;
-        internal int stat_VA_TPOBellowPOC;
+        internal int stat_VA_TPOBelowPOC;
         internal int stat_VA_TPOAbovePOC;
-        internal long stat_VA_VolumeBellowPOC;
+        internal long stat_VA_VolumeBelowPOC;
         internal long stat_VA_VolumeAbovePOC;
         internal int stat_RF;
         internal double stat_Range;
-        internal bool customSessionTumes = false;
+        internal bool customSessionTimes = false;
         internal DateTime Sunset;
         internal DateTime Sunrise;
         internal int sessionNo;
@@ -96,7 +96,7 @@ namespace NinjaTrader.Indicator
             this.sessionId = sessionId;
 
             {
-                if (marketProfile.NTSessionManagment == null)
+                if (marketProfile.NTSessionManagement == null)
                 {
                     // The open is set on sessionId's date at the configured start. If that lands
                     // after sessionId, the session opened the previous day.
@@ -283,7 +283,7 @@ namespace NinjaTrader.Indicator
 				// A single-day session with custom session times ends at the configured end time.
 				// If that time is not after the start, as with an overnight session, it moves to
 				// the next day.
-				if (marketProfile.useSessiionTimes 
+				if (marketProfile.useSessionTimes 
 					&& marketProfile.sessionType == SessionTypeInternal.Day
 					&& marketProfile.sessionValue == 1)
 				{
@@ -305,7 +305,7 @@ namespace NinjaTrader.Indicator
 					}
 				}
 
-                if (marketProfile.NTSessionManagment != null)
+                if (marketProfile.NTSessionManagement != null)
                 {
                     System.DateTime nts;
                     System.DateTime nte;
@@ -313,8 +313,8 @@ namespace NinjaTrader.Indicator
                     // The first lookup, 10 minutes into the session, finds the end of the trading
                     // session it falls in. The second, 10 minutes past that end, gives nts as the
                     // begin of the following trading session.
-                    marketProfile.NTSessionManagment.Session.GetNextBeginEnd(sessionStartTime.AddMinutes(10), out nts, out nte);
-                    marketProfile.NTSessionManagment.Session.GetNextBeginEnd(nte.AddMinutes(10), out nts, out nte);
+                    marketProfile.NTSessionManagement.Session.GetNextBeginEnd(sessionStartTime.AddMinutes(10), out nts, out nte);
+                    marketProfile.NTSessionManagement.Session.GetNextBeginEnd(nte.AddMinutes(10), out nts, out nte);
 
                     // For one-day sessions, if the next trading session begins inside the computed
                     // day, the day is cut off where that session begins.
@@ -633,7 +633,7 @@ namespace NinjaTrader.Indicator
         {
             double barPrice;
             
-			double IBTemp = System.Double.MaxValue;
+			double IBLTemp = System.Double.MaxValue;
             double IBHTemp = System.Double.MinValue;
 			double sessionHighTemp = System.Double.MinValue;
 			double sessionLowTemp = System.Double.MaxValue;
@@ -641,11 +641,11 @@ namespace NinjaTrader.Indicator
             int IBLength = this.marketProfile.IBLength;
 
 			stat_totalTPOCount = 0;
-			stat_TPOBellowPOC = 0;
+			stat_TPOBelowPOC = 0;
 			stat_TPOAbovePOC = 0;
-			stat_VA_TPOBellowPOC = 0;
+			stat_VA_TPOBelowPOC = 0;
 			stat_VA_TPOAbovePOC = 0;
-			stat_VA_VolumeBellowPOC = 0;
+			stat_VA_VolumeBelowPOC = 0;
 			stat_VA_VolumeAbovePOC = 0;
 
 			for (barPrice = this.minPrice; barPrice <= this.maxPrice; barPrice = incPrice(barPrice))
@@ -656,11 +656,11 @@ namespace NinjaTrader.Indicator
 				// neither side, and the VAL and VAH rows are left out of the value-area counts.
 				if (barPrice - this.POC < -marketProfile.TickSize / 2)
 				{
-					stat_TPOBellowPOC += t.tpoCount;
+					stat_TPOBelowPOC += t.tpoCount;
 					if (barPrice - this.VAL > marketProfile.TickSize / 2)
 					{
-						stat_VA_TPOBellowPOC += t.tpoCount;
-						stat_VA_VolumeBellowPOC += t.volume;
+						stat_VA_TPOBelowPOC += t.tpoCount;
+						stat_VA_VolumeBelowPOC += t.volume;
 					}
 				} 
 				else if (barPrice - this.POC > marketProfile.TickSize / 2)
@@ -715,14 +715,14 @@ namespace NinjaTrader.Indicator
                     if (this.tpoBars.Count > IBMinIndex)
                     { 
                         TPOBar tpoBar = this.tpoBars[IBMinIndex];
-                        IBTemp = Math.Min(IBTemp, tpoBar.low);
+                        IBLTemp = Math.Min(IBLTemp, tpoBar.low);
                         IBHTemp = Math.Max(IBHTemp, tpoBar.high);
                     }
                 }
             }
 
             this.IBH = IBHTemp;
-            this.IBL = IBTemp;
+            this.IBL = IBLTemp;
             this.sessionHigh = sessionHighTemp;
             this.sessionLow = sessionLowTemp;
 
@@ -861,7 +861,7 @@ namespace NinjaTrader.Indicator
             return marketProfile.RoundPrice(Math.Floor(this.DoubleRound(price / marketProfile.TickSize)) * marketProfile.TickSize);
         }
 
-        private double TickCeilling(double price)
+        private double TickCeiling(double price)
         {
             return marketProfile.RoundPrice(Math.Ceiling(this.DoubleRound(price / marketProfile.TickSize)) * marketProfile.TickSize);
         }
@@ -889,7 +889,7 @@ namespace NinjaTrader.Indicator
 					double barOpen = minPriceHere;
 					double barHigh = maxPriceHere;
 					double barLow = this.TickFloor(minPriceHere);
-					double barClose = this.TickCeilling(maxPriceHere);
+					double barClose = this.TickCeiling(maxPriceHere);
 
 					if (this.maxPrice < barClose)
 					{
@@ -979,7 +979,7 @@ namespace NinjaTrader.Indicator
 				if (time >= this.sessionStartTime && time <= this.sessionEndTime)
 				{
 					double barLow = this.TickFloor(low);
-					double barHigh = this.TickCeilling(high);
+					double barHigh = this.TickCeiling(high);
 
 					if (this.maxPrice < barHigh)
 					{
@@ -1245,14 +1245,14 @@ namespace NinjaTrader.Indicator
             // this one ends at that start.
             if (tpoBar != null && this.sessionStartTime != tpoBar.startTime)
             {
-                this.customSessionTumes = true;
+                this.customSessionTimes = true;
                 Indicator.msglog("TPO", "SplitSession {0} :{1} {2}", this.sessionId, this.sessionStartTime, tpoBar.startTime);
                 SessionData newSession = new SessionData(marketProfile, tpoBar.barNo, this.barEnd, tpoBar.startTime, this.sessionStartTime, this.sessionEndTime, tpoBar.startTime, 1);
 
                 newSession.sessionStartTime = tpoBar.StartTime;
                 newSession.sessionOpenTime = tpoBar.StartTime;
                 newSession.sessionEndTime = this.sessionEndTime;
-                newSession.customSessionTumes = true;
+                newSession.customSessionTimes = true;
                 newSession.Name = this.marketProfile.SetSplitSessionName(newSession);
 
                 this.sessionEndTime = tpoBar.StartTime;
@@ -1300,7 +1300,7 @@ namespace NinjaTrader.Indicator
                 {
                     marketProfile.log("Session After Merge: Name:{0} Start:{1} End:{2} ID:{3}", sd.Name, sd.sessionStartTime, sd.sessionEndTime, sd.sessionId);
                 }
-                this.customSessionTumes = true;
+                this.customSessionTimes = true;
             }
             marketProfile.SaveCustomSessions();
         }

@@ -482,7 +482,7 @@ namespace NinjaTrader.Indicator {
             DateTime tr1, tr2;
             BarsArray[0].Session.GetNextBeginEnd(Time[0], out tr1, out tr2);
             marketProfile = new MarketProfile(this, TickSize * PricesPerRow, false, tsSessionBegin, tsSessionEnd, _TPOChars, TPOSizeInMinutes, VolumeBasedValueArea, SessionTypeInternal.Day, 1, ValueAreaSize, 2, 2);
-            marketProfile.NTSessionManagment = BarsArray[0];
+            marketProfile.NTSessionManagement = BarsArray[0];
 
             if (BarsArray[0].Instrument.MasterInstrument.InstrumentType == Cbi.InstrumentType.Index) {
                 clearVolume = true;
