@@ -801,8 +801,7 @@ namespace NinjaTrader.Indicator
         {
             int startIndex = GetTPOLetterIndex(tpoBar);
             // Letter indexes past the end of TPOChars wrap around.
-            String tpoChar = marketProfile.TPOChars.Substring(startIndex % marketProfile.TPOChars.Length, 1);
-            return tpoChar;
+            return marketProfile.TPOChars.Substring(startIndex % marketProfile.TPOChars.Length, 1);
         }
 		internal double incPrice(double price)
 		{
@@ -887,13 +886,13 @@ namespace NinjaTrader.Indicator
 					}
 
 					double barOpen = minPriceHere;
-					double barHigh = maxPriceHere;
+					double barClose = maxPriceHere;
 					double barLow = this.TickFloor(minPriceHere);
-					double barClose = this.TickCeiling(maxPriceHere);
+					double barHigh = this.TickCeiling(maxPriceHere);
 
-					if (this.maxPrice < barClose)
+					if (this.maxPrice < barHigh)
 					{
-						this.maxPrice = barClose;
+						this.maxPrice = barHigh;
 						this.priceRangeOrTPOChanged = true;
 					}
 					if (this.minPrice > barLow)
@@ -907,7 +906,7 @@ namespace NinjaTrader.Indicator
 						this.open = barOpen;
 					}
 
-					this.last = barHigh;
+					this.last = barClose;
 
 					// Update the TPO
 					TPOBar tpoBar = this.CheckTPOBar(barNo, time);
@@ -917,7 +916,7 @@ namespace NinjaTrader.Indicator
 					if (time > this.sessionOpenTime && time <= this.sessionOpenTime.AddMinutes(this.marketProfile.ORPeriod))
 					{
 						this.ORL = Math.Min(this.ORL, barLow);
-						this.ORH = Math.Max(this.ORH, barClose);
+						this.ORH = Math.Max(this.ORH, barHigh);
 					}
 
 					if (tpoBar != null)
@@ -950,7 +949,7 @@ namespace NinjaTrader.Indicator
 							this.prevVolumes[priceId] = volume;
 						}
 						this.prevBar = smallBarNo;
-						bool changed = tpoBar.Update(barOpen, barLow, barClose, barHigh, minPriceHere, maxPriceHere);
+						bool changed = tpoBar.Update(barOpen, barLow, barHigh, barClose, minPriceHere, maxPriceHere);
 						calcedTPO = false;
 						// Once set, the changed flag stays set until something else clears it.
 						priceRangeOrTPOChanged = priceRangeOrTPOChanged ? priceRangeOrTPOChanged : changed;
