@@ -223,25 +223,25 @@ namespace NinjaTrader.Indicator
 				tpoSize = TimeSpan.Zero;
 				return DateTime.MinValue;
 			}
-			DateTime dateTime = sessionOfDay.GetSessionStartDateTime(time);
-			TimeSpan timeSpan = TimeSpan.Zero;
+			DateTime sessionStart = sessionOfDay.GetSessionStartDateTime(time);
+			TimeSpan letterStart = TimeSpan.Zero;
 			tpoLetterIndex = 0;
 			using (IEnumerator<TimeSpan> enumerator = sessionOfDay._tpoIndexList.Keys.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					TimeSpan current = enumerator.Current;
-					if (dateTime.Add(current) >= time)
+					TimeSpan letterEnd = enumerator.Current;
+					if (sessionStart.Add(letterEnd) >= time)
 					{
-						tpoSize = current - timeSpan;
-						tpoLetterIndex = sessionOfDay._tpoIndexList[current];
-						return dateTime.Add(timeSpan);
+						tpoSize = letterEnd - letterStart;
+						tpoLetterIndex = sessionOfDay._tpoIndexList[letterEnd];
+						return sessionStart.Add(letterStart);
 					}
-					timeSpan = current;
+					letterStart = letterEnd;
 					tpoLetterIndex++;
 				}
 			}
-			throw new Exception(string.Format("GetTPOStart Failed to find {0} {1} Session:{2} startTime {3}", time, time.DayOfWeek, sessionOfDay, dateTime));
+			throw new Exception(string.Format("GetTPOStart Failed to find {0} {1} Session:{2} startTime {3}", time, time.DayOfWeek, sessionOfDay, sessionStart));
 		}
 
 		/// <summary>
@@ -258,28 +258,27 @@ namespace NinjaTrader.Indicator
 			{
 				return;
 			}
-			TimeSpan zero = TimeSpan.Zero;
+			TimeSpan letterEnd = TimeSpan.Zero;
 			tpoIndexList = new SortedList<TimeSpan, int>();
-			string[] array = tpoSizeInMinutes.Split(',');
-			int num = 0;
-			TimeSpan timeSpan = TimeSpan.Zero;
-			string[] array2 = array;
-			foreach (string value in array2)
+			string[] sizes = tpoSizeInMinutes.Split(',');
+			int letterIndex = 0;
+			TimeSpan letterSize = TimeSpan.Zero;
+			foreach (string value in sizes)
 			{
-				timeSpan = new TimeSpan(0, Convert.ToInt32(value), 0);
-				zero = zero.Add(timeSpan);
-				tpoIndexList.Add(zero, num);
-				num++;
-				if (zero >= sessionLength)
+				letterSize = new TimeSpan(0, Convert.ToInt32(value), 0);
+				letterEnd = letterEnd.Add(letterSize);
+				tpoIndexList.Add(letterEnd, letterIndex);
+				letterIndex++;
+				if (letterEnd >= sessionLength)
 				{
 					break;
 				}
 			}
-			while (zero < sessionLength)
+			while (letterEnd < sessionLength)
 			{
-				zero = zero.Add(timeSpan);
-				tpoIndexList.Add(zero, num);
-				num++;
+				letterEnd = letterEnd.Add(letterSize);
+				tpoIndexList.Add(letterEnd, letterIndex);
+				letterIndex++;
 			}
 		}
 
