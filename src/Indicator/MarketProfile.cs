@@ -339,24 +339,24 @@ namespace NinjaTrader.Indicator
 		{
 			SessionData sessionData = lastUsedSessionData;
 			dbg = 10.5;
-			bool flag = false;
+			bool found = false;
 			if (sessionData != null && time >= sessionData.sessionStartTime && time <= sessionData.sessionEndTime)
 			{
-				flag = true;
+				found = true;
 				dbg = 10.6;
 			}
 			else
 			{
 				dbg = 10.7;
-				foreach (SessionData sessionsDatum in sessionsData)
+				foreach (SessionData session in sessionsData)
 				{
 					// The start is exclusive here, but the fast path above includes it, so a bar
 					// stamped exactly at a session start only joins that session when it was the
 					// last one used.
-					if (time > sessionsDatum.sessionStartTime && time <= sessionsDatum.sessionEndTime)
+					if (time > session.sessionStartTime && time <= session.sessionEndTime)
 					{
-						sessionData = sessionsDatum;
-						flag = true;
+						sessionData = session;
+						found = true;
 						break;
 					}
 				}
@@ -364,11 +364,11 @@ namespace NinjaTrader.Indicator
 			}
 			// Custom sessions come only from CreateCustomSession, so a time outside all of them is
 			// not given one.
-			if (!flag && sessionType == SessionTypeInternal.Custom)
+			if (!found && sessionType == SessionTypeInternal.Custom)
 			{
 				return null;
 			}
-			if (!flag || time > customSplit_NextSessionEnd)
+			if (!found || time > customSplit_NextSessionEnd)
 			{
 				dbg = 10.9;
 				DateTime SessionBegin;
@@ -376,10 +376,8 @@ namespace NinjaTrader.Indicator
 				if (useSessionTimes)
 				{
 					dbg = 10.11;
-					DateTime date = time.Date;
-					SessionBegin = date.Add(sessionStartTime);
-					DateTime date2 = time.Date;
-					SessionEnd = date2.Add(sessionEndTime);
+					SessionBegin = time.Date.Add(sessionStartTime);
+					SessionEnd = time.Date.Add(sessionEndTime);
 					// An end at or before the begin means the session spans midnight. With 18:00
 					// to 17:00 and time 03:00, the session becomes yesterday 18:00 to today 17:00.
 					if (SessionEnd <= SessionBegin)
@@ -409,19 +407,19 @@ namespace NinjaTrader.Indicator
 					GetSessionBeginEnd(time, out SessionBegin, out SessionEnd);
 				}
 				dbg = 10.15;
-				DateTime dateTime = SessionID_NTSession(time, SessionBegin, SessionEnd);
-				if (sessionData == null || sessionData.sessionId != dateTime || dateTime < customSplit_NextSessionEnd)
+				DateTime sessionId = SessionID_NTSession(time, SessionBegin, SessionEnd);
+				if (sessionData == null || sessionData.sessionId != sessionId || sessionId < customSplit_NextSessionEnd)
 				{
 					if (sessionData != null)
 					{
 						sessionData.Close();
 					}
-					TPOSessionOfDay orCreateSessionOfDay = GetOrCreateSessionOfDay(barNo, time, SessionBegin, SessionEnd, dateTime);
+					TPOSessionOfDay sessionOfDay = GetOrCreateSessionOfDay(barNo, time, SessionBegin, SessionEnd, sessionId);
 					// A SessionData is added only when no existing session holds the time. Each
 					// new one links to the previously added one through prevSession.
-					if (!flag)
+					if (!found)
 					{
-						sessionData = new SessionData(this, barNo, -1, dateTime, orCreateSessionOfDay.begin, orCreateSessionOfDay.end, time, orCreateSessionOfDay.sessionNo);
+						sessionData = new SessionData(this, barNo, -1, sessionId, sessionOfDay.begin, sessionOfDay.end, time, sessionOfDay.sessionNo);
 						AdjustCustomSplit(sessionData);
 						if (sessionsData.Count > 0)
 						{
@@ -496,25 +494,25 @@ namespace NinjaTrader.Indicator
 				log("Adjust session start time {0}", data.sessionStartTime);
 				customSplit_NextSessionBegin = DateTime.MaxValue;
 			}
-			foreach (CustomSessionSplit customSplitDatum in customSplitData)
+			foreach (CustomSessionSplit split in customSplitData)
 			{
-				if (!(customSplitDatum.Begin < data.sessionEndTime) || !(customSplitDatum.End > data.sessionStartTime))
+				if (!(split.Begin < data.sessionEndTime) || !(split.End > data.sessionStartTime))
 				{
 					continue;
 				}
-				log("Found overlap sessions Custom {0} Session {1} {2}", customSplitDatum, data.sessionStartTime, data.sessionEndTime);
-				if (customSplitDatum.Begin <= data.sessionStartTime)
+				log("Found overlap sessions Custom {0} Session {1} {2}", split, data.sessionStartTime, data.sessionEndTime);
+				if (split.Begin <= data.sessionStartTime)
 				{
-					log("Set session End time to {0}", customSplitDatum.End);
-					customSplit_NextSessionBegin = customSplitDatum.End;
+					log("Set session End time to {0}", split.End);
+					customSplit_NextSessionBegin = split.End;
 					customSplit_NextSessionEnd = data.sessionEndTime;
-					data.sessionEndTime = customSplitDatum.End;
+					data.sessionEndTime = split.End;
 					data.customSessionTimes = true;
 				}
-				else if (customSplitDatum.Begin > data.sessionStartTime && customSplitDatum.Begin < data.sessionEndTime)
+				else if (split.Begin > data.sessionStartTime && split.Begin < data.sessionEndTime)
 				{
-					log("Set session End time to {0}", customSplitDatum.Begin);
-					data.sessionEndTime = customSplitDatum.Begin;
+					log("Set session End time to {0}", split.Begin);
+					data.sessionEndTime = split.Begin;
 					data.customSessionTimes = true;
 					customSplit_NextSessionBegin = DateTime.MaxValue;
 					customSplit_NextSessionEnd = DateTime.MaxValue;
@@ -526,17 +524,17 @@ namespace NinjaTrader.Indicator
 		{
 			// The lookup is 1 ms past the session id because inSession includes the end. A
 			// previous session ending exactly at this id would otherwise match first.
-			TPOSessionOfDay tPOSessionOfDay = GetSessionOfDay(sessionTime.AddMilliseconds(1.0));
-			if (tPOSessionOfDay == null)
+			TPOSessionOfDay sessionOfDay = GetSessionOfDay(sessionTime.AddMilliseconds(1.0));
+			if (sessionOfDay == null)
 			{
 				DateTime sessionOpenTime = SessionBegin;
 				DateTime sessionStartTime = SessionBegin;
 				DateTime sessionEndTime = SessionEnd;
 				int sessionNo = SessionData.CalcSessionEndTime(this, null, sessionTime, ref sessionOpenTime, ref sessionStartTime, ref sessionEndTime);
-				tPOSessionOfDay = new TPOSessionOfDay(this, sessionOpenTime, sessionEndTime, Indicator, tpoSizeInMinutes, sessionNo);
-				sessionOfDays.Add(tPOSessionOfDay);
+				sessionOfDay = new TPOSessionOfDay(this, sessionOpenTime, sessionEndTime, Indicator, tpoSizeInMinutes, sessionNo);
+				sessionOfDays.Add(sessionOfDay);
 			}
-			return tPOSessionOfDay;
+			return sessionOfDay;
 		}
 
 		internal int PriceToTicks(double price)
@@ -785,12 +783,12 @@ namespace NinjaTrader.Indicator
 		{
 			log("SaveCustomSessions: {0}", fileName);
 			List<CustomSessionSplit> list = new List<CustomSessionSplit>();
-			foreach (SessionData sessionsDatum in sessionsData)
+			foreach (SessionData session in sessionsData)
 			{
-				if (sessionsDatum.customSessionTimes)
+				if (session.customSessionTimes)
 				{
-					list.Add(new CustomSessionSplit(sessionsDatum.Name, sessionsDatum.sessionOpenTime, sessionsDatum.sessionEndTime));
-					log("Save Custom Sessions: {0} {1} {2}", sessionsDatum.Name, sessionsDatum.sessionOpenTime, sessionsDatum.sessionEndTime);
+					list.Add(new CustomSessionSplit(session.Name, session.sessionOpenTime, session.sessionEndTime));
+					log("Save Custom Sessions: {0} {1} {2}", session.Name, session.sessionOpenTime, session.sessionEndTime);
 				}
 			}
 			StreamWriter streamWriter = null;
