@@ -550,11 +550,11 @@ namespace NinjaTrader.Indicator
 			{
 				return price;
 			}
-			int num = ((price < 0.0) ? (-1) : 1);
+			int sign = ((price < 0.0) ? (-1) : 1);
 			// Rounds to the nearest tick symmetrically about zero and then to 7 decimals.
 			// Math.Round rounds halves to even: with a tick of 0.25, 100.13 becomes 100.25 and
 			// 100.125 becomes 100.0.
-			return (double)num * Math.Round(Math.Round(Math.Abs(price) / tickSize) * tickSize, 7);
+			return sign * Math.Round(Math.Round(Math.Abs(price) / tickSize) * tickSize, 7);
 		}
 
 		internal DateTime Deprecated_SessionID(DateTime time)
@@ -566,32 +566,29 @@ namespace NinjaTrader.Indicator
 			}
 			else
 			{
-				DateTime date2 = time.Date;
-				date = date2.AddDays(-1.0);
+				date = time.Date.AddDays(-1.0);
 			}
-			int num = 0;
+			int slot = 0;
 			if (sessionType == SessionTypeInternal.Minutes)
 			{
-				TimeSpan timeSpan = time.Subtract(date.Add(sessionStartTime));
-				num = (int)Math.Floor(timeSpan.TotalMinutes / (double)sessionValue);
-				if (num > 0 && (double)(num * sessionValue) == timeSpan.TotalMinutes)
+				TimeSpan elapsed = time.Subtract(date.Add(sessionStartTime));
+				slot = (int)Math.Floor(elapsed.TotalMinutes / sessionValue);
+				if (slot > 0 && slot * sessionValue == elapsed.TotalMinutes)
 				{
-					num--;
+					slot--;
 				}
-				DateTime dateTime = date.AddMinutes(num * sessionValue);
-				date = dateTime.Add(sessionStartTime);
+				date = date.AddMinutes(slot * sessionValue).Add(sessionStartTime);
 			}
-			DateTime dateTime2 = date.AddMinutes(num * sessionValue);
-			date = dateTime2.Add(sessionStartTime);
+			date = date.AddMinutes(slot * sessionValue).Add(sessionStartTime);
 			if (sessionType == SessionTypeInternal.Seconds)
 			{
-				TimeSpan timeSpan2 = time.Subtract(date.Add(sessionStartTime));
-				num = (int)Math.Floor(timeSpan2.TotalSeconds / (double)sessionValue);
-				if (num > 0 && (double)(num * sessionValue) == timeSpan2.TotalSeconds)
+				TimeSpan elapsed = time.Subtract(date.Add(sessionStartTime));
+				slot = (int)Math.Floor(elapsed.TotalSeconds / sessionValue);
+				if (slot > 0 && slot * sessionValue == elapsed.TotalSeconds)
 				{
-					num--;
+					slot--;
 				}
-				date = date.AddSeconds(num * sessionValue).Add(sessionStartTime);
+				date = date.AddSeconds(slot * sessionValue).Add(sessionStartTime);
 			}
 			else if (sessionType == SessionTypeInternal.Week)
 			{
@@ -619,42 +616,42 @@ namespace NinjaTrader.Indicator
 		/// </summary>
 		internal DateTime SessionID_NTSession(DateTime time, DateTime daySessionStart, DateTime daySessionEnd)
 		{
-			DateTime dateTime = daySessionStart;
-			int num = 0;
+			DateTime sessionId = daySessionStart;
+			int slot = 0;
 			if (sessionType == SessionTypeInternal.Minutes)
 			{
-				TimeSpan timeSpan = time.Subtract(dateTime);
-				num = (int)Math.Floor(timeSpan.TotalMinutes / (double)sessionValue);
-				if (num > 0 && (double)(num * sessionValue) == timeSpan.TotalMinutes)
+				TimeSpan elapsed = time.Subtract(sessionId);
+				slot = (int)Math.Floor(elapsed.TotalMinutes / sessionValue);
+				if (slot > 0 && slot * sessionValue == elapsed.TotalMinutes)
 				{
-					num--;
+					slot--;
 				}
-				dateTime = dateTime.AddMinutes(num * sessionValue);
+				sessionId = sessionId.AddMinutes(slot * sessionValue);
 			}
 			else if (sessionType == SessionTypeInternal.Seconds)
 			{
-				TimeSpan timeSpan2 = time.Subtract(dateTime);
-				num = (int)Math.Floor(timeSpan2.TotalSeconds / (double)sessionValue);
-				if (num > 0 && (double)(num * sessionValue) == timeSpan2.TotalSeconds)
+				TimeSpan elapsed = time.Subtract(sessionId);
+				slot = (int)Math.Floor(elapsed.TotalSeconds / sessionValue);
+				if (slot > 0 && slot * sessionValue == elapsed.TotalSeconds)
 				{
-					num--;
+					slot--;
 				}
-				dateTime = dateTime.AddSeconds(num * sessionValue);
+				sessionId = sessionId.AddSeconds(slot * sessionValue);
 			}
 			else if (sessionType == SessionTypeInternal.Week)
 			{
-				dateTime = StartOfWeek(daySessionEnd, DayOfWeek.Sunday);
+				sessionId = StartOfWeek(daySessionEnd, DayOfWeek.Sunday);
 				WeekNumber_Entire4DayWeekRule(daySessionEnd);
 			}
 			else if (sessionType == SessionTypeInternal.Month)
 			{
-				dateTime = new DateTime(daySessionEnd.Year, daySessionEnd.Month, 1, 0, 0, 0);
+				sessionId = new DateTime(daySessionEnd.Year, daySessionEnd.Month, 1, 0, 0, 0);
 			}
 			else if (sessionType == SessionTypeInternal.Year)
 			{
-				dateTime = new DateTime(daySessionEnd.Year, 1, 1, 0, 0, 0);
+				sessionId = new DateTime(daySessionEnd.Year, 1, 1, 0, 0, 0);
 			}
-			return dateTime;
+			return sessionId;
 		}
 
 		/// <summary>
@@ -663,12 +660,12 @@ namespace NinjaTrader.Indicator
 		/// </summary>
 		public static DateTime StartOfWeek(DateTime dt, DayOfWeek startOfWeek)
 		{
-			int num = dt.DayOfWeek - startOfWeek;
-			if (num < 0)
+			int daysBack = dt.DayOfWeek - startOfWeek;
+			if (daysBack < 0)
 			{
-				num += 7;
+				daysBack += 7;
 			}
-			return dt.AddDays(-1 * num).Date;
+			return dt.AddDays(-1 * daysBack).Date;
 		}
 
 		/// <summary>
@@ -678,43 +675,42 @@ namespace NinjaTrader.Indicator
 		/// </summary>
 		private int WeekNumber_Entire4DayWeekRule(DateTime date)
 		{
-			bool flag = false;
+			bool has53Weeks = false;
 			int dayOfYear = date.DayOfYear;
-			int num = (int)new DateTime(date.Year, 1, 1).DayOfWeek;
-			int num2 = (int)new DateTime(date.Year, 12, 31).DayOfWeek;
-			if (num == 0)
+			int jan1Day = (int)new DateTime(date.Year, 1, 1).DayOfWeek;
+			int dec31Day = (int)new DateTime(date.Year, 12, 31).DayOfWeek;
+			if (jan1Day == 0)
 			{
-				num = 7;
+				jan1Day = 7;
 			}
-			if (num2 == 0)
+			if (dec31Day == 0)
 			{
-				num2 = 7;
+				dec31Day = 7;
 			}
-			int num3 = 8 - num;
-			if (num == 4 || num2 == 4)
+			int firstWeekDays = 8 - jan1Day;
+			if (jan1Day == 4 || dec31Day == 4)
 			{
-				flag = true;
+				has53Weeks = true;
 			}
-			int num4 = (int)Math.Ceiling((double)(dayOfYear - num3) / 7.0);
-			int num5 = num4;
-			if (num3 >= 4)
+			int week = (int)Math.Ceiling((dayOfYear - firstWeekDays) / 7.0);
+			if (firstWeekDays >= 4)
 			{
-				num5++;
+				week++;
 			}
-			if (num5 > 52 && !flag)
+			if (week > 52 && !has53Weeks)
 			{
-				num5 = 1;
+				week = 1;
 			}
-			if (num5 == 0)
+			if (week == 0)
 			{
-				num5 = WeekNumber_Entire4DayWeekRule(new DateTime(date.Year - 1, 12, 31));
+				week = WeekNumber_Entire4DayWeekRule(new DateTime(date.Year - 1, 12, 31));
 			}
-			return num5;
+			return week;
 		}
 
 		internal double TickToPrice(int tick)
 		{
-			return (double)tick * TickSize;
+			return tick * TickSize;
 		}
 
 		/// <summary>
