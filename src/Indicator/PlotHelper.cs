@@ -36,7 +36,7 @@ namespace NinjaTrader.Indicator {
         internal DataSeries MarkersDirection; // needed to determine direction when down vs. up marker exists for a bar
         internal DataSeries PlotSize; // optional ability to set marker size
 
-        internal bool DrawYPixles = false; // allows for setting the values of the marker as the Y pixal location
+        internal bool DrawYPixels = false; // allows for setting the values of the marker as the Y pixel location
         internal Plot plot;
         internal PlotHelperType plotHelperType;
         public Pen Pen {
@@ -52,9 +52,9 @@ namespace NinjaTrader.Indicator {
         /// Shared setup for every constructor. MarkersColor and MarkersDirection are always created
         /// here, but Markers is not, so each constructor must assign it before any Set call.
         /// </summary>
-        private void _PlotHalper(Indicator ind, PlotHelperType marketPlotType) {
+        private void _PlotHelper(Indicator ind, PlotHelperType plotType) {
             this.ind = ind;
-            this.plotHelperType = marketPlotType;
+            this.plotHelperType = plotType;
             MarkersColor = new DataSeries(ind, MaximumBarsLookBack.Infinite);
             MarkersDirection = new DataSeries(ind, MaximumBarsLookBack.Infinite);
         }
@@ -76,7 +76,7 @@ namespace NinjaTrader.Indicator {
         /// the other.
         /// </summary>
         internal PlotHelper(Indicator ind, DataSeries series, Plot plot) {
-            this._PlotHalper(ind, PlotHelperType.Line);
+            this._PlotHelper(ind, PlotHelperType.Line);
             this.Markers = series;
             if (plot != null) {
                 this.signalSize = (int)plot.Pen.Width;
@@ -97,7 +97,7 @@ namespace NinjaTrader.Indicator {
         /// pen.
         /// </summary>
         internal PlotHelper(Indicator ind, DataSeries series, Plot plot, PlotHelperType plotHelperType) {
-            this._PlotHalper(ind, plotHelperType);
+            this._PlotHelper(ind, plotHelperType);
             this.Markers = series;
             if (plot != null) {
                 this.signalSize = (int)plot.Pen.Width;
@@ -108,21 +108,21 @@ namespace NinjaTrader.Indicator {
         /// <summary>
         /// signalSize comes from the pen width, truncated: a 2.5 width gives 2.
         /// </summary>
-        internal PlotHelper(Indicator ind, Pen pen, PlotHelperType marketPlotType) {
-            this._PlotHalper(ind, marketPlotType);
+        internal PlotHelper(Indicator ind, Pen pen, PlotHelperType plotType) {
+            this._PlotHelper(ind, plotType);
             this.signalSize = (int)pen.Width;
             drawFrame = false;
             markerPen = pen;
             Markers = new DataSeries(ind, MaximumBarsLookBack.Infinite);
         }
 
-        internal PlotHelper(Indicator ind, PlotHelperType marketPlotType, int signalSize, bool frame) {
-            this._PlotHalper(ind, marketPlotType);
+        internal PlotHelper(Indicator ind, PlotHelperType plotType, int signalSize, bool frame) {
+            this._PlotHelper(ind, plotType);
             this.signalSize = signalSize;
             drawFrame = frame;
             // Only line and bar types take signalSize as the stroke width. Marker shapes use
             // signalSize as their size and keep a 1-pixel pen.
-            if (marketPlotType == PlotHelperType.Line || marketPlotType == PlotHelperType.LineVariableWidth || marketPlotType == PlotHelperType.LineConnect || marketPlotType == PlotHelperType.Square || marketPlotType == PlotHelperType.SquareNoConnect || marketPlotType == PlotHelperType.Bar || marketPlotType == PlotHelperType.HighLowBar) {
+            if (plotType == PlotHelperType.Line || plotType == PlotHelperType.LineVariableWidth || plotType == PlotHelperType.LineConnect || plotType == PlotHelperType.Square || plotType == PlotHelperType.SquareNoConnect || plotType == PlotHelperType.Bar || plotType == PlotHelperType.HighLowBar) {
                 markerPen.Width = signalSize;
             }
             Markers = new DataSeries(ind, MaximumBarsLookBack.Infinite);
@@ -252,7 +252,7 @@ namespace NinjaTrader.Indicator {
                         // height that is 0.04, and with a 100-point range it adds 4 points above
                         // and below.
                         int displacement = OffsetFromPrice + signalPatchZoneInPx;
-                        double pcOffset = (double)displacement / (double)bounds.Height;
+                        double pcOffset = (double)displacement / bounds.Height;
                         double v = Math.Max(max, markerMax) - Math.Min(min, markerMin);
                         max = Math.Max(max, markerMax + v * pcOffset);
                         min = Math.Min(min, markerMin - v * pcOffset);
@@ -313,7 +313,7 @@ namespace NinjaTrader.Indicator {
             GraphicsPath gp2 = null; // used to make region have no border
             int x1 = -1;
             int y1 = -1;
-            int max2 = -1;
+            int prevUpperY = -1;
             Pen pen = null;
             dbg = 2.3;
             if (this.plot != null) {
@@ -325,7 +325,7 @@ namespace NinjaTrader.Indicator {
             // Pixel Y of HistogramBase, where Bar histograms start. The mapping is bottom - (value
             // - min) / range * height. For example, Y 0, height 400, min 100, max 200 and value
             // 150 give 200.
-            int y1_0 = (int)(bounds.Y + bounds.Height - (this.HistogramBase - min) / ChartControl.MaxMinusMin(max, min) * bounds.Height);
+            int histogramBaseY = (int)(bounds.Y + bounds.Height - (this.HistogramBase - min) / ChartControl.MaxMinusMin(max, min) * bounds.Height);
 
             Color lastColor = Color.Black;
             dbg = 3;
@@ -352,7 +352,7 @@ namespace NinjaTrader.Indicator {
                     dbg = 4;
                     // In this mode the value is a pixel distance up from the bottom of the bounds,
                     // not a price.
-                    if (DrawYPixles)
+                    if (DrawYPixels)
                         y = bounds.Y + bounds.Height - (int)value;
                     dbg = 5;
                     Color lineColor = Color.Empty;
@@ -402,18 +402,18 @@ namespace NinjaTrader.Indicator {
                             dbg = 7;
                             pen.Color = lineColor;
                             // Histogram bar from the HistogramBase line to the value.
-                            graphics.DrawLine(pen, x, y1_0, x, y);
+                            graphics.DrawLine(pen, x, histogramBaseY, x, y);
                         } else if (plotHelperType == PlotHelperType.HighLowBar) {
                             // Draws from BarLow up to the value; BarLow must be set.
-                            double ty = BarLow.Get(barIdx);
-                            int xx2 = (int)(bounds.Y + bounds.Height - (ty - min) / ChartControl.MaxMinusMin(max, min) * bounds.Height);
+                            double low = BarLow.Get(barIdx);
+                            int lowY = (int)(bounds.Y + bounds.Height - (low - min) / ChartControl.MaxMinusMin(max, min) * bounds.Height);
                             pen.Color = lineColor;
-                            graphics.DrawLine(pen, x, xx2, x, y - 1);
+                            graphics.DrawLine(pen, x, lowY, x, y - 1);
                         } else if (plotHelperType == PlotHelperType.Region) {
                             // The upper edge comes from BarHigh and the lower edge from the
                             // series. The upper path is reversed and appended so the two edges
                             // close into one fillable outline.
-                            int ux = (int)(bounds.Y + bounds.Height - (BarHigh.Get(barIdx) - min) / ChartControl.MaxMinusMin(max, min) * bounds.Height);
+                            int upperY = (int)(bounds.Y + bounds.Height - (BarHigh.Get(barIdx) - min) / ChartControl.MaxMinusMin(max, min) * bounds.Height);
                             if (x1 >= 0) {
                                 if (gp == null || lastColor != lineColor || (plotHelperType == PlotHelperType.LineVariableWidth && pen.Width != width)) {
                                     pen.Color = lastColor;
@@ -429,12 +429,12 @@ namespace NinjaTrader.Indicator {
                                     pen.Color = lineColor;
                                 }
                                 gp.AddLine(x1, y1, x, y);
-                                gp2.AddLine(x1, max2, x, ux);
+                                gp2.AddLine(x1, prevUpperY, x, upperY);
                                 lastColor = lineColor;
                             }
                             x1 = x;
                             y1 = y;
-                            max2 = ux;
+                            prevUpperY = upperY;
                         } else if (plotHelperType == PlotHelperType.OHLCBar || plotHelperType == PlotHelperType.CandleBar) {
                             dbg = 7;
                             pen.Color = lineColor;
@@ -581,7 +581,7 @@ namespace NinjaTrader.Indicator {
                 }
                 // The hash extends half a bar space on each side, rounded up: a BarSpace of 7
                 // gives 4.
-                int w = (int)Math.Ceiling((double)chartControl.BarSpace / 2.0);
+                int w = (int)Math.Ceiling(chartControl.BarSpace / 2.0);
                 cp.Color = color;
                 graphics.DrawLine(cp, x - w, y, x + w, y);
                 cp.Dispose();
@@ -705,17 +705,17 @@ namespace NinjaTrader.Indicator {
         /// </summary>
         public void SavePen() {
             if (plot != null) {
-                saveColor = plot.Pen;
+                savedPen = plot.Pen;
                 plot.Pen = new Pen(Color.Transparent, 1.0f);
             }
         }
 
-        private Pen saveColor = null;
+        private Pen savedPen = null;
 
         public void RestorePen() {
             // Does nothing unless SavePen stored a pen first.
-            if (plot != null && saveColor != null && plot.Pen != null) {
-                plot.Pen = saveColor;
+            if (plot != null && savedPen != null && plot.Pen != null) {
+                plot.Pen = savedPen;
             }
         }
 
