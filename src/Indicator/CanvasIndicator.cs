@@ -44,7 +44,7 @@ namespace NinjaTrader.Indicator
         /// </summary>
         internal class OnChartDataBox : PlotHelper
         {
-            internal StringAlignment boxVAligment;
+            internal StringAlignment boxVAlignment;
             Brush backBrush;
             internal SolidBrush textBrush;
             internal int boxHigh;
@@ -88,15 +88,13 @@ namespace NinjaTrader.Indicator
                 // Ids must be unique. Dictionary.Add throws on a duplicate, after the id has
                 // already been appended to dataIds.
                 dataIds.Add(id);
-                DataItems dataI = new DataItems(id, name, color);
-                data.Add(id, dataI);
+                data.Add(id, new DataItems(id, name, color));
             }
 
             internal void Add(string id, string name)
             {
                 dataIds.Add(id);
-                DataItems dataI = new DataItems(id, name, defaultTextColor);
-                data.Add(id, dataI);
+                data.Add(id, new DataItems(id, name, defaultTextColor));
             }
 
             internal void Update(string id, string value, Color color)
@@ -139,7 +137,7 @@ namespace NinjaTrader.Indicator
                 // box yOffset above the bottom edge instead of below the top.
                 Rectangle boxRect = 
                     new Rectangle(bounds.X + 2, bounds.Y + yOffset, colWidth1 * (1 + colWidthFactor), bestRowHeight * dataIds.Count);
-                if (boxVAligment == StringAlignment.Far)
+                if (boxVAlignment == StringAlignment.Far)
                 {
                     boxRect = 
                         new Rectangle(bounds.X + 2, bounds.Bottom - yOffset - bestRowHeight * dataIds.Count,
@@ -319,8 +317,7 @@ namespace NinjaTrader.Indicator
                     {
                         if (val != 0)
                         {
-                            Color c = Color.FromArgb((int)val);
-                            BackColorAll = c;
+                            BackColorAll = Color.FromArgb((int)val);
                         }
                     }
                 }
@@ -331,8 +328,7 @@ namespace NinjaTrader.Indicator
                     {
                         if (val != 0)
                         {
-                            Color c = Color.FromArgb((int)val);
-                            BarColor = c;
+                            BarColor = Color.FromArgb((int)val);
                         }
                     }
                 }
@@ -406,13 +402,13 @@ namespace NinjaTrader.Indicator
                 // The clicked bar's objects are looked up again on every click and cleared when
                 // that bar has none.
                 barPO = null;
-                Dictionary<int, PlotObjects> barPOs2 = null;
-                if (barPOs.TryGetValue(ID, out barPOs2))
+                Dictionary<int, PlotObjects> idBarPOs = null;
+                if (barPOs.TryGetValue(ID, out idBarPOs))
                 {
                     int bar = Mouse_GetBar();
                     bar = Math.Min(lastBar, bar);
                     PlotObjects po = null;
-                    if (barPOs2.TryGetValue(bar, out po))
+                    if (idBarPOs.TryGetValue(bar, out po))
                     {
                         po.SetDependancy(this, ChartControl);
                         this.barPO = po;
