@@ -36,10 +36,10 @@ namespace NinjaTrader.Indicator
 		protected override void OnBarUpdate()
 		{
 			// Sum of x over 0..Period-1, not a mean: 91 for Period 14.
-			double		xAvg	= (double)this.Period * (double)(this.Period - 1) * 0.5;
+			double		xSum	= (double)this.Period * (this.Period - 1) * 0.5;
 			// This is the least-squares denominator with its sign flipped, so slope is per bar
 			// forward in time; for Period 14 it is 8281 - 14*819 = -3185.
-			double		div		= ( xAvg * xAvg - (double)this.Period * (double)this.Period * (this.Period - 1) * (2 * this.Period - 1) / 6.0 );
+			double		div		= ( xSum * xSum - (double)this.Period * this.Period * (this.Period - 1) * (2 * this.Period - 1) / 6.0 );
 			double		xySum	= 0;
 			int			x;
 			for (x = 0; x < this.Period; x++)
@@ -48,8 +48,8 @@ namespace NinjaTrader.Indicator
 				if (this.CurrentBar - x < 0) break;
 				xySum += x * this.Input[x];
 			}
-			double slope		= ( this.Period * xySum - xAvg * this.SUM(Inputs[0], Period)[0] ) / div;
-			double intercept	= ( this.SUM(Inputs[0], Period)[0] - slope * xAvg ) / Period;
+			double slope		= ( this.Period * xySum - xSum * this.SUM(Inputs[0], Period)[0] ) / div;
+			double intercept	= ( this.SUM(Inputs[0], Period)[0] - slope * xSum ) / Period;
 			// The intercept sits at the oldest bar, so adding slope*(Period-1) gives the line's
 			// value at the current bar.
 			Value.Set( intercept + slope * (Period - 1) );
