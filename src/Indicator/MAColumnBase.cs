@@ -6,12 +6,12 @@ namespace NinjaTrader.Indicator {
     internal class MAColumnBase : TS8Function {
         internal double Value = 0;
         internal String Text = null;
-        internal System.Drawing.Color foregrund, background;
+        internal System.Drawing.Color foreground, background;
         internal MAColumnBase( Indicator ind ) : base( ind ) { }
-        internal void SetValue( double value, string text, System.Drawing.Color foregrund, System.Drawing.Color background ) {
+        internal void SetValue( double value, string text, System.Drawing.Color foreground, System.Drawing.Color background ) {
             Value = value;
             Text = text;
-            this.foregrund = foregrund;
+            this.foreground = foreground;
             this.background = background;
         }
     }
