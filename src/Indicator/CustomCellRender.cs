@@ -36,8 +36,7 @@ namespace NinjaTrader.Indicator {
 				// The top level of the bar has no level above it, so it gets no comparison and
 				// stays blank.
 				if (value < bar.topCell+bar.cells.Count-1) {
-					VolumeFootprintModel.Cell topCell = bar[(int)value+1];
-					ask = topCell.ask;
+					ask = bar[(int)value+1].ask;
 					// Bid side: shown only when bid is positive and at least minMultiplier times
 					// the ask above. The printed number is ask - bid, so it is zero or negative
 					// here; with multiplier 3, bid 300 against ask 90 prints -210.
@@ -67,8 +66,7 @@ namespace NinjaTrader.Indicator {
 			}
 			long ask = 0;
 			if (value < bar.topCell+bar.cells.Count-1) {
-				VolumeFootprintModel.Cell topCell = bar[(int)value+1];
-				ask = topCell.ask;
+				ask = bar[(int)value+1].ask;
 				// Ask side mirrors the bid test: ask 300 against bid 90 with multiplier 3 prints
 				// 210.
 				if (ask > 0 && ask >= minMultiplier*cell.bid) {
@@ -113,8 +111,7 @@ namespace NinjaTrader.Indicator {
 			if (max > 0) {
 				long ask = 0;
 				if (value < bar.topCell+bar.cells.Count-1) {
-					VolumeFootprintModel.Cell topCell = bar[(int)value+1];
-					ask = topCell.ask;
+					ask = bar[(int)value+1].ask;
 					// Either side may dominate. With both volumes at zero, neither test passes and
 					// the cell stays plain.
 					if ((cell.bid > 0 && cell.bid >= minMultiplier*ask) || (ask > 0 && ask >= minMultiplier*cell.bid)) {
