@@ -31,7 +31,7 @@ namespace NinjaTrader.Indicator
 			internal TPOSessionOfDay(MarketProfile marketProfile, DateTime start, DateTime end, Indicator Indicator, string tpoSizeInMinutes, int sessionNo)
 			{
 				TimeSpan sessionLength = end - start;
-				BuildLettersIndecies(marketProfile, start, sessionLength, tpoSizeInMinutes, out _tpoIndexList);
+				BuildLetterIndices(marketProfile, start, sessionLength, tpoSizeInMinutes, out _tpoIndexList);
 				begin = start;
 				this.end = end;
 				this.sessionNo = sessionNo;
@@ -64,13 +64,13 @@ namespace NinjaTrader.Indicator
 
 		internal delegate int Delegate_CalcSessionEndTime(MarketProfile marketProfile, SessionData sessionData, DateTime sessionId, ref DateTime sessionOpenTime, ref DateTime sessionStartTime, ref DateTime sessionEndTime);
 
-		internal delegate bool Delegate_BuildLettersIndecies(MarketProfile marketProfile, DateTime letterStartTime, TimeSpan sessionLength, string tpoSizeInMinutes, out SortedList<TimeSpan, int> tpoIndexList);
+		internal delegate bool Delegate_BuildLetterIndices(MarketProfile marketProfile, DateTime letterStartTime, TimeSpan sessionLength, string tpoSizeInMinutes, out SortedList<TimeSpan, int> tpoIndexList);
 
 		internal Delegate_GetSessionBeginEnd _GetSessionBeginEnd;
 
 		internal Delegate_CalcSessionEndTime _CalcSessionEndTime;
 
-		internal Delegate_BuildLettersIndecies _BuildLettersIndecies;
+		internal Delegate_BuildLetterIndices _BuildLetterIndices;
 
 		internal double dbg;
 
@@ -106,7 +106,7 @@ namespace NinjaTrader.Indicator
 
 		internal DateTime sessionStartDate;
 
-		internal bool useSessiionTimes;
+		internal bool useSessionTimes;
 
 		internal TimeSpan sessionStartTime;
 
@@ -134,7 +134,7 @@ namespace NinjaTrader.Indicator
 
 		internal bool POCbasedOnVAMid;
 
-		internal Bars _NTSessionManagment;
+		internal Bars _NTSessionManagement;
 
 		internal SessionData lastUsedSessionData;
 
@@ -142,18 +142,18 @@ namespace NinjaTrader.Indicator
 
 		private DateTime customSplit_NextSessionEnd = DateTime.MaxValue;
 
-		internal Bars NTSessionManagment
+		internal Bars NTSessionManagement
 		{
 			get
 			{
-				return _NTSessionManagment;
+				return _NTSessionManagement;
 			}
 			set
 			{
 				// Only Day, Minute, Week and Second count as time-based. Other period types leave
 				// isTickBased as it was.
-				_NTSessionManagment = value;
-				PeriodType id = _NTSessionManagment.Period.Id;
+				_NTSessionManagement = value;
+				PeriodType id = _NTSessionManagement.Period.Id;
 				if (id == PeriodType.Day || id == PeriodType.Minute || id == PeriodType.Week || id == PeriodType.Second)
 				{
 					isTickBased = false;
@@ -166,14 +166,14 @@ namespace NinjaTrader.Indicator
 			Indicator.log(msg, args);
 		}
 
-		internal MarketProfile(Indicator Indicator, double tickSize, bool useSessiionTimes, TimeSpan sessionStartTime, TimeSpan sessionEndTime, string TPOChars, string tpoSizeInMinutes, global::ValueAreaCalculation VAVolumeBased, SessionTypeInternal sessionType, int sessionValue, double valueAreaSize, int InitialBalanceTime, int openRangeTime)
+		internal MarketProfile(Indicator Indicator, double tickSize, bool useSessionTimes, TimeSpan sessionStartTime, TimeSpan sessionEndTime, string TPOChars, string tpoSizeInMinutes, global::ValueAreaCalculation VAVolumeBased, SessionTypeInternal sessionType, int sessionValue, double valueAreaSize, int InitialBalanceTime, int openRangeTime)
 		{
 			sessionsData = new List<SessionData>();
 			IBLength = InitialBalanceTime;
 			ORPeriod = openRangeTime;
 			this.Indicator = Indicator;
 			TickSize = tickSize;
-			this.useSessiionTimes = useSessiionTimes;
+			this.useSessionTimes = useSessionTimes;
 			this.sessionStartTime = sessionStartTime;
 			this.sessionEndTime = sessionEndTime;
 			this.tpoSizeInMinutes = tpoSizeInMinutes;
@@ -182,7 +182,7 @@ namespace NinjaTrader.Indicator
 			TimeSpan sessionLength = new TimeSpan(24, 0, 0);
 			// The hook delegate is still null here, so this always runs the default parser. A bad
 			// size list therefore throws at construction.
-			BuildLettersIndecies(this, DateTime.MinValue, sessionLength, tpoSizeInMinutes, out tpoIndexList);
+			BuildLetterIndices(this, DateTime.MinValue, sessionLength, tpoSizeInMinutes, out tpoIndexList);
 			this.VAVolumeBased = VAVolumeBased;
 			this.sessionType = sessionType;
 			// Clamped to at least 1 so the Minutes and Seconds bucket division never divides by
@@ -191,7 +191,7 @@ namespace NinjaTrader.Indicator
 			this.valueAreaSize = valueAreaSize;
 		}
 
-		private TPOSessionOfDay GetSesssionOfDay(DateTime time)
+		private TPOSessionOfDay GetSessionOfDay(DateTime time)
 		{
 			using (List<TPOSessionOfDay>.Enumerator enumerator = sessionOfDays.GetEnumerator())
 			{
@@ -216,32 +216,32 @@ namespace NinjaTrader.Indicator
 		/// </summary>
 		internal DateTime GetTPOStart(DateTime time, out TimeSpan tpoSize, out int tpoLetterIndex)
 		{
-			TPOSessionOfDay sesssionOfDay = GetSesssionOfDay(time);
-			if (sesssionOfDay == null)
+			TPOSessionOfDay sessionOfDay = GetSessionOfDay(time);
+			if (sessionOfDay == null)
 			{
 				tpoLetterIndex = -1;
 				tpoSize = TimeSpan.Zero;
 				return DateTime.MinValue;
 			}
-			DateTime dateTime = sesssionOfDay.GetSessionStartDateTime(time);
-			TimeSpan timeSpan = TimeSpan.Zero;
+			DateTime sessionStart = sessionOfDay.GetSessionStartDateTime(time);
+			TimeSpan letterStart = TimeSpan.Zero;
 			tpoLetterIndex = 0;
-			using (IEnumerator<TimeSpan> enumerator = sesssionOfDay._tpoIndexList.Keys.GetEnumerator())
+			using (IEnumerator<TimeSpan> enumerator = sessionOfDay._tpoIndexList.Keys.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					TimeSpan current = enumerator.Current;
-					if (dateTime.Add(current) >= time)
+					TimeSpan letterEnd = enumerator.Current;
+					if (sessionStart.Add(letterEnd) >= time)
 					{
-						tpoSize = current - timeSpan;
-						tpoLetterIndex = sesssionOfDay._tpoIndexList[current];
-						return dateTime.Add(timeSpan);
+						tpoSize = letterEnd - letterStart;
+						tpoLetterIndex = sessionOfDay._tpoIndexList[letterEnd];
+						return sessionStart.Add(letterStart);
 					}
-					timeSpan = current;
+					letterStart = letterEnd;
 					tpoLetterIndex++;
 				}
 			}
-			throw new Exception(string.Format("GetTPOStart Failed to find {0} {1} Session:{2} startTime {3}", time, time.DayOfWeek, sesssionOfDay, dateTime));
+			throw new Exception(string.Format("GetTPOStart Failed to find {0} {1} Session:{2} startTime {3}", time, time.DayOfWeek, sessionOfDay, sessionStart));
 		}
 
 		/// <summary>
@@ -252,40 +252,39 @@ namespace NinjaTrader.Indicator
 		/// as an integer, and the last size must be positive, or the fill loop cannot reach
 		/// sessionLength.
 		/// </summary>
-		internal static void BuildLettersIndecies(MarketProfile marketProfile, DateTime letterStartTime, TimeSpan sessionLength, string tpoSizeInMinutes, out SortedList<TimeSpan, int> tpoIndexList)
+		internal static void BuildLetterIndices(MarketProfile marketProfile, DateTime letterStartTime, TimeSpan sessionLength, string tpoSizeInMinutes, out SortedList<TimeSpan, int> tpoIndexList)
 		{
-			if (marketProfile._BuildLettersIndecies != null && marketProfile._BuildLettersIndecies(marketProfile, letterStartTime, sessionLength, tpoSizeInMinutes, out tpoIndexList))
+			if (marketProfile._BuildLetterIndices != null && marketProfile._BuildLetterIndices(marketProfile, letterStartTime, sessionLength, tpoSizeInMinutes, out tpoIndexList))
 			{
 				return;
 			}
-			TimeSpan zero = TimeSpan.Zero;
+			TimeSpan letterEnd = TimeSpan.Zero;
 			tpoIndexList = new SortedList<TimeSpan, int>();
-			string[] array = tpoSizeInMinutes.Split(',');
-			int num = 0;
-			TimeSpan timeSpan = TimeSpan.Zero;
-			string[] array2 = array;
-			foreach (string value in array2)
+			string[] sizes = tpoSizeInMinutes.Split(',');
+			int letterIndex = 0;
+			TimeSpan letterSize = TimeSpan.Zero;
+			foreach (string value in sizes)
 			{
-				timeSpan = new TimeSpan(0, Convert.ToInt32(value), 0);
-				zero = zero.Add(timeSpan);
-				tpoIndexList.Add(zero, num);
-				num++;
-				if (zero >= sessionLength)
+				letterSize = new TimeSpan(0, Convert.ToInt32(value), 0);
+				letterEnd = letterEnd.Add(letterSize);
+				tpoIndexList.Add(letterEnd, letterIndex);
+				letterIndex++;
+				if (letterEnd >= sessionLength)
 				{
 					break;
 				}
 			}
-			while (zero < sessionLength)
+			while (letterEnd < sessionLength)
 			{
-				zero = zero.Add(timeSpan);
-				tpoIndexList.Add(zero, num);
-				num++;
+				letterEnd = letterEnd.Add(letterSize);
+				tpoIndexList.Add(letterEnd, letterIndex);
+				letterIndex++;
 			}
 		}
 
 		/// <summary>
 		/// Records the session with sessionNo 0 and uses the start as its id and open time. The
-		/// customSessionTumes flag makes SaveCustomSessions write it out.
+		/// customSessionTimes flag makes SaveCustomSessions write it out.
 		/// </summary>
 		internal SessionData CreateCustomSession(int barStart, int barEnd, DateTime timeStart, DateTime timeEnd)
 		{
@@ -293,7 +292,7 @@ namespace NinjaTrader.Indicator
 			sessionOfDays.Add(item);
 			SessionData sessionData = new SessionData(this, barStart, barEnd, timeStart, timeStart, timeEnd, timeStart, 0);
 			sessionData.priceRangeOrTPOChanged = true;
-			sessionData.customSessionTumes = true;
+			sessionData.customSessionTimes = true;
 			if (sessionsData.Count > 0)
 			{
 				sessionData.prevSession = sessionsData[sessionsData.Count - 1];
@@ -340,24 +339,24 @@ namespace NinjaTrader.Indicator
 		{
 			SessionData sessionData = lastUsedSessionData;
 			dbg = 10.5;
-			bool flag = false;
+			bool found = false;
 			if (sessionData != null && time >= sessionData.sessionStartTime && time <= sessionData.sessionEndTime)
 			{
-				flag = true;
+				found = true;
 				dbg = 10.6;
 			}
 			else
 			{
 				dbg = 10.7;
-				foreach (SessionData sessionsDatum in sessionsData)
+				foreach (SessionData session in sessionsData)
 				{
 					// The start is exclusive here, but the fast path above includes it, so a bar
 					// stamped exactly at a session start only joins that session when it was the
 					// last one used.
-					if (time > sessionsDatum.sessionStartTime && time <= sessionsDatum.sessionEndTime)
+					if (time > session.sessionStartTime && time <= session.sessionEndTime)
 					{
-						sessionData = sessionsDatum;
-						flag = true;
+						sessionData = session;
+						found = true;
 						break;
 					}
 				}
@@ -365,22 +364,20 @@ namespace NinjaTrader.Indicator
 			}
 			// Custom sessions come only from CreateCustomSession, so a time outside all of them is
 			// not given one.
-			if (!flag && sessionType == SessionTypeInternal.Custom)
+			if (!found && sessionType == SessionTypeInternal.Custom)
 			{
 				return null;
 			}
-			if (!flag || time > customSplit_NextSessionEnd)
+			if (!found || time > customSplit_NextSessionEnd)
 			{
 				dbg = 10.9;
 				DateTime SessionBegin;
 				DateTime SessionEnd;
-				if (useSessiionTimes)
+				if (useSessionTimes)
 				{
 					dbg = 10.11;
-					DateTime date = time.Date;
-					SessionBegin = date.Add(sessionStartTime);
-					DateTime date2 = time.Date;
-					SessionEnd = date2.Add(sessionEndTime);
+					SessionBegin = time.Date.Add(sessionStartTime);
+					SessionEnd = time.Date.Add(sessionEndTime);
 					// An end at or before the begin means the session spans midnight. With 18:00
 					// to 17:00 and time 03:00, the session becomes yesterday 18:00 to today 17:00.
 					if (SessionEnd <= SessionBegin)
@@ -410,20 +407,20 @@ namespace NinjaTrader.Indicator
 					GetSessionBeginEnd(time, out SessionBegin, out SessionEnd);
 				}
 				dbg = 10.15;
-				DateTime dateTime = SessionID_NTSession(time, SessionBegin, SessionEnd);
-				if (sessionData == null || sessionData.sessionId != dateTime || dateTime < customSplit_NextSessionEnd)
+				DateTime sessionId = SessionID_NTSession(time, SessionBegin, SessionEnd);
+				if (sessionData == null || sessionData.sessionId != sessionId || sessionId < customSplit_NextSessionEnd)
 				{
 					if (sessionData != null)
 					{
 						sessionData.Close();
 					}
-					TPOSessionOfDay orCreateSessionOfDay = GetOrCreateSessionOfDay(barNo, time, SessionBegin, SessionEnd, dateTime);
+					TPOSessionOfDay sessionOfDay = GetOrCreateSessionOfDay(barNo, time, SessionBegin, SessionEnd, sessionId);
 					// A SessionData is added only when no existing session holds the time. Each
 					// new one links to the previously added one through prevSession.
-					if (!flag)
+					if (!found)
 					{
-						sessionData = new SessionData(this, barNo, -1, dateTime, orCreateSessionOfDay.begin, orCreateSessionOfDay.end, time, orCreateSessionOfDay.sessionNo);
-						AdjusCustomSplit(sessionData);
+						sessionData = new SessionData(this, barNo, -1, sessionId, sessionOfDay.begin, sessionOfDay.end, time, sessionOfDay.sessionNo);
+						AdjustCustomSplit(sessionData);
 						if (sessionsData.Count > 0)
 						{
 							sessionData.prevSession = sessionsData[sessionsData.Count - 1];
@@ -447,13 +444,13 @@ namespace NinjaTrader.Indicator
 				return;
 			}
 			dbg = 10.13;
-			NTSessionManagment.Session.GetNextBeginEnd(time, ref SessionBegin, ref SessionEnd);
+			NTSessionManagement.Session.GetNextBeginEnd(time, ref SessionBegin, ref SessionEnd);
 			// When the session returned ends before time, it is queried once more starting from
 			// that end.
 			if (SessionEnd < time)
 			{
 				DateTime dateTime = SessionEnd;
-				NTSessionManagment.Session.GetNextBeginEnd(dateTime, ref SessionBegin, ref SessionEnd);
+				NTSessionManagement.Session.GetNextBeginEnd(dateTime, ref SessionBegin, ref SessionEnd);
 				log("GetNextBeginEnd error, try to search the next wesssion, Time {0} fake Time {1} Session Begin {2} End {3}", time, dateTime, SessionBegin, SessionEnd);
 			}
 		}
@@ -480,7 +477,7 @@ namespace NinjaTrader.Indicator
 		/// example, with a session from 18:00 to 17:00 and a split from 18:00 to 09:30, the first
 		/// part ends at 09:30 and the next part runs from 09:30 to 17:00.
 		/// </summary>
-		private void AdjusCustomSplit(SessionData data)
+		private void AdjustCustomSplit(SessionData data)
 		{
 			// Reset on every new session so a remainder is only carried forward from the split
 			// found just now.
@@ -497,26 +494,26 @@ namespace NinjaTrader.Indicator
 				log("Adjust session start time {0}", data.sessionStartTime);
 				customSplit_NextSessionBegin = DateTime.MaxValue;
 			}
-			foreach (CustomSessionSplit customSplitDatum in customSplitData)
+			foreach (CustomSessionSplit split in customSplitData)
 			{
-				if (!(customSplitDatum.Begin < data.sessionEndTime) || !(customSplitDatum.End > data.sessionStartTime))
+				if (!(split.Begin < data.sessionEndTime) || !(split.End > data.sessionStartTime))
 				{
 					continue;
 				}
-				log("Found overlap sessions Custom {0} Session {1} {2}", customSplitDatum, data.sessionStartTime, data.sessionEndTime);
-				if (customSplitDatum.Begin <= data.sessionStartTime)
+				log("Found overlap sessions Custom {0} Session {1} {2}", split, data.sessionStartTime, data.sessionEndTime);
+				if (split.Begin <= data.sessionStartTime)
 				{
-					log("Set session End time to {0}", customSplitDatum.End);
-					customSplit_NextSessionBegin = customSplitDatum.End;
+					log("Set session End time to {0}", split.End);
+					customSplit_NextSessionBegin = split.End;
 					customSplit_NextSessionEnd = data.sessionEndTime;
-					data.sessionEndTime = customSplitDatum.End;
-					data.customSessionTumes = true;
+					data.sessionEndTime = split.End;
+					data.customSessionTimes = true;
 				}
-				else if (customSplitDatum.Begin > data.sessionStartTime && customSplitDatum.Begin < data.sessionEndTime)
+				else if (split.Begin > data.sessionStartTime && split.Begin < data.sessionEndTime)
 				{
-					log("Set session End time to {0}", customSplitDatum.Begin);
-					data.sessionEndTime = customSplitDatum.Begin;
-					data.customSessionTumes = true;
+					log("Set session End time to {0}", split.Begin);
+					data.sessionEndTime = split.Begin;
+					data.customSessionTimes = true;
 					customSplit_NextSessionBegin = DateTime.MaxValue;
 					customSplit_NextSessionEnd = DateTime.MaxValue;
 				}
@@ -527,17 +524,17 @@ namespace NinjaTrader.Indicator
 		{
 			// The lookup is 1 ms past the session id because inSession includes the end. A
 			// previous session ending exactly at this id would otherwise match first.
-			TPOSessionOfDay tPOSessionOfDay = GetSesssionOfDay(sessionTime.AddMilliseconds(1.0));
-			if (tPOSessionOfDay == null)
+			TPOSessionOfDay sessionOfDay = GetSessionOfDay(sessionTime.AddMilliseconds(1.0));
+			if (sessionOfDay == null)
 			{
 				DateTime sessionOpenTime = SessionBegin;
 				DateTime sessionStartTime = SessionBegin;
 				DateTime sessionEndTime = SessionEnd;
 				int sessionNo = SessionData.CalcSessionEndTime(this, null, sessionTime, ref sessionOpenTime, ref sessionStartTime, ref sessionEndTime);
-				tPOSessionOfDay = new TPOSessionOfDay(this, sessionOpenTime, sessionEndTime, Indicator, tpoSizeInMinutes, sessionNo);
-				sessionOfDays.Add(tPOSessionOfDay);
+				sessionOfDay = new TPOSessionOfDay(this, sessionOpenTime, sessionEndTime, Indicator, tpoSizeInMinutes, sessionNo);
+				sessionOfDays.Add(sessionOfDay);
 			}
-			return tPOSessionOfDay;
+			return sessionOfDay;
 		}
 
 		internal int PriceToTicks(double price)
@@ -553,11 +550,11 @@ namespace NinjaTrader.Indicator
 			{
 				return price;
 			}
-			int num = ((price < 0.0) ? (-1) : 1);
+			int sign = ((price < 0.0) ? (-1) : 1);
 			// Rounds to the nearest tick symmetrically about zero and then to 7 decimals.
 			// Math.Round rounds halves to even: with a tick of 0.25, 100.13 becomes 100.25 and
 			// 100.125 becomes 100.0.
-			return (double)num * Math.Round(Math.Round(Math.Abs(price) / tickSize) * tickSize, 7);
+			return sign * Math.Round(Math.Round(Math.Abs(price) / tickSize) * tickSize, 7);
 		}
 
 		internal DateTime Deprecated_SessionID(DateTime time)
@@ -569,32 +566,29 @@ namespace NinjaTrader.Indicator
 			}
 			else
 			{
-				DateTime date2 = time.Date;
-				date = date2.AddDays(-1.0);
+				date = time.Date.AddDays(-1.0);
 			}
-			int num = 0;
+			int slot = 0;
 			if (sessionType == SessionTypeInternal.Minutes)
 			{
-				TimeSpan timeSpan = time.Subtract(date.Add(sessionStartTime));
-				num = (int)Math.Floor(timeSpan.TotalMinutes / (double)sessionValue);
-				if (num > 0 && (double)(num * sessionValue) == timeSpan.TotalMinutes)
+				TimeSpan elapsed = time.Subtract(date.Add(sessionStartTime));
+				slot = (int)Math.Floor(elapsed.TotalMinutes / sessionValue);
+				if (slot > 0 && slot * sessionValue == elapsed.TotalMinutes)
 				{
-					num--;
+					slot--;
 				}
-				DateTime dateTime = date.AddMinutes(num * sessionValue);
-				date = dateTime.Add(sessionStartTime);
+				date = date.AddMinutes(slot * sessionValue).Add(sessionStartTime);
 			}
-			DateTime dateTime2 = date.AddMinutes(num * sessionValue);
-			date = dateTime2.Add(sessionStartTime);
+			date = date.AddMinutes(slot * sessionValue).Add(sessionStartTime);
 			if (sessionType == SessionTypeInternal.Seconds)
 			{
-				TimeSpan timeSpan2 = time.Subtract(date.Add(sessionStartTime));
-				num = (int)Math.Floor(timeSpan2.TotalSeconds / (double)sessionValue);
-				if (num > 0 && (double)(num * sessionValue) == timeSpan2.TotalSeconds)
+				TimeSpan elapsed = time.Subtract(date.Add(sessionStartTime));
+				slot = (int)Math.Floor(elapsed.TotalSeconds / sessionValue);
+				if (slot > 0 && slot * sessionValue == elapsed.TotalSeconds)
 				{
-					num--;
+					slot--;
 				}
-				date = date.AddSeconds(num * sessionValue).Add(sessionStartTime);
+				date = date.AddSeconds(slot * sessionValue).Add(sessionStartTime);
 			}
 			else if (sessionType == SessionTypeInternal.Week)
 			{
@@ -622,42 +616,42 @@ namespace NinjaTrader.Indicator
 		/// </summary>
 		internal DateTime SessionID_NTSession(DateTime time, DateTime daySessionStart, DateTime daySessionEnd)
 		{
-			DateTime dateTime = daySessionStart;
-			int num = 0;
+			DateTime sessionId = daySessionStart;
+			int slot = 0;
 			if (sessionType == SessionTypeInternal.Minutes)
 			{
-				TimeSpan timeSpan = time.Subtract(dateTime);
-				num = (int)Math.Floor(timeSpan.TotalMinutes / (double)sessionValue);
-				if (num > 0 && (double)(num * sessionValue) == timeSpan.TotalMinutes)
+				TimeSpan elapsed = time.Subtract(sessionId);
+				slot = (int)Math.Floor(elapsed.TotalMinutes / sessionValue);
+				if (slot > 0 && slot * sessionValue == elapsed.TotalMinutes)
 				{
-					num--;
+					slot--;
 				}
-				dateTime = dateTime.AddMinutes(num * sessionValue);
+				sessionId = sessionId.AddMinutes(slot * sessionValue);
 			}
 			else if (sessionType == SessionTypeInternal.Seconds)
 			{
-				TimeSpan timeSpan2 = time.Subtract(dateTime);
-				num = (int)Math.Floor(timeSpan2.TotalSeconds / (double)sessionValue);
-				if (num > 0 && (double)(num * sessionValue) == timeSpan2.TotalSeconds)
+				TimeSpan elapsed = time.Subtract(sessionId);
+				slot = (int)Math.Floor(elapsed.TotalSeconds / sessionValue);
+				if (slot > 0 && slot * sessionValue == elapsed.TotalSeconds)
 				{
-					num--;
+					slot--;
 				}
-				dateTime = dateTime.AddSeconds(num * sessionValue);
+				sessionId = sessionId.AddSeconds(slot * sessionValue);
 			}
 			else if (sessionType == SessionTypeInternal.Week)
 			{
-				dateTime = StartOfWeek(daySessionEnd, DayOfWeek.Sunday);
+				sessionId = StartOfWeek(daySessionEnd, DayOfWeek.Sunday);
 				WeekNumber_Entire4DayWeekRule(daySessionEnd);
 			}
 			else if (sessionType == SessionTypeInternal.Month)
 			{
-				dateTime = new DateTime(daySessionEnd.Year, daySessionEnd.Month, 1, 0, 0, 0);
+				sessionId = new DateTime(daySessionEnd.Year, daySessionEnd.Month, 1, 0, 0, 0);
 			}
 			else if (sessionType == SessionTypeInternal.Year)
 			{
-				dateTime = new DateTime(daySessionEnd.Year, 1, 1, 0, 0, 0);
+				sessionId = new DateTime(daySessionEnd.Year, 1, 1, 0, 0, 0);
 			}
-			return dateTime;
+			return sessionId;
 		}
 
 		/// <summary>
@@ -666,12 +660,12 @@ namespace NinjaTrader.Indicator
 		/// </summary>
 		public static DateTime StartOfWeek(DateTime dt, DayOfWeek startOfWeek)
 		{
-			int num = dt.DayOfWeek - startOfWeek;
-			if (num < 0)
+			int daysBack = dt.DayOfWeek - startOfWeek;
+			if (daysBack < 0)
 			{
-				num += 7;
+				daysBack += 7;
 			}
-			return dt.AddDays(-1 * num).Date;
+			return dt.AddDays(-1 * daysBack).Date;
 		}
 
 		/// <summary>
@@ -681,43 +675,42 @@ namespace NinjaTrader.Indicator
 		/// </summary>
 		private int WeekNumber_Entire4DayWeekRule(DateTime date)
 		{
-			bool flag = false;
+			bool has53Weeks = false;
 			int dayOfYear = date.DayOfYear;
-			int num = (int)new DateTime(date.Year, 1, 1).DayOfWeek;
-			int num2 = (int)new DateTime(date.Year, 12, 31).DayOfWeek;
-			if (num == 0)
+			int jan1Day = (int)new DateTime(date.Year, 1, 1).DayOfWeek;
+			int dec31Day = (int)new DateTime(date.Year, 12, 31).DayOfWeek;
+			if (jan1Day == 0)
 			{
-				num = 7;
+				jan1Day = 7;
 			}
-			if (num2 == 0)
+			if (dec31Day == 0)
 			{
-				num2 = 7;
+				dec31Day = 7;
 			}
-			int num3 = 8 - num;
-			if (num == 4 || num2 == 4)
+			int firstWeekDays = 8 - jan1Day;
+			if (jan1Day == 4 || dec31Day == 4)
 			{
-				flag = true;
+				has53Weeks = true;
 			}
-			int num4 = (int)Math.Ceiling((double)(dayOfYear - num3) / 7.0);
-			int num5 = num4;
-			if (num3 >= 4)
+			int week = (int)Math.Ceiling((dayOfYear - firstWeekDays) / 7.0);
+			if (firstWeekDays >= 4)
 			{
-				num5++;
+				week++;
 			}
-			if (num5 > 52 && !flag)
+			if (week > 52 && !has53Weeks)
 			{
-				num5 = 1;
+				week = 1;
 			}
-			if (num5 == 0)
+			if (week == 0)
 			{
-				num5 = WeekNumber_Entire4DayWeekRule(new DateTime(date.Year - 1, 12, 31));
+				week = WeekNumber_Entire4DayWeekRule(new DateTime(date.Year - 1, 12, 31));
 			}
-			return num5;
+			return week;
 		}
 
 		internal double TickToPrice(int tick)
 		{
-			return (double)tick * TickSize;
+			return tick * TickSize;
 		}
 
 		/// <summary>
@@ -778,7 +771,7 @@ namespace NinjaTrader.Indicator
 		}
 
 		/// <summary>
-		/// Only sessions flagged customSessionTumes are written, with their open time as the split
+		/// Only sessions flagged customSessionTimes are written, with their open time as the split
 		/// begin. The file is overwritten, and customSplitData is replaced only after serialisation
 		/// succeeds.
 		/// </summary>
@@ -786,12 +779,12 @@ namespace NinjaTrader.Indicator
 		{
 			log("SaveCustomSessions: {0}", fileName);
 			List<CustomSessionSplit> list = new List<CustomSessionSplit>();
-			foreach (SessionData sessionsDatum in sessionsData)
+			foreach (SessionData session in sessionsData)
 			{
-				if (sessionsDatum.customSessionTumes)
+				if (session.customSessionTimes)
 				{
-					list.Add(new CustomSessionSplit(sessionsDatum.Name, sessionsDatum.sessionOpenTime, sessionsDatum.sessionEndTime));
-					log("Save Custom Sessions: {0} {1} {2}", sessionsDatum.Name, sessionsDatum.sessionOpenTime, sessionsDatum.sessionEndTime);
+					list.Add(new CustomSessionSplit(session.Name, session.sessionOpenTime, session.sessionEndTime));
+					log("Save Custom Sessions: {0} {1} {2}", session.Name, session.sessionOpenTime, session.sessionEndTime);
 				}
 			}
 			StreamWriter streamWriter = null;

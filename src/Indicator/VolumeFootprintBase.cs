@@ -18,13 +18,13 @@ using System.Reflection;
 
 namespace NinjaTrader.Indicator {
     public abstract class VolumeFootprintBase : Indicator {
-        private const bool customPlotMode_CandleBarAtLeftInstedOfMiddle = true;
+        private const bool customPlotMode_CandleBarAtLeftInsteadOfMiddle = true;
         private const bool usePFGHistory = true;
         private const int setupCandleWidth = 7;
 
-        private const bool cleanBadHostory = false;
+        private const bool cleanBadHistory = false;
         private const bool use1TickData = false;
-        private const string _tpoCharDeafult = "ABCDEFGHIJKLMNPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
+        private const string _tpoCharDefault = "ABCDEFGHIJKLMNPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
         private const bool useAskBid = false;
 
         internal void dump(string msg) {
@@ -109,7 +109,7 @@ namespace NinjaTrader.Indicator {
         DateTime lastTime;
         int lastBar;
         double askPrice, bidPrice;
-        internal List<SolidBrush> tpoBrushs;
+        internal List<SolidBrush> tpoBrushes;
         private DataSeries phVAH;
         private DataSeries phVAL;
         private DataSeries phPOC;
@@ -164,7 +164,7 @@ namespace NinjaTrader.Indicator {
         private List<PendingTick> pendingUpdates = new List<PendingTick>();
         private List<PendingTick> pendingBars = new List<PendingTick>();
 
-        private Font watterMarkFont = new Font("Arial", 24);
+        private Font waterMarkFont = new Font("Arial", 24);
         private Brush waterMarkBrush = new SolidBrush(Color.FromArgb(128, Color.LightGray));
         string[] chartTotalTypeNames = new string[] {
                                    "Session Letter"
@@ -221,9 +221,9 @@ namespace NinjaTrader.Indicator {
         CellValueMode valueMode = CellValueMode.Delta;
         CellValueMode priceActionBarValueMode = CellValueMode.Delta;
         // Plotting objects
-        internal List<ICellRender> leftColomnsList = new List<ICellRender>();
-        internal List<ICellRender> bottomColomnsList = new List<ICellRender>();
-        internal List<ICellRender> leftTotalsColomnsList = new List<ICellRender>();
+        internal List<ICellRender> leftColumnsList = new List<ICellRender>();
+        internal List<ICellRender> bottomColumnsList = new List<ICellRender>();
+        internal List<ICellRender> leftTotalsColumnsList = new List<ICellRender>();
 
         private double historyCurrentAsk = double.NaN;
         private double historyCurrentBid = double.NaN;
@@ -251,10 +251,10 @@ namespace NinjaTrader.Indicator {
 
         internal ActionBarType actionBarType = ActionBarType.Pullback;
 
-        internal string _TPOChars = _tpoCharDeafult;
+        internal string _TPOChars = _tpoCharDefault;
         internal bool showTotals = true;
 
-        #region memnu control interface
+        #region menu control interface
         internal bool showMenu = true;
 
         private double _minMultiplier = 2;                                  // in ticks
@@ -337,7 +337,7 @@ namespace NinjaTrader.Indicator {
                 phVAL = new DataSeries(this);
                 phPOC = new DataSeries(this);
 
-                tpoBrushs = MarketProfile.FillTPOBrush(LettersColorSchema.EachLetterDifferentColor, Color.Empty);
+                tpoBrushes = MarketProfile.FillTPOBrush(LettersColorSchema.EachLetterDifferentColor, Color.Empty);
                 if (LoadHistory) {
                     log("Request 1 tick bars");
                     Add(Instrument.FullName, PeriodType.Tick, 1, MarketDataType.Last);
@@ -482,7 +482,7 @@ namespace NinjaTrader.Indicator {
             DateTime tr1, tr2;
             BarsArray[0].Session.GetNextBeginEnd(Time[0], out tr1, out tr2);
             marketProfile = new MarketProfile(this, TickSize * PricesPerRow, false, tsSessionBegin, tsSessionEnd, _TPOChars, TPOSizeInMinutes, VolumeBasedValueArea, SessionTypeInternal.Day, 1, ValueAreaSize, 2, 2);
-            marketProfile.NTSessionManagment = BarsArray[0];
+            marketProfile.NTSessionManagement = BarsArray[0];
 
             if (BarsArray[0].Instrument.MasterInstrument.InstrumentType == Cbi.InstrumentType.Index) {
                 clearVolume = true;
@@ -515,8 +515,7 @@ namespace NinjaTrader.Indicator {
             totalsBackground = new SolidBrush(totalsBackgroundColor);
             backBrush = new SolidBrush(ChartControl.BackColor);
             CandleOutlinePen = new Pen(Candle_OutlineColor);
-            Color tb = ChartControl.BackColor;
-            if (tb.ToArgb() == Color.Black.ToArgb()) {
+            if (ChartControl.BackColor.ToArgb() == Color.Black.ToArgb()) {
                 textColor = Color.White;
                 missingFramePen = new Pen(Color.White);
             }
@@ -530,7 +529,7 @@ namespace NinjaTrader.Indicator {
             valueAreaBrush = new SolidBrush(valueAreaColor);
             framePen = new Pen(frameColor);
             totalsGridPen = new Pen(Color.Black);
-            bestRowHeight = (int)Math.Ceiling((double)textFont.GetHeight()) - 1;
+            bestRowHeight = (int)Math.Ceiling(textFont.GetHeight()) - 1;
             valueMode = (CellValueMode)DefaultViewType;
             priceActionBarValueMode = (CellValueMode)DefaultPriceActionViewType;
             ChartControl.AfterPaint += new PaintEventHandler(this.ChartPaint);
@@ -606,8 +605,8 @@ namespace NinjaTrader.Indicator {
                 }
             }
             double center = (newMax + newMin) / 2;
-            double extraPlot = ((double)bottomSideHeight * footprintHeightRange) / (footprintHeight);
-            min = center - ((double)(footprintHeightRange / 2)) - extraPlot;
+            double extraPlot = (bottomSideHeight * footprintHeightRange) / (footprintHeight);
+            min = center - (footprintHeightRange / 2) - extraPlot;
             min = Math.Min(min, newMin_History);
             max = min + footprintHeightRange;
             if (max < newMax_History) {
@@ -692,7 +691,7 @@ namespace NinjaTrader.Indicator {
 
                         #region Plot DATA
                         Rectangle drawBounds = new Rectangle();
-                        RectangleF commissionBounds = new RectangleF();
+                        RectangleF textBounds = new RectangleF();
                         int barSpace = ChartControl.BarSpace;
                         int lastRealBarIdx = CalculateOnBarClose ? ChartControl.BarsPainted - 2 : ChartControl.BarsPainted - 1;
                         int barIdxEnd = lastRealBarIdx;
@@ -782,8 +781,8 @@ namespace NinjaTrader.Indicator {
                                     drawBounds.Width = barSize;
                                 }
                                 debug = 1.41;
-                                commissionBounds.X = drawBounds.X;
-                                commissionBounds.Width = drawBounds.Width;
+                                textBounds.X = drawBounds.X;
+                                textBounds.Width = drawBounds.Width;
                                 debug = 1.411;
 
                                 if (BarHasData(modelBar, baseBar) || (modelBar != null && modelBar.updatedInRealTime)) {
@@ -796,51 +795,51 @@ namespace NinjaTrader.Indicator {
                                             VolumeFootprintModel.Cell cell = modelBar[y];
                                             drawBounds.Y = GetY(y + 1);
                                             drawBounds.Height = GetY(y) - drawBounds.Y;
-                                            commissionBounds.Y = drawBounds.Y;
-                                            commissionBounds.Height = drawBounds.Height;
+                                            textBounds.Y = drawBounds.Y;
+                                            textBounds.Height = drawBounds.Height;
 
                                             debug = 45.71;
                                             long cellVolume = cellRender.GetValue(cell, y);
                                             debug = 45.72;
                                             debug = 45.73;
-                                            cellRender.Draw(sessionBar, modelBar, cell, graphics, drawBounds, commissionBounds, cellVolume);
+                                            cellRender.Draw(sessionBar, modelBar, cell, graphics, drawBounds, textBounds, cellVolume);
                                             debug = 45.74;
                                             if (cellRender.SplitMode) {
                                                 drawBounds.X = GetX(barSpace, i, local_CurrentBar) + barSize2 + cw;
                                                 drawBounds.Width = GetX(barSpace, i, local_CurrentBar) + barSize + cw - drawBounds.X;
-                                                commissionBounds.X = drawBounds.X;
-                                                commissionBounds.Width = drawBounds.Width;
-                                                cellRender.Draw_RightSplit(sessionBar, modelBar, cell, graphics, drawBounds, commissionBounds, cellVolume);
+                                                textBounds.X = drawBounds.X;
+                                                textBounds.Width = drawBounds.Width;
+                                                cellRender.Draw_RightSplit(sessionBar, modelBar, cell, graphics, drawBounds, textBounds, cellVolume);
                                                 drawBounds.Width = barSize2;
                                                 if (barSizeDivided) {
                                                     drawBounds.X = GetX(barSpace, i, local_CurrentBar);
                                                 } else {
                                                     drawBounds.X = GetX(barSpace, i, local_CurrentBar) + cw;
                                                 }
-                                                commissionBounds.X = drawBounds.X;
-                                                commissionBounds.Width = drawBounds.Width;
+                                                textBounds.X = drawBounds.X;
+                                                textBounds.Width = drawBounds.Width;
                                             }
                                             debug = 1.74;
                                         }
                                     }
                                 }
-                                Pen candlePen2 = CandleOutlinePen;
+                                Pen candlePen = CandleOutlinePen;
                                 if (!BarHasExactData(modelBar, baseBar)) {
-                                    candlePen2 = CandleOutlinePen;
+                                    candlePen = CandleOutlinePen;
                                 }
-                                if (candlePen2.Color != Color.Empty) {
+                                if (candlePen.Color != Color.Empty) {
                                     debug = 1.81;
                                     drawBounds.Y = GetY(Tick(baseBar.High) + 1);
                                     drawBounds.Height = GetY(Tick(baseBar.Low)) - drawBounds.Y;
 
                                     debug = 1.82;
-                                    graphics.DrawRectangle(candlePen2, drawBounds);
+                                    graphics.DrawRectangle(candlePen, drawBounds);
 
                                     debug = 1.83;
                                     if (cellRender.SplitMode) {
                                         drawBounds.X = GetX(barSpace, i, local_CurrentBar) + barSize2 + cw;
                                         drawBounds.Width = GetX(barSpace, i, local_CurrentBar) + barSize + cw - drawBounds.X;
-                                        graphics.DrawRectangle(candlePen2, drawBounds);
+                                        graphics.DrawRectangle(candlePen, drawBounds);
                                         drawBounds.Width = barSize2;
                                         if (barSizeDivided) {
                                             drawBounds.X = GetX(barSpace, i, local_CurrentBar);
@@ -901,17 +900,17 @@ namespace NinjaTrader.Indicator {
                                         VolumeFootprintModel.Cell cell = modelBar[y];
                                         drawBounds.Y = GetY(y + 1);
                                         drawBounds.Height = GetY(y) - drawBounds.Y;
-                                        commissionBounds.Y = drawBounds.Y;
-                                        commissionBounds.Height = drawBounds.Height;
+                                        textBounds.Y = drawBounds.Y;
+                                        textBounds.Height = drawBounds.Height;
                                         debug = 44.71;
                                         long cellVolume = cellRender.GetValue(cell, y);
                                         debug = 44.72;
-                                        cellRender.DrawPass2(sessionBar, modelBar, cell, false, graphics, drawBounds, commissionBounds, cellVolume);
+                                        cellRender.DrawPass2(sessionBar, modelBar, cell, false, graphics, drawBounds, textBounds, cellVolume);
                                         debug = 44.73;
                                         if (cellRender.SplitMode) {
                                             drawBounds.X = GetX(barSpace, i, local_CurrentBar) + barSize2 + cw;
                                             drawBounds.Width = GetX(barSpace, i, local_CurrentBar) + barSize + cw - drawBounds.X;
-                                            cellRender.DrawPass2(sessionBar, modelBar, cell, true, graphics, drawBounds, commissionBounds, cellVolume);
+                                            cellRender.DrawPass2(sessionBar, modelBar, cell, true, graphics, drawBounds, textBounds, cellVolume);
                                             drawBounds.Width = barSize2;
                                             if (barSizeDivided) {
                                                 drawBounds.X = GetX(barSpace, i, local_CurrentBar);
@@ -927,19 +926,19 @@ namespace NinjaTrader.Indicator {
                         }
                         #endregion
                         if (showLeftSideArea) {
-                            Rectangle rect1 = new Rectangle();
-                            rect1.X = bounds.X;
-                            rect1.Y = bounds.Y;
-                            rect1.Height = bounds.Height - bottomSideHeight;
-                            rect1.Width = leftSideWidth;
-                            graphics.SetClip(rect1);
-                            rect1.Height -= 1;
-                            rect1.Width -= 1;
+                            Rectangle leftArea = new Rectangle();
+                            leftArea.X = bounds.X;
+                            leftArea.Y = bounds.Y;
+                            leftArea.Height = bounds.Height - bottomSideHeight;
+                            leftArea.Width = leftSideWidth;
+                            graphics.SetClip(leftArea);
+                            leftArea.Height -= 1;
+                            leftArea.Width -= 1;
                             debug = 1.81;
-                            drawBounds.X = rect1.X;
-                            drawBounds.Width = rect1.Width;
+                            drawBounds.X = leftArea.X;
+                            drawBounds.Width = leftArea.Width;
                             if (!showCells) {
-                                graphics.FillRectangle(backBrush, rect1);
+                                graphics.FillRectangle(backBrush, leftArea);
                             }
                             int local_CurrentBar = firstVisibleBar + lastRealBarIdx;
 
@@ -963,10 +962,10 @@ namespace NinjaTrader.Indicator {
                                 }
                             }
                             debug = 1.101;
-                            rect1.X = bounds.X;
-                            rect1.Y = bounds.Y + bounds.Height + 1;
-                            rect1.Width = leftSideWidth - 30;
-                            rect1.Height = 22;
+                            leftArea.X = bounds.X;
+                            leftArea.Y = bounds.Y + bounds.Height + 1;
+                            leftArea.Width = leftSideWidth - 30;
+                            leftArea.Height = 22;
                         }
                         if (showTotalBottomArea) {
                             debug = 1.104;
@@ -980,7 +979,7 @@ namespace NinjaTrader.Indicator {
                             graphics.FillRectangle(totalsBackground, rectBottom);
 
                             debug = 1.105;
-                            for (int i = 0; i < bottomColomnsList.Count; i++) {
+                            for (int i = 0; i < bottomColumnsList.Count; i++) {
                                 int tY = GetBottomY(bounds, i);
                                 graphics.DrawLine(totalsGridPen, rectBottom.X, tY, rectBottom.X + rectBottom.Width, tY);
                             }
@@ -1019,22 +1018,22 @@ namespace NinjaTrader.Indicator {
                             }
                             debug = 1.109;
                             if (showLeftSideArea) {
-                                Rectangle rw2 = new Rectangle();
-                                rw2.X = bounds.X;
-                                rw2.Y = rectBottom.Y;
-                                rw2.Height = rectBottom.Height;
-                                rw2.Width = leftSideWidth;
-                                graphics.SetClip(rw2);
+                                Rectangle leftTotalsArea = new Rectangle();
+                                leftTotalsArea.X = bounds.X;
+                                leftTotalsArea.Y = rectBottom.Y;
+                                leftTotalsArea.Height = rectBottom.Height;
+                                leftTotalsArea.Width = leftSideWidth;
+                                graphics.SetClip(leftTotalsArea);
                                 drawBounds.X = bounds.X;
                                 drawBounds.Height = bestRowHeight;
                                 drawBounds.Width = leftSideWidth - 1;
 
-                                int rw2idx = 0;
-                                foreach (ICellRender cellRender in leftTotalsColomnsList) {
+                                int row = 0;
+                                foreach (ICellRender cellRender in leftTotalsColumnsList) {
                                     debug = 1.93;
-                                    drawBounds.Y = GetBottomY(bounds, rw2idx);
-                                    DrawLeftAreaTotals(graphics, drawBounds, rw2idx, cellRender);
-                                    rw2idx++;
+                                    drawBounds.Y = GetBottomY(bounds, row);
+                                    DrawLeftAreaTotals(graphics, drawBounds, row, cellRender);
+                                    row++;
                                 }
                             }
                         }
@@ -1066,33 +1065,31 @@ namespace NinjaTrader.Indicator {
 
         private void DrawCandle(Graphics graphics, Rectangle rect, IBar baseBar) {
             if (drawCandleBars == ColoredBars.HighLowPlot) {
-                Brush candleBrush1;
+                Brush candleBrush;
                 double high, low;
 
                 if (baseBar.Open < baseBar.Close) {
                     high = baseBar.Close;
                     low = baseBar.Open;
-                    candleBrush1 = upBarBrush;
+                    candleBrush = upBarBrush;
                 } else if (baseBar.Open > baseBar.Close) {
                     high = baseBar.Open;
                     low = baseBar.Close;
-                    candleBrush1 = downBarBrush;
+                    candleBrush = downBarBrush;
                 } else {
                     high = baseBar.Open;
                     low = baseBar.Close;
-                    candleBrush1 = dojiBarBrush;
+                    candleBrush = dojiBarBrush;
                 }
-                DrawVerticalBar(graphics, rect, high, low, candleBrush1);
+                DrawVerticalBar(graphics, rect, high, low, candleBrush);
                 return;
             }
 
             if (drawCandleBars == ColoredBars.BoxPlot) {
-                double tickSize = TickSize;
-                double cp = (baseBar.High + baseBar.Low) / 2;
                 double bl = baseBar.Low;
                 double bh = baseBar.High; //high price of the bar
-                double barSize = bh - bl + tickSize;
-                double midPoint = cp;
+                double barSize = bh - bl + TickSize;
+                double midPoint = (baseBar.High + baseBar.Low) / 2;
                 double barQ1 = Math.Min(bh, midPoint + barSize * 0.25);
                 double barQ3 = Math.Max(bl, midPoint - barSize * 0.25);
                 double barQ98 = Math.Min(bh, midPoint + barSize * 0.4);
@@ -1120,26 +1117,25 @@ namespace NinjaTrader.Indicator {
 
         void PlotVALine(DataSeries ds, Graphics graphics, Rectangle bounds, double min, double max, Color color) {
             Bars bars = BarsArray[0];
-            int b = ChartControl.BarSpace;
+            int barSpace = ChartControl.BarSpace;
             base.ChartControl.ChartStyle.GetBarPaintWidth(base.ChartControl.BarWidth);
-            int p2 = base.ChartControl.BarsPainted;
-            Brush sb = new SolidBrush(Color.FromArgb(96, color));
+            Brush brush = new SolidBrush(Color.FromArgb(96, color));
             Rectangle rect = new Rectangle();
-            for (int j = p2; j >= 0; j--) {
-                int num2 = (base.ChartControl.LastBarPainted - base.ChartControl.BarsPainted) + 1 + j - base.Displacement;
-                if (base.ChartControl.ShowBarsRequired || ((num2 - base.Displacement) >= base.BarsRequired)) {
-                    if ((num2 >= 0) && (num2 < bars.Count)) {
-                        double close = ds.Get(num2);
+            for (int j = base.ChartControl.BarsPainted; j >= 0; j--) {
+                int barIdx = (base.ChartControl.LastBarPainted - base.ChartControl.BarsPainted) + 1 + j - base.Displacement;
+                if (base.ChartControl.ShowBarsRequired || ((barIdx - base.Displacement) >= base.BarsRequired)) {
+                    if ((barIdx >= 0) && (barIdx < bars.Count)) {
+                        double close = ds.Get(barIdx);
                         int y = this.Tick(close);
-                        rect.X = this.GetX(b, j, num2);
-                        rect.Width = b;
+                        rect.X = this.GetX(barSpace, j, barIdx);
+                        rect.Width = barSpace;
                         rect.Y = this.GetY(y + 1) + 1;
                         rect.Height = this.GetY(y) - rect.Y;
-                        graphics.FillRectangle(sb, rect);
+                        graphics.FillRectangle(brush, rect);
                     }
                 }
             }
-            sb.Dispose();
+            brush.Dispose();
         }
         private bool BarHasData(VolumeFootprintModel.Bar bar, IBar baseBar) {
             return bar != null && baseBar != null;
@@ -1160,12 +1156,12 @@ namespace NinjaTrader.Indicator {
 
         int GetX(int barSpace, int i, int idx) {
             Bars bars = BarsArray[0];
-            int localBarIdxStart = (ChartControl.CanvasRight - ChartControl.BarMarginRight) - barSpace / 2 - (ChartControl.BarsPainted - 1) * ChartControl.BarSpace;
-            localBarIdxStart += i * ChartControl.BarSpace;
+            int x = (ChartControl.CanvasRight - ChartControl.BarMarginRight) - barSpace / 2 - (ChartControl.BarsPainted - 1) * ChartControl.BarSpace;
+            x += i * ChartControl.BarSpace;
             if (idx >= bars.Count) {
-                localBarIdxStart += 10; // action bar
+                x += 10; // action bar
             }
-            return localBarIdxStart;
+            return x;
         }
         int GetY(int tick) {
             return (int)(bounds.Y + bounds.Height - ((tick - 0.5) * TickSize * (PricesPerRow) - min) / NinjaTrader.Gui.Chart.ChartControl.MaxMinusMin(max, min) * (float)bounds.Height);
@@ -1174,8 +1170,8 @@ namespace NinjaTrader.Indicator {
         /// <summary>
         ///  we need to find y for this particular bottom row
         /// </summary>
-        int GetBottomY(Rectangle bounds, int tick) {
-            return (int)(bounds.Y + bounds.Height - bottomSideHeight + bestRowHeight * (bottomColomnsList.Count - tick - 1));
+        int GetBottomY(Rectangle bounds, int row) {
+            return (int)(bounds.Y + bounds.Height - bottomSideHeight + bestRowHeight * (bottomColumnsList.Count - row - 1));
         }
 
         private void PFGTickHandler(DateTime time, double last, double bid, double ask, int volume) {
@@ -1204,13 +1200,13 @@ namespace NinjaTrader.Indicator {
             cellRender = GetCellRender(valueMode, tsValueTypeMenu);
             priceActionBarCellRender = GetCellRender(priceActionBarValueMode, tsPriceActionBarValueTypeMenu);
 
-            leftColomnsList.Clear();
+            leftColumnsList.Clear();
             if (showLeftSideArea) {
                 AddLeftTotal(new PriceCellRender(this, 64), TotalType.LeftPrice);
                 AddLeftTotal(new RowVolumeCellRender(this, 64), TotalType.LeftVolume);
-                AddLeftTotal(new VolumeHistogramSplitedCellRender(this, 128), TotalType.LeftHistogram);
+                AddLeftTotal(new VolumeHistogramSplitCellRender(this, 128), TotalType.LeftHistogram);
                 int bodyWidth = 0;
-                foreach (ICellRender cellRender in leftColomnsList) {
+                foreach (ICellRender cellRender in leftColumnsList) {
                     bodyWidth += cellRender.Width;
                 }
                 leftSideWidth = bodyWidth + 1;
@@ -1218,8 +1214,8 @@ namespace NinjaTrader.Indicator {
                 leftSideWidth = 0;
             }
 
-            bottomColomnsList.Clear();
-            leftTotalsColomnsList.Clear();
+            bottomColumnsList.Clear();
+            leftTotalsColumnsList.Clear();
             if (showTotalBottomArea) {
                 AddTotal(new SessionLetterCellRender(this, cellRender.Width), TotalType.SessionLetter);
                 AddTotal(new BarAskCellRender(this, cellRender.Width), TotalType.Ask);
@@ -1233,9 +1229,9 @@ namespace NinjaTrader.Indicator {
                 AddTotal(new BarCumulativeDeltaVolumeRatio(this, cellRender.Width), TotalType.CumDeltaVolumeRatio);
                 AddTotal(new BarVolumeCellRender(this, cellRender.Width), TotalType.Volume);
                 AddTotal(new BarCumulativeVolume(this, cellRender.Width), TotalType.CumVolume);
-                bottomSideHeight = bottomColomnsList.Count * bestRowHeight;
-                bottomColomnsList.Reverse();
-                leftTotalsColomnsList.Reverse();
+                bottomSideHeight = bottomColumnsList.Count * bestRowHeight;
+                bottomColumnsList.Reverse();
+                leftTotalsColumnsList.Reverse();
             } else {
                 bottomSideHeight = 0;
             }
@@ -1274,13 +1270,13 @@ namespace NinjaTrader.Indicator {
 
         void AddTotal(ICellRender render, TotalType type) {
             if (totalFieldList.Contains(type)) {
-                bottomColomnsList.Add(render);
-                leftTotalsColomnsList.Add(new TitleCellRender(this, chartTotalTypeNames[(int)type], leftSideWidth));
+                bottomColumnsList.Add(render);
+                leftTotalsColumnsList.Add(new TitleCellRender(this, chartTotalTypeNames[(int)type], leftSideWidth));
             }
         }
         void AddLeftTotal(ICellRender render, TotalType type) {
             if (totalFieldList.Contains(type)) {
-                leftColomnsList.Add(render);
+                leftColumnsList.Add(render);
             }
         }
 
@@ -1341,13 +1337,13 @@ namespace NinjaTrader.Indicator {
             drawBounds.X = bounds.X;
             drawBounds.Y = bounds.Y;
             drawBounds.Height = bounds.Height;
-            RectangleF commissionBounds = new RectangleF();
-            commissionBounds.X = drawBounds.X;
-            commissionBounds.Y = drawBounds.Y;
-            commissionBounds.Height = drawBounds.Height;
-            foreach (ICellRender cellRender in leftColomnsList) {
+            RectangleF textBounds = new RectangleF();
+            textBounds.X = drawBounds.X;
+            textBounds.Y = drawBounds.Y;
+            textBounds.Height = drawBounds.Height;
+            foreach (ICellRender cellRender in leftColumnsList) {
                 drawBounds.Width = cellRender.Width;
-                commissionBounds.Width = cellRender.Width;
+                textBounds.Width = cellRender.Width;
                 graphics.DrawRectangle(framePen, drawBounds);
                 VolumeFootprintModel.Bar bar = model.GetSessionBar(sessionTime);
                 VolumeFootprintModel.Cell cell = null;
@@ -1355,9 +1351,9 @@ namespace NinjaTrader.Indicator {
                     cell = bar[tick];
                 }
                 long volumeValue = cellRender.GetValue(cell, tick);
-                cellRender.Draw(null, bar, cell, graphics, drawBounds, commissionBounds, volumeValue);
+                cellRender.Draw(null, bar, cell, graphics, drawBounds, textBounds, volumeValue);
                 drawBounds.X += cellRender.Width;
-                commissionBounds.X = drawBounds.X;
+                textBounds.X = drawBounds.X;
             }
         }
         private void DrawBottomArea(Graphics graphics, Rectangle bounds, int barSpace, int barWidth, int col, int idx, VolumeFootprintModel.Bar bar) {
@@ -1366,40 +1362,40 @@ namespace NinjaTrader.Indicator {
             drawBounds.Height = bestRowHeight;
             drawBounds.Width = barWidth;
 
-            RectangleF commissionBounds = new RectangleF();
-            commissionBounds.X = drawBounds.X;
-            commissionBounds.Height = drawBounds.Height;
-            commissionBounds.Width = drawBounds.Width;
-            int localBarIdxStart = 0;
+            RectangleF textBounds = new RectangleF();
+            textBounds.X = drawBounds.X;
+            textBounds.Height = drawBounds.Height;
+            textBounds.Width = drawBounds.Width;
+            int row = 0;
             VolumeFootprintModel.SessionBar sessionBar = model.GetSessionBar(bar.time);
             if (sessionBar != null) {
-                foreach (ICellRender cellRender in bottomColomnsList) {
-                    drawBounds.Y = GetBottomY(bounds, localBarIdxStart);
-                    commissionBounds.Y = drawBounds.Y;
+                foreach (ICellRender cellRender in bottomColumnsList) {
+                    drawBounds.Y = GetBottomY(bounds, row);
+                    textBounds.Y = drawBounds.Y;
                     if (bar != null) {
-                        long volumeValue = cellRender.GetValue(bar, localBarIdxStart);
-                        cellRender.Draw(sessionBar, null, bar, graphics, drawBounds, commissionBounds, volumeValue);
+                        long volumeValue = cellRender.GetValue(bar, row);
+                        cellRender.Draw(sessionBar, null, bar, graphics, drawBounds, textBounds, volumeValue);
                     } else {
                         graphics.DrawRectangle(totalsGridPen, drawBounds);
                     }
-                    localBarIdxStart++;
+                    row++;
                 }
             }
         }
 
-        private void DrawLeftAreaTotals(Graphics graphics, Rectangle bounds, int tick, ICellRender cellRender) {
+        private void DrawLeftAreaTotals(Graphics graphics, Rectangle bounds, int row, ICellRender cellRender) {
             Rectangle drawBounds = new Rectangle();
             drawBounds.X = bounds.X;
             drawBounds.Y = bounds.Y;
             drawBounds.Height = bounds.Height;
-            RectangleF commissionBounds = new RectangleF();
-            commissionBounds.X = drawBounds.X;
-            commissionBounds.Y = drawBounds.Y;
-            commissionBounds.Height = drawBounds.Height;
+            RectangleF textBounds = new RectangleF();
+            textBounds.X = drawBounds.X;
+            textBounds.Y = drawBounds.Y;
+            textBounds.Height = drawBounds.Height;
             drawBounds.Width = cellRender.Width - 1;
-            commissionBounds.Width = cellRender.Width - 1;
+            textBounds.Width = cellRender.Width - 1;
             graphics.DrawRectangle(framePen, drawBounds);
-            cellRender.Draw(null, null, null, graphics, drawBounds, commissionBounds, 0);
+            cellRender.Draw(null, null, null, graphics, drawBounds, textBounds, 0);
         }
         #endregion
 
@@ -1433,13 +1429,13 @@ namespace NinjaTrader.Indicator {
                 log("Start Get 1 Tick Bars:");
                 Bars historyBars = null;
                 historyBars = Bars.GetBars(Bars.Instrument, new Period(PeriodType.Tick, 1, MarketDataType.Last), Bars.From, Bars.To, (Session)Bars.Session.Clone(), Bars.SplitAdjust, Bars.DividendAdjust);
-                DateTime lastUpadated = DateTime.MinValue;
+                DateTime lastUpdated = DateTime.MinValue;
                 for (; barIndex < historyBars.Count; barIndex++) {
                     IBar b = historyBars.Get(barIndex);
 
-                    if (lastUpadated < DateTime.Now) {
+                    if (lastUpdated < DateTime.Now) {
                         SetBackgroundMessage(string.Format("Load Data {0}", b.Time.ToString()));
-                        lastUpadated = DateTime.Now.AddSeconds(1.20d);
+                        lastUpdated = DateTime.Now.AddSeconds(1.20d);
                     }
                     model.UpdateHist(b.Time, b.Open, b.Volume, double.NaN, double.NaN);
                 }
@@ -1734,7 +1730,7 @@ namespace NinjaTrader.Indicator {
         }
 
         internal bool isValid_ValueMode(int tag) {
-            return tag <= 7;
+            return tag <= (int)ValueMode.Histogram;
         }
         #endregion
 

@@ -16,7 +16,7 @@ namespace NinjaTrader.Indicator {
         internal int lastBid;
         internal int lastAsk;
         private int lastPrice;
-        private TradeClass lastIsBid;
+        private TradeClass lastTradeClass;
         private bool tickDir;
         private bool downTick;
         private Bar currentBar;
@@ -33,10 +33,10 @@ namespace NinjaTrader.Indicator {
         internal Dictionary<DateTime, SessionBar> sessionTotals = new Dictionary<DateTime, SessionBar>();
         private SessionBar actionBarSession;
         internal MaxCollection maxSessions;
-        internal MaxCollection cumlative;
-        internal int cumlative_VolumeDeltaRation;
+        internal MaxCollection cumulative;
+        internal int cumulative_VolumeDeltaRatio;
         internal long volumeLimit = long.MaxValue;
-        private DeltaCalculationType daltaCalculationType;
+        private DeltaCalculationType deltaCalculationType;
         private DateTime hist_lastTime = DateTime.MinValue;
         private int hist_lastIdx = 1;
         private readonly TimeSpan sessionBegin;
@@ -47,23 +47,23 @@ namespace NinjaTrader.Indicator {
         internal long maxVolumeCell;
         private long minTradeSize;
         private DateTime _sessionId;
-        internal int ambigiousCount = 0;
+        internal int ambiguousCount = 0;
         private bool historical;
         internal bool needSync = true;
 
         internal VolumeFootprintModel(Indicator ind, double tickSize, int pricesPerRow, Bars basedBars, TimeSpan sessionBegin,
-            TimeSpan sessionEnd, DeltaCalculationType daltaCalculationType, ActionBarType actionBarType, int maxContinuationBarSize,
+            TimeSpan sessionEnd, DeltaCalculationType deltaCalculationType, ActionBarType actionBarType, int maxContinuationBarSize,
             int minTradeSize)
         {
             this.tickSize = tickSize;
             this.basedBars = basedBars;
             this.ind = ind;
             maxSessions = new MaxCollection();
-            cumlative = new MaxCollection();
+            cumulative = new MaxCollection();
             this.pricesPerRow = pricesPerRow;
             this.sessionBegin = sessionBegin;
             this.sessionEnd = sessionEnd;
-            this.daltaCalculationType = daltaCalculationType;
+            this.deltaCalculationType = deltaCalculationType;
             actionBar = new ActionBar(actionBarType, maxContinuationBarSize, tickSize * pricesPerRow);
             this.minTradeSize = minTradeSize;
             // volumeBar stays 0 unless the base series is volume-based. Only then does UpdateHist
@@ -186,7 +186,7 @@ namespace NinjaTrader.Indicator {
         }
 
         internal void CleanHistory() {
-            long tmp = 0;
+            long maxVolume = 0;
             // Runs in index order, so each bar's prevBar totals are already recomputed before it
             // is used. The chain restarts at a session boundary.
             for (var bi = 0; bi < basedBars.Count; bi++) {
@@ -202,7 +202,7 @@ namespace NinjaTrader.Indicator {
                         }
                     }
                     foreach (Cell cell in bar.cells) {
-                        tmp = Math.Max(cell.volume, tmp);
+                        maxVolume = Math.Max(cell.volume, maxVolume);
                     }
 
                     if (bar.prevBar != null) {
@@ -219,14 +219,14 @@ namespace NinjaTrader.Indicator {
             }
             Indicator.msglog("vf", "Set distributionDirty (1)");
             distributionDirty = true;
-            maxVolumeCell = tmp;
+            maxVolumeCell = maxVolume;
         }
         internal void UpdateHist(DateTime time, double price, long volume, double bid, double ask)
         {
             // Both update paths lock the model, because they share lastPrice, the current bar and
             // session, and the historical flag.
             lock (this) {
-                // Marks the ticks as historical, so GetIsBid uses the tick rule and NaN quotes are
+                // Marks the ticks as historical, so GetTradeClass uses the tick rule and NaN quotes are
                 // accepted in UpdateTick.
                 historical = true;
                 int idx = 0;
@@ -262,19 +262,19 @@ namespace NinjaTrader.Indicator {
                         b = basedBars.Get(idx);
                         
                         // A tick stamped exactly at a bar's time, at a price equal to the next
-                        // bar's open, could belong to either bar. An ambigiousCount of -1 makes it
+                        // bar's open, could belong to either bar. An ambiguousCount of -1 makes it
                         // skip once to the next bar, and MaxValue then stops further skips.
                         if (needSync && histDbg && time == b.Time && idx + 1 < basedBars.Count) {
                             var next = basedBars.Get(idx + 1);
                             if (next.Open == price) {
-                                ind.log("{0} Location is ambigiuos can be this or next bar ambigiousCount: {1}", time, ambigiousCount);
-                                if (ambigiousCount == -1) {
-                                    ambigiousCount = int.MaxValue;
+                                ind.log("{0} Location is ambigiuos can be this or next bar ambigiousCount: {1}", time, ambiguousCount);
+                                if (ambiguousCount == -1) {
+                                    ambiguousCount = int.MaxValue;
                                     ind.log("SKIP to next bar, maybe to find better place");
                                     idx++;
                                     continue;
                                 }
-                                ambigiousCount++;
+                                ambiguousCount++;
                             }
                         }
                         bar = GetBarByIdx(idx, time);
@@ -350,7 +350,7 @@ namespace NinjaTrader.Indicator {
             }
         }
 
-        private TradeClass GetIsBid(int price, int bidPrice, int askPrice) {
+        private TradeClass GetTradeClass(int price, int bidPrice, int askPrice) {
             TradeClass ret = TradeClass.None;
             if (price > lastPrice)
                 downTick = false;
@@ -360,7 +360,7 @@ namespace NinjaTrader.Indicator {
             lastBid = bidPrice;
             // Quote-based classification only applies to live data. Historical ticks always use
             // the tick rule below.
-            if (daltaCalculationType == DeltaCalculationType.BidAsk && !historical) {
+            if (deltaCalculationType == DeltaCalculationType.BidAsk && !historical) {
                 ret = TradeClass.None;
                 // A trade at or below the bid is Bid, and at or above the ask is Ask. Inside the
                 // spread, or with a missing or crossed quote, it falls back to price direction,
@@ -374,7 +374,7 @@ namespace NinjaTrader.Indicator {
                 }
                 else {
                     if (price == lastPrice)
-                        ret = lastIsBid;
+                        ret = lastTradeClass;
                     else if (price > lastPrice)
                         ret = TradeClass.Ask;
                     else
@@ -386,12 +386,12 @@ namespace NinjaTrader.Indicator {
             }
 
             lastPrice = price;
-            lastIsBid = ret;
+            lastTradeClass = ret;
             return ret;
         }
 
         private void UpdateTick(Bar bar, DateTime time, double price, long volume, double bid, double ask, int barIdx) {
-            // Live ticks without both quotes are dropped before GetIsBid, so they do not move
+            // Live ticks without both quotes are dropped before GetTradeClass, so they do not move
             // lastPrice or the tick direction.
             if (!historical && (double.IsNaN(bid) || double.IsNaN(ask))) {
                 return;
@@ -401,9 +401,9 @@ namespace NinjaTrader.Indicator {
             Cell cell = bar[prc];
             // The side is worked out before the minTradeSize check, so lastPrice and downTick
             // follow every trade, including ones too small to be counted.
-            TradeClass isBid = GetIsBid(Tick(price), Tick(bid), Tick(ask));
+            TradeClass tradeClass = GetTradeClass(Tick(price), Tick(bid), Tick(ask));
             if (volume < minTradeSize) return;
-            bar.Update(volume, isBid, cell, volumeLimit);
+            bar.Update(volume, tradeClass, cell, volumeLimit);
             maxVolumeCell = Math.Max(maxVolumeCell, cell.volume);
 
             dbgDelta = bar.Delta;
@@ -418,14 +418,14 @@ namespace NinjaTrader.Indicator {
             }
             deltaDirty = deltaDirty || bar.deltaDirty;
 
-            cumlative.delta = Math.Max(cumlative.delta, Math.Abs(ComulativeDelta(bar)));
-            cumlative.volume = Math.Max(cumlative.volume, ComulativeVolume(bar));
+            cumulative.delta = Math.Max(cumulative.delta, Math.Abs(CumulativeDelta(bar)));
+            cumulative.volume = Math.Max(cumulative.volume, CumulativeVolume(bar));
 
-            actionBar.ActionBarUpdate(time, volume, isBid, bar, prc, volumeLimit);
+            actionBar.ActionBarUpdate(time, volume, tradeClass, bar, prc, volumeLimit);
 
             var inSession = InSession(time);
             var session = MapTimeToSessionBar(time);
-            session.SessionBarUpdate(inSession, prc, volume, isBid, bar, cell, volumeLimit);
+            session.SessionBarUpdate(inSession, prc, volume, tradeClass, bar, cell, volumeLimit);
             actionBarSession = session;
         }
 
@@ -461,22 +461,22 @@ namespace NinjaTrader.Indicator {
                 // The limit is lowered only when buckets 9 and 10 together hold under 1% of all
                 // cells. Otherwise it stays at maxVolumeCell.
                 if ((cellDistribution[10] + cellDistribution[9]) * 100 < cellCount) {
-                    long extreameCount = 0;
-                    int xx = 10;
+                    long extremeCount = 0;
+                    int bucket = 10;
                     // Walks down from the top bucket and stops at the first bucket that, or whose
                     // lower neighbour, holds at least 1% of the cells.
-                    for (; xx > 1; xx--) {
-                        if (cellDistribution[xx] * 100 >= cellCount || cellDistribution[xx -1] * 100 >= cellCount || extreameCount * 100 >= cellCount * 3) {
+                    for (; bucket > 1; bucket--) {
+                        if (cellDistribution[bucket] * 100 >= cellCount || cellDistribution[bucket -1] * 100 >= cellCount || extremeCount * 100 >= cellCount * 3) {
                             break;
                         }
                     }
-                    if (xx == 10) {
+                    if (bucket == 10) {
                         newVolumeLimit = maxVolumeCell;
                     } else {
-                        xx = Math.Min(10, xx + 1);
+                        bucket = Math.Min(10, bucket + 1);
                         // The cut is one bucket above the stop. With max 1000 and a stop at 6, the
                         // limit is ceil(1000 * 7 / 10) = 700.
-                        newVolumeLimit = (int)Math.Ceiling(maxVolumeCell * (double)xx / 10.0);
+                        newVolumeLimit = (int)Math.Ceiling(maxVolumeCell * (double)bucket / 10.0);
                     }
                 }
                 // The +1 lets a cell exactly at the computed limit still pass the "volume <
@@ -505,15 +505,15 @@ namespace NinjaTrader.Indicator {
                     session.cellsMax.volume = Math.Max(Math.Abs(bar.maxVolumeLimit), session.cellsMax.volume);
                     session.barsTotalsMin_delta = Math.Min(session.barsTotalsMin_delta, bar.min_delta);
                     session.barsTotalsMax_delta = Math.Max(session.barsTotalsMax_delta, bar.max_delta);
-                    var tmp = bar.topCell;
-                    var end = tmp + bar.cells.Count;
-                    for (; tmp < end; tmp++) {
-                        Cell c = bar[tmp];
-                        Cell sCell = session[tmp];
+                    var tick = bar.topCell;
+                    var end = tick + bar.cells.Count;
+                    for (; tick < end; tick++) {
+                        Cell c = bar[tick];
+                        Cell sCell = session[tick];
                         if (inSession) {
                             sCell.UpdateCell(c);
                         }
-                        Cell cell = session.GetLimitCell(tmp);
+                        Cell cell = session.GetLimitCell(tick);
                         if (cell != null && c.volume < volumeLimit) {
                             cell.UpdateCell(c);
                             maxSessions.Update(cell);
@@ -533,11 +533,11 @@ namespace NinjaTrader.Indicator {
             }
         }
 
-        internal long ComulativeDelta(Bar bar)
+        internal long CumulativeDelta(Bar bar)
         {
             return bar.cumulativeDelta;
         }
-        internal long ComulativeVolume(Bar bar)
+        internal long CumulativeVolume(Bar bar)
         {
             return bar.cumulativeVolume;
         }
@@ -552,13 +552,13 @@ namespace NinjaTrader.Indicator {
                 }
             }
 
-            internal void Update(long volume, TradeClass isBid)
+            internal void Update(long volume, TradeClass tradeClass)
             {
                 // TradeClass.None adds to volume only, so volume can exceed bid + ask.
-                if (isBid == TradeClass.Bid) {
+                if (tradeClass == TradeClass.Bid) {
                     bid += volume;
                 }
-                else if (isBid == TradeClass.Ask) {
+                else if (tradeClass == TradeClass.Ask) {
                     ask +=volume;
                 }
                 this.volume += volume;
@@ -616,14 +616,14 @@ namespace NinjaTrader.Indicator {
                 cumulativeDelta = 0;
             }
 
-            internal void Update(long volume, TradeClass isBid, Cell cell, long volumeLimit) {
+            internal void Update(long volume, TradeClass tradeClass, Cell cell, long volumeLimit) {
                 volumeStdDirty = true;
                 // The cell delta is read before the update, so cumulativeDelta below grows by
                 // exactly the change this trade makes.
                 long delta = cell.Delta;
 
-                cell.Update(volume, isBid);
-                Update(volume, isBid);
+                cell.Update(volume, tradeClass);
+                Update(volume, tradeClass);
                 // max only ever grows in max.Update. If the cell holding the largest |delta| just
                 // shrank, the bar is flagged so CalcDelta can recompute the maximum from scratch.
                 if (Math.Abs(cell.Delta) < Math.Abs(delta) && max.delta == Math.Abs(delta)) {
@@ -637,7 +637,7 @@ namespace NinjaTrader.Indicator {
                 
             }
 
-            internal int IsExtreamCell(Cell cell) {
+            internal int IsExtremeCell(Cell cell) {
                 if (volumeStdDirty) {
                     stdVolume = 0;
                     double mean = 0;
@@ -783,18 +783,18 @@ namespace NinjaTrader.Indicator {
                 this.barsTotalsMax = new MaxCollection();
             }
 
-            internal void SessionBarUpdate(bool inSession, int tick, long volume, TradeClass isBid, Bar bar, Cell cell, long volumeLimit) {
+            internal void SessionBarUpdate(bool inSession, int tick, long volume, TradeClass tradeClass, Bar bar, Cell cell, long volumeLimit) {
                 Cell sCell = this[tick];
                 // Out-of-session trades are left out of the session's own rows but still feed the
                 // limited rows and maxima.
                 if (inSession) {
-                    Update(volume, isBid, sCell, volumeLimit);
+                    Update(volume, tradeClass, sCell, volumeLimit);
                 }
                 if (cell.volume < volumeLimit) {
                     
                     Cell lCell = this.GetLimitCell(tick);
                     if (lCell != null) {
-                        lCell.Update(volume, isBid);
+                        lCell.Update(volume, tradeClass);
                         max.Update(lCell);
                     }
                 }
@@ -848,7 +848,7 @@ namespace NinjaTrader.Indicator {
                 this.tickSize = tickSize;
             }
 
-            internal void ActionBarUpdate(DateTime time, long volume, TradeClass isBid, Bar lastBar, int tick, long volumeLimit) {
+            internal void ActionBarUpdate(DateTime time, long volume, TradeClass tradeClass, Bar lastBar, int tick, long volumeLimit) {
                 // Ticks older than the last one applied are ignored.
                 if (time < lastUpdate) {
                     return;
@@ -862,7 +862,7 @@ namespace NinjaTrader.Indicator {
                     }
                 }
                 Cell cell = this[tick];
-                Update(volume, isBid, cell, volumeLimit);
+                Update(volume, tradeClass, cell, volumeLimit);
                 lastLow = lastBar.topCell;
                 lastHigh = lastBar.topCell + lastBar.cells.Count - 1;
 
